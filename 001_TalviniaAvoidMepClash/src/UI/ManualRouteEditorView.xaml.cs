@@ -1,0 +1,1 @@
+namespace Talvinia.AvoidMepClash.UI;

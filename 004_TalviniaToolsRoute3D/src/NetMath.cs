@@ -1,0 +1,10 @@
+using System;
+
+/// <summary>
+/// Thin wrappers so shared UI code calls one place for finite checks and clamping.
+/// </summary>
+internal static class NetMath
+{
+    public static bool IsFinite(double d) => double.IsFinite(d);
+    public static double Clamp(double value, double min, double max) => Math.Clamp(value, min, max);
+}
