@@ -5,6 +5,6 @@ using System;
 /// </summary>
 internal static class NetMath
 {
-    public static bool IsFinite(double d) => double.IsFinite(d);
-    public static double Clamp(double value, double min, double max) => Math.Clamp(value, min, max);
+    public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+    public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
 }

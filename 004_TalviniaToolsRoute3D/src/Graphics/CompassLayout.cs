@@ -3,10 +3,6 @@ using Talvinia.Tools.Route3D.UI;
 
 namespace Talvinia.Tools.Route3D.Graphics;
 
-internal readonly record struct CompassScreenPoint(double X, double Y);
-
-internal readonly record struct CompassLinePick(double BendAngle, double Bearing);
-
 /// <summary>
 /// Screen-space bounds, projection and marker positions captured from the last compass draw, used
 /// to hit-test clicks.

@@ -7,5 +7,5 @@ namespace Talvinia.Tools.Route3D.Graphics
     internal readonly record struct CompassScreenPoint(double X, double Y);
     internal readonly record struct CompassLine(CompassPoint Start, CompassPoint End, int Tone);
     internal readonly record struct CompassLinePick(double AngleDegrees, double BearingDegrees);
-    internal enum EndpointDragPhase { Continue, Finish, Cancel }
+    internal enum EndpointDragPhase { Move, Commit, Cancel }
 }
