@@ -3,6 +3,7 @@ using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
+using Talvinia.Tools.Route3D.Core;
 using WpfButton = System.Windows.Controls.Button;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfColor = System.Windows.Media.Color;
@@ -84,5 +85,88 @@ internal sealed record LengthDisplay(string Label, Func<double, string> Format, 
         }
 
         return new LengthDisplay(label, Format, Parse);
+    }
+}
+
+/// <summary>
+/// The Custom Elbow dialog, built in code: bend, axial rotation and length in project units. Each
+/// change previews through the session and shows its message; OK commits, while Cancel or closing
+/// leaves the rollback to the session's Dispose.
+/// </summary>
+internal sealed class CustomElbowWindow : System.Windows.Window
+{
+    private readonly CustomElbowSession _session;
+    private readonly LengthDisplay _lengthDisplay;
+    private readonly WpfTextBox _bend = new() { Margin = new WpfThickness(4) };
+    private readonly WpfTextBox _axial = new() { Margin = new WpfThickness(4) };
+    private readonly WpfTextBox _length = new() { Margin = new WpfThickness(4) };
+    private readonly System.Windows.Controls.TextBlock _status = new()
+    {
+        TextWrapping = System.Windows.TextWrapping.Wrap,
+        Margin = new WpfThickness(4),
+        Foreground = new WpfSolidColorBrush(WpfColor.FromRgb(26, 122, 116))
+    };
+
+    public CustomElbowWindow(CustomElbowSession session, LengthDisplay lengthDisplay)
+    {
+        _session = session;
+        _lengthDisplay = lengthDisplay;
+        var defaults = new CustomElbowSettings();
+        _bend.Text = defaults.BendAngle.ToString(CultureInfo.CurrentCulture);
+        _axial.Text = defaults.AxialRotation.ToString(CultureInfo.CurrentCulture);
+        _length.Text = lengthDisplay.Format(defaults.LengthMillimeters);
+        Title = "Talvinia · Custom Elbow";
+        Width = 300;
+        SizeToContent = System.Windows.SizeToContent.Height;
+        ResizeMode = System.Windows.ResizeMode.NoResize;
+        WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
+        var panel = new WpfStackPanel { Margin = new WpfThickness(12) };
+        foreach (var (label, box) in new[] { ("Bend angle (5–90°)", _bend), ("Axial rotation (0–360°)", _axial),
+            ("Pipe length (" + lengthDisplay.Label + ")", _length) })
+        {
+            panel.Children.Add(new System.Windows.Controls.TextBlock { Text = label, Margin = new WpfThickness(4, 4, 4, 0) });
+            panel.Children.Add(box);
+            box.TextChanged += (_, _) => Preview();
+        }
+        panel.Children.Add(_status);
+        var buttons = new WpfStackPanel
+        {
+            Orientation = WpfOrientation.Horizontal,
+            HorizontalAlignment = System.Windows.HorizontalAlignment.Right
+        };
+        var ok = new WpfButton { Content = "OK", MinWidth = 80, Margin = new WpfThickness(4), IsDefault = true };
+        ok.Click += (_, _) => Commit();
+        buttons.Children.Add(ok);
+        buttons.Children.Add(new WpfButton { Content = "Cancel", MinWidth = 80, Margin = new WpfThickness(4), IsCancel = true });
+        panel.Children.Add(buttons);
+        Content = panel;
+        Loaded += (_, _) => Preview();
+    }
+
+    private void Preview()
+    {
+        if (!IsLoaded) return;
+        var length = _lengthDisplay.Parse(_length.Text);
+        if (!double.TryParse(_bend.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var bend) ||
+            !double.TryParse(_axial.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var axial) ||
+            length is not > 0)
+        {
+            _status.Text = "Enter a bend angle, an axial rotation and a positive length.";
+            return;
+        }
+        _status.Text = _session.Preview(new CustomElbowSettings(bend, axial, length.Value)).Message;
+    }
+
+    private void Commit()
+    {
+        try
+        {
+            _session.Commit();
+            DialogResult = true;
+        }
+        catch (InvalidOperationException ex)
+        {
+            _status.Text = ex.Message;
+        }
     }
 }
