@@ -1,0 +1,46 @@
+// Stand-in for the host's API: the built-in categories values the parts use. Values run up from
+// int.MinValue so that they stay negative and unique; add new ones as NAME, on a line of their own.
+namespace Autodesk.Revit.DB
+{
+    public enum BuiltInCategory
+    {
+        INVALID = -1,
+        OST_CableTray = int.MinValue,
+        OST_CableTrayFitting,
+        OST_Ceilings,
+        OST_Columns,
+        OST_Conduit,
+        OST_ConduitFitting,
+        OST_DuctAccessory,
+        OST_DuctCurves,
+        OST_DuctFitting,
+        OST_DuctInsulations,
+        OST_ElectricalEquipment,
+        OST_ElectricalFixtures,
+        OST_Floors,
+        OST_GenericModel,
+        OST_IOSDetailGroups,
+        OST_Lines,
+        OST_Matchline,
+        OST_MechanicalEquipment,
+        OST_PipeAccessory,
+        OST_PipeCurves,
+        OST_PipeFitting,
+        OST_PipeInsulations,
+        OST_PlumbingFixtures,
+        OST_ProjectBasePoint,
+        OST_ReferenceViewerSymbol,
+        OST_Roofs,
+        OST_SharedBasePoint,
+        OST_Stairs,
+        OST_StructuralColumns,
+        OST_StructuralFoundation,
+        OST_StructuralFraming,
+        OST_TitleBlocks,
+        OST_ViewportLabel,
+        OST_Viewports,
+        OST_VolumeOfInterest,
+        OST_Walls,
+        OST_Levels,
+    }
+}
