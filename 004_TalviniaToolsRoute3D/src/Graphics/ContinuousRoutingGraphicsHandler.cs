@@ -1,4 +1,5 @@
 using System;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.UI;
 using Talvinia.Tools.Route3D.Core;

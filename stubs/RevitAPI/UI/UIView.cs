@@ -1,0 +1,43 @@
+// Stand-in for the host's API: open view windows of a document. Nothing is shown; the window
+// rectangle and zoom corners are what the example or a test sets.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public partial class UIView
+    {
+        public UIView(View view) { ViewId = view.Id; }
+        public ElementId ViewId { get; }
+        /// <summary>Stand-in helper: the view window's screen rectangle.</summary>
+        public Rectangle WindowRectangle { get; set; } = new Rectangle(0, 0, 800, 600);
+        /// <summary>Stand-in helper: the model corners the window shows (lower left, upper right).</summary>
+        public IList<XYZ> ZoomCorners { get; set; } = new List<XYZ> { new XYZ(-10, -7.5, 0), new XYZ(10, 7.5, 0) };
+        public Rectangle GetWindowRectangle() => WindowRectangle;
+        public IList<XYZ> GetZoomCorners() => ZoomCorners.ToList();
+    }
+
+    public partial class UIDocument
+    {
+        private readonly Dictionary<ElementId, UIView> _uiViews = new Dictionary<ElementId, UIView>();
+
+        /// <summary>The stand-in shows one window: the active view's.</summary>
+        public IList<UIView> GetOpenUIViews()
+        {
+            if (ActiveView is null) return new List<UIView>();
+            if (!_uiViews.TryGetValue(ActiveView.Id, out var uiView)) _uiViews[ActiveView.Id] = uiView = new UIView(ActiveView);
+            return new List<UIView> { uiView };
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Rectangle
+    {
+        public Rectangle(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+        public int Left { get; }
+        public int Top { get; }
+        public int Right { get; }
+        public int Bottom { get; }
+    }
+}
