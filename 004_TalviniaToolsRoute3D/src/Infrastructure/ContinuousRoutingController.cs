@@ -17,17 +17,19 @@ internal sealed class ContinuousRoutingController
 {
     public static ContinuousRoutingController Instance { get; } = new();
 
-    /// <summary>
-    /// One generated step: the frame it started from, the request it was built from (its length,
-    /// bend and axial values are updated by live edits) and what it placed.
-    /// </summary>
+    /// <summary>The palette window and the mouse input on the host's view.</summary>
     private sealed class Palette
     {
         public RouteWindow? Window;
         public CompassMouseInput? Mouse;
     }
 
-    private sealed record Segment(RoutingFrame Before, RouteRequest Request, ElementId? ElbowId, ElementId PipeId);
+    /// <summary>
+    /// One generated step: the frame it started from, the request it was built from (its length,
+    /// bend and axial values are updated by live edits), what it placed, and the line of the pipe
+    /// it continued before an elbow trimmed that pipe's end.
+    /// </summary>
+    private sealed record Segment(RoutingFrame Before, RouteRequest Request, ElementId? ElbowId, ElementId PipeId, Curve SourceCurve);
 
     /// <summary>
     /// In-canvas marker labels in the order they are placed; cardinal-N and split-N sit on the rim at
@@ -99,19 +101,20 @@ internal sealed class ContinuousRoutingController
             if (length is null) return;
             request = request with { Length = length.Value };
             using var transaction = Begin("3D Route");
+            var sourceCurve = SourceLocation(_history.Count).Curve;
             var (elbowId, pipe) = Place(frame, request, direction, SourceBefore(_history.Count));
             var end = SetLength(pipe, direction, Feet(request.Length));
             if (transaction.Commit() != TransactionStatus.Committed)
                 throw new InvalidOperationException("Revit rejected the route segment.");
-            _history.Add(new Segment(frame, request, elbowId, pipe.Id));
+            _history.Add(new Segment(frame, request, elbowId, pipe.Id, sourceCurve));
             _frame = Advance(frame, direction, end, request.AxialRotation);
         }
         Refresh(app);
     }
 
     /// <summary>
-    /// Live edit of the last generated segment: the length moves its free end, an axial change
-    /// turns elbow and pipe about the incoming axis, and a new bend rebuilds both.
+    /// Live edit of the last generated segment: a new length moves its free end; a new bend or
+    /// axial rotation rebuilds elbow and pipe from the frame the segment started at.
     /// </summary>
     public bool AdjustGenerated(UIApplication app, RouteRequest request)
     {
@@ -131,19 +134,15 @@ internal sealed class ContinuousRoutingController
             using var transaction = Begin("3D Route adjust");
             var pipe = (Pipe)_document.GetElement(last.PipeId);
             var elbowId = last.ElbowId;
-            if (changed.BendAngle != last.Request.BendAngle)
+            if (changed.BendAngle != last.Request.BendAngle || changed.AxialRotation != last.Request.AxialRotation)
             {
-                _document.Delete(new List<ElementId> { last.ElbowId!, last.PipeId });
+                Remove(last, _history.Count - 1);
                 (elbowId, pipe) = Place(last.Before, changed, direction, SourceBefore(_history.Count - 1));
             }
-            else if (changed.AxialRotation != last.Request.AxialRotation)
-                ElementTransformUtils.RotateElements(_document, new List<ElementId> { last.ElbowId!, last.PipeId },
-                    Line.CreateUnbound(last.Before.Origin, last.Before.Forward),
-                    CompassFrameMath.AxialDeltaRadians(last.Request.AxialRotation, changed.AxialRotation));
             var end = SetLength(pipe, direction, Feet(changed.Length));
             if (transaction.Commit() != TransactionStatus.Committed)
                 throw new InvalidOperationException("Revit rejected the change to the last segment.");
-            _history[_history.Count - 1] = new Segment(last.Before, changed, elbowId, pipe.Id);
+            _history[_history.Count - 1] = last with { Request = changed, ElbowId = elbowId, PipeId = pipe.Id };
             _frame = Advance(last.Before, direction, end, changed.AxialRotation);
             Refresh(app);
             return true;
@@ -222,14 +221,23 @@ internal sealed class ContinuousRoutingController
         if (_history.Count == 0) return;
         var last = _history[_history.Count - 1];
         using var transaction = Begin("3D Route undo");
-        var ids = new List<ElementId> { last.PipeId };
-        if (last.ElbowId is not null) ids.Add(last.ElbowId);
-        _document!.Delete(ids);
+        Remove(last, _history.Count - 1);
         if (transaction.Commit() != TransactionStatus.Committed)
             throw new InvalidOperationException("Revit did not remove the last segment.");
         _history.RemoveAt(_history.Count - 1);
         _frame = last.Before;
     }
+
+    /// <summary>Deletes a segment's elbow and pipe and gives the pipe it continued its line back.</summary>
+    private void Remove(Segment segment, int index)
+    {
+        var ids = new List<ElementId> { segment.PipeId };
+        if (segment.ElbowId is not null) ids.Add(segment.ElbowId);
+        _document!.Delete(ids);
+        SourceLocation(index).Curve = segment.SourceCurve;
+    }
+
+    private LocationCurve SourceLocation(int count) => (LocationCurve)_document!.GetElement(SourceBefore(count))!.Location!;
 
     private Transaction Begin(string name)
     {

@@ -1,0 +1,29 @@
+// Stand-in for the host's API: converting values between the model's internal units (feet for
+// lengths) and a display unit.
+namespace Autodesk.Revit.DB
+{
+    public static partial class UnitTypeId
+    {
+        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
+        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
+        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
+        public static ForgeTypeId FeetFractionalInches { get; } = new ForgeTypeId("autodesk.unit.unit:feetFractionalInches-1.0.0");
+        public static ForgeTypeId FractionalInches { get; } = new ForgeTypeId("autodesk.unit.unit:fractionalInches-1.0.0");
+    }
+
+    public static partial class UnitUtils
+    {
+        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / PerFoot(unitTypeId);
+        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * PerFoot(unitTypeId);
+
+        private static double PerFoot(ForgeTypeId unit)
+        {
+            if (unit.Equals(UnitTypeId.Millimeters)) return 304.8;
+            if (unit.Equals(UnitTypeId.Centimeters)) return 30.48;
+            if (unit.Equals(UnitTypeId.Meters)) return 0.3048;
+            if (unit.Equals(UnitTypeId.Inches) || unit.Equals(UnitTypeId.FractionalInches)) return 12;
+            if (unit.Equals(UnitTypeId.Feet) || unit.Equals(UnitTypeId.FeetFractionalInches)) return 1;
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The stand-in does not convert " + unit.TypeId + ".");
+        }
+    }
+}
