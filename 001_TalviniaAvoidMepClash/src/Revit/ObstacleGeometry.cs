@@ -4,6 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
+using Talvinia.AvoidMepClash.Workflow.Models;
 using Vec = Talvinia.AvoidMepClash.Core.Vec3;
 using Bounds = Talvinia.AvoidMepClash.Core.Bounds3;
 
@@ -50,6 +51,32 @@ public static class ObstacleGeometry
             null,
             GetObstacleBounds(selected, Transform.Identity));
     }
+
+    /// <summary>
+    /// The obstacle of an automatic clash; a linked one is moved into host space by its link.
+    /// </summary>
+    public static Obstacle FromClash(Document host, ClashResult clash)
+    {
+        var element = clash.ClashingElement
+            ?? throw new InvalidOperationException("A clashing element is unavailable. Run the check again.");
+        if (clash.IsLinked && host.GetElement(clash.LinkInstanceId) is RevitLinkInstance link)
+            return new Obstacle($"{Describe(element)} — {link.Name}", link.Id, element.Id,
+                GetObstacleBounds(element, link.GetTotalTransform()));
+        return new Obstacle(Describe(element), element.Id, null, GetObstacleBounds(element, Transform.Identity));
+    }
+
+    /// <summary>
+    /// Up and Down are vertical; Left and Right are horizontal and square to the run, seen along
+    /// its direction. Auto and Manual name no direction of their own.
+    /// </summary>
+    public static Vec OffsetDirection(AvoidDirection direction, Vec along) => direction switch
+    {
+        AvoidDirection.Up => new Vec(0, 0, 1),
+        AvoidDirection.Down => new Vec(0, 0, -1),
+        AvoidDirection.Left => new Vec(-along.Y, along.X, 0).Normalized(),
+        AvoidDirection.Right => new Vec(along.Y, -along.X, 0).Normalized(),
+        _ => throw new ArgumentOutOfRangeException(nameof(direction), "Choose Up, Down, Left, or Right.")
+    };
 
     public static Bounds GetBounds(Element element)
     {

@@ -3,6 +3,8 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI.Selection;
 using Talvinia.AvoidMepClash.Core;
+using Talvinia.AvoidMepClash.Workflow.Core;
+using Talvinia.AvoidMepClash.Workflow.Models;
 namespace Talvinia.AvoidMepClash.Revit;
 
 internal static class RerouteService
@@ -31,6 +33,145 @@ internal static class RerouteService
         if (ends.Any(c => PhysicalPeers(c).Count > 1))
             throw new InvalidOperationException(
                 "An endpoint has multiple physical connections. Resolve that connection before rerouting.");
+    }
+
+    /// <summary>
+    /// Replaces the source run by the plan's five legs and four elbows. In Auto minimum-length
+    /// mode an elbow that does not fit grows the allowance and re-plans, up to MaximumAttempts
+    /// times; the grown allowance is then shrunk as far as it still works, trying each value in a
+    /// rolled-back attempt. A failed attempt leaves the model unchanged. Returns the new legs and
+    /// then the elbows.
+    /// </summary>
+    public static IReadOnlyList<ElementId> Reroute(Document doc, ReroutePlan plan, RouteRequest request, ClashDetectionEngine clashes)
+    {
+        if (!plan.IsValid)
+            throw new InvalidOperationException("The reroute plan is incomplete. Select the run and its obstacles again.");
+        var sourceId = plan.MainElementInfo.Element.Id;
+        var tolerance = doc.Application.ShortCurveTolerance;
+        double? failedMinimum = null;
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                if (failedMinimum is null)
+                    return Attempt(doc, sourceId, plan, clashes, true);
+                Attempt(doc, sourceId, plan, clashes, false);
+                break;
+            }
+            catch (FittingAllowanceException ex) when (plan.AutomaticMinimumLength && ex.CanGrowAllowance
+                && attempt < FittingAllowancePolicy.MaximumAttempts)
+            {
+                failedMinimum = plan.MinimumStraightLengthInternal;
+                request = Replan(plan, request,
+                    FittingAllowancePolicy.IncreaseMinimum(failedMinimum.Value, ex.MeasuredFittingRadius, tolerance));
+            }
+        }
+        // Only errors that must stop the session escape a trial; any other failure means the
+        // tried allowance does not work.
+        var compact = FittingAllowancePolicy.FindCompactAllowance(failedMinimum.Value, plan.MinimumStraightLengthInternal, tolerance, minimum =>
+        {
+            try { Replan(plan, request, minimum); Attempt(doc, sourceId, plan, clashes, false); return true; }
+            catch (Exception ex) when (!RevitFailurePolicy.MustStopSession(ex)) { return false; }
+        });
+        Replan(plan, request, compact);
+        return Attempt(doc, sourceId, plan, clashes, true);
+    }
+
+    /// <summary>
+    /// Auto minimum-length mode: a middle segment holds two elbows, an end leg and the setback
+    /// before an obstacle one.
+    /// </summary>
+    internal static RouteRequest WithAllowance(RouteRequest request, double minimum)
+        => request with { MinimumStraightLength = minimum, EndLegMinimum = minimum / 2, BendSetback = minimum / 2 };
+
+    static RouteRequest Replan(ReroutePlan plan, RouteRequest request, double minimum)
+    {
+        request = WithAllowance(request, minimum);
+        plan.SafePlan = RoutePlanner.Plan(request);
+        plan.RoutePoints = plan.SafePlan.Points.Select(ObstacleGeometry.ToXyz).ToList();
+        plan.MinimumStraightLengthInternal = minimum;
+        plan.EndLegMinimumInternal = plan.BendSetbackInternal = minimum / 2;
+        return request;
+    }
+
+    /// <summary>One reroute in its own transaction group, kept only when commit is true.</summary>
+    static IReadOnlyList<ElementId> Attempt(Document doc, ElementId sourceId, ReroutePlan plan, ClashDetectionEngine clashes, bool commit)
+    {
+        using var group = new TransactionGroup(doc, "Avoid MEP Clash");
+        group.Start();
+        using var transaction = new Transaction(doc, "Avoid MEP Clash");
+        var failures = new RollbackOnError();
+        var options = transaction.GetFailureHandlingOptions();
+        options.SetFailuresPreprocessor(failures);
+        transaction.SetFailureHandlingOptions(options);
+        transaction.Start();
+        var state = new RerouteState { fittings = [], curves = [], routeElements = [] };
+        var source = (MEPCurve)doc.GetElement(sourceId);
+        var points = plan.SafePlan.Points.Select(ObstacleGeometry.ToXyz).ToList();
+        var startPeers = PhysicalPeers(NearestEnd(source, points[0])).Select(ConnectorKey.From).ToList();
+        var endPeers = PhysicalPeers(NearestEnd(source, points[5])).Select(ConnectorKey.From).ToList();
+        var existing = clashes.GetExistingClashKeys(source);
+        var context = SourceElementContext.Capture(source);
+        var layers = plan.PreserveInsulationLining ? CaptureLayers(doc, source) : [];
+        var insulation = layers.Where(l => !l.IsLining).Select(l => l.Thickness).DefaultIfEmpty(0).Max();
+        var direction = (points[5] - points[0]).Normalize();
+        var width = NearestEnd(source, points[0]).CoordinateSystem.BasisX;
+        DisconnectAll(source);
+
+        for (var i = 0; i < 5; i++)
+        {
+            var leg = MepCurveFactory.Create(doc, source, points[i], points[i + 1], plan.CopyMarkValue);
+            AlignCrossSection(doc, leg, points[i], points[i + 1], direction, width);
+            direction = (points[i + 1] - points[i]).Normalize();
+            width = NearestEnd(leg, points[i]).CoordinateSystem.BasisX;
+            state.curves.Add(leg);
+        }
+        state.originalLegGeometry = [.. Enumerable.Range(0, 5).Select(i => (i, i + 1, plan.SafePlan.Points[i], plan.SafePlan.Points[i + 1]))];
+        try
+        {
+            for (var i = 0; i < 4; i++)
+                state.fittings.Add(doc.Create.NewElbowFitting(
+                    NearestEnd(state.curves[i], points[i + 1]), NearestEnd(state.curves[i + 1], points[i + 1])));
+        }
+        catch (Exception ex) when (!RevitFailurePolicy.MustStopSession(ex))
+        {
+            throw new FittingAllowanceException("An elbow does not fit between the planned legs. Use Auto minimum length, increase the Manual length, or change direction.",
+                plan.FittingEnvelopeRadius, ex, true);
+        }
+        state.fittingRadius = MeasureFittingRadius(state.fittings, plan.SafePlan, insulation);
+        // An elbow that consumed a whole leg leaves it reversed or empty.
+        foreach (var (start, end, originalStart, originalEnd) in state.originalLegGeometry)
+        {
+            var curve = ((LocationCurve)state.curves[start].Location).Curve;
+            if (FittingAllowancePolicy.RemainingForwardLength(originalStart, originalEnd,
+                    ObstacleGeometry.ToVec(curve.GetEndPoint(0)), ObstacleGeometry.ToVec(curve.GetEndPoint(1))) <= PositionTolerance)
+                throw new FittingAllowanceException($"The elbows leave no straight length between route points {start + 1} and {end + 1}.",
+                    state.fittingRadius, null, true);
+        }
+
+        foreach (var peer in startPeers) NearestEnd(state.curves[0], points[0]).ConnectTo(peer.Resolve(doc));
+        foreach (var peer in endPeers) NearestEnd(state.curves[4], points[5]).ConnectTo(peer.Resolve(doc));
+        state.routeElements = [.. state.curves, .. state.fittings];
+        foreach (var element in state.routeElements)
+        {
+            EnsureLayers(doc, element, layers);
+            context.Apply(element);
+        }
+        VerifyEndpoint(doc, state.curves[0], points[0], startPeers);
+        VerifyEndpoint(doc, state.curves[4], points[5], endPeers);
+        VerifyClearance(state.routeElements, plan.Obstacles, plan.ClearanceInternal, insulation, state.fittingRadius);
+        // The source goes before the route is checked, so its own solid is no obstacle.
+        doc.Delete(sourceId);
+        if (clashes.FindRouteClash(state.routeElements, [.. startPeers.Select(p => p.Owner)],
+                [.. endPeers.Select(p => p.Owner)], existing) is { } clash)
+            throw new RouteCollisionException(clash);
+        if (transaction.Commit() != TransactionStatus.Committed)
+            throw failures.OnlyReversedSegments
+                ? new FittingAllowanceException(failures.Message, state.fittingRadius, null, true)
+                : new InvalidOperationException(failures.Message + Environment.NewLine + failures.Details);
+        if (commit) group.Assimilate();
+        else group.RollBack();
+        return [.. state.routeElements.Select(e => e.Id)];
     }
 
     static Connector NearestEnd(MEPCurve curve, XYZ point)

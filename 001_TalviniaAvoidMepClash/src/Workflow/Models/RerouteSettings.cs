@@ -47,6 +47,12 @@ public class RerouteSettings
         ManualMinimumLengthFeet
         ?? MinimumStraightLength / (Unit == UnitType.Inches ? 12.0 : 304.8);
 
+    /// <summary>
+    /// The manual offset stays in the visible unit like Clearance; 609.6 mm gives 2 ft.
+    /// </summary>
+    public double? GetManualOffsetFeet() =>
+        ManualOffsetDistance / (Unit == UnitType.Inches ? 12.0 : 304.8);
+
     [JsonIgnore]
     public double? ManualOffsetDistance { get; set; }
 
