@@ -42,5 +42,6 @@ namespace Autodesk.Revit.DB
         OST_VolumeOfInterest,
         OST_Walls,
         OST_Levels,
+        OST_DuctLinings,
     }
 }
