@@ -38,7 +38,7 @@ namespace Autodesk.Revit.UI.Selection
             while (QueuedPicks.Count > 0)
             {
                 var reference = QueuedPicks.Dequeue();
-                if (Allows(filter, reference)) return reference;
+                if (Allows(objectType, filter, reference)) return reference;
             }
             throw new Autodesk.Revit.Exceptions.OperationCanceledException();
         }
@@ -54,7 +54,7 @@ namespace Autodesk.Revit.UI.Selection
             while (QueuedPicks.Count > 0)
             {
                 var reference = QueuedPicks.Dequeue();
-                if (Allows(filter, reference)) picked.Add(reference);
+                if (Allows(objectType, filter, reference)) picked.Add(reference);
             }
             return picked;
         }
@@ -62,11 +62,13 @@ namespace Autodesk.Revit.UI.Selection
         public XYZ PickPoint() => PickPoint("");
         public XYZ PickPoint(string statusPrompt) => QueuedPoints.Count > 0 ? QueuedPoints.Dequeue() : throw new Autodesk.Revit.Exceptions.OperationCanceledException();
 
-        private bool Allows(ISelectionFilter? filter, Reference reference)
+        /// <summary>Like the host, a whole-element pick asks only AllowElement; other pick kinds also ask AllowReference.</summary>
+        private bool Allows(ObjectType objectType, ISelectionFilter? filter, Reference reference)
         {
             if (filter is null) return true;
             var element = _document.GetElement(reference.ElementId);
-            return element is not null && filter.AllowElement(element) && filter.AllowReference(reference, reference.GlobalPoint ?? XYZ.Zero);
+            return element is not null && filter.AllowElement(element)
+                && (objectType == ObjectType.Element || filter.AllowReference(reference, reference.GlobalPoint ?? XYZ.Zero));
         }
     }
 }
