@@ -106,7 +106,7 @@ internal static class RerouteService
         transaction.SetFailureHandlingOptions(options);
         transaction.Start();
         var state = new RerouteState { fittings = [], curves = [], routeElements = [] };
-        var source = (MEPCurve)doc.GetElement(sourceId);
+        var source = (MEPCurve)doc.GetElement(sourceId)!;
         var points = plan.SafePlan.Points.Select(ObstacleGeometry.ToXyz).ToList();
         var startPeers = PhysicalPeers(NearestEnd(source, points[0])).Select(ConnectorKey.From).ToList();
         var endPeers = PhysicalPeers(NearestEnd(source, points[5])).Select(ConnectorKey.From).ToList();
@@ -142,7 +142,7 @@ internal static class RerouteService
         // An elbow that consumed a whole leg leaves it reversed or empty.
         foreach (var (start, end, originalStart, originalEnd) in state.originalLegGeometry)
         {
-            var curve = ((LocationCurve)state.curves[start].Location).Curve;
+            var curve = ((LocationCurve)state.curves[start].Location!).Curve;
             if (FittingAllowancePolicy.RemainingForwardLength(originalStart, originalEnd,
                     ObstacleGeometry.ToVec(curve.GetEndPoint(0)), ObstacleGeometry.ToVec(curve.GetEndPoint(1))) <= PositionTolerance)
                 throw new FittingAllowanceException($"The elbows leave no straight length between route points {start + 1} and {end + 1}.",
