@@ -40,20 +40,4 @@ namespace Autodesk.Revit.DB
             CreatedPhaseId = Document.Elements.OfType<Phase>().LastOrDefault()?.Id ?? ElementId.InvalidElementId;
         }
     }
-
-    public partial class WorksetId : IEquatable<WorksetId>
-    {
-        public static readonly WorksetId InvalidWorksetId = new WorksetId(-1);
-        public WorksetId(int id) { IntegerValue = id; }
-        public int IntegerValue { get; }
-        public bool Equals(WorksetId? other) => other is not null && other.IntegerValue == IntegerValue;
-        public override bool Equals(object? obj) => obj is WorksetId other && Equals(other);
-        public override int GetHashCode() => IntegerValue;
-    }
-
-    public partial class Phase : Element { }
-    public partial class DesignOption : Element { }
-    public partial class DatumPlane : Element { }
-    public partial class SpatialElement : Element { }
-    public partial class CurveElement : Element { }
 }

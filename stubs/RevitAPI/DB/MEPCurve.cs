@@ -73,7 +73,4 @@ namespace Autodesk.Revit.DB
             return curve;
         }
     }
-
-    /// <summary>A piping or duct system; its type is the system type.</summary>
-    public partial class MEPSystem : Element { }
 }

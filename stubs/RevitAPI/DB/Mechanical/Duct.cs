@@ -1,5 +1,4 @@
-// Stand-in for the host's API: ducts (round or rectangular by their type), duct insulation and
-// lining.
+// Stand-in for the host's API: ducts, round or rectangular by their type.
 namespace Autodesk.Revit.DB.Mechanical
 {
     public partial class Duct : MEPCurve
@@ -23,22 +22,5 @@ namespace Autodesk.Revit.DB.Mechanical
             }
             return duct;
         }
-    }
-
-    public partial class DuctType : ElementType
-    {
-        public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
-    }
-
-    public partial class DuctInsulation : InsulationLiningBase
-    {
-        public static DuctInsulation Create(Document document, ElementId ductOrContentElementId, ElementId ductInsulationTypeId, double thickness)
-            => Create(document, new DuctInsulation(), BuiltInCategory.OST_DuctInsulations, ductOrContentElementId, ductInsulationTypeId, thickness);
-    }
-
-    public partial class DuctLining : InsulationLiningBase
-    {
-        public static DuctLining Create(Document document, ElementId ductOrContentElementId, ElementId ductLiningTypeId, double thickness)
-            => Create(document, new DuctLining(), BuiltInCategory.OST_DuctLinings, ductOrContentElementId, ductLiningTypeId, thickness);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the host's API: pipes and pipe insulation.
+// Stand-in for the host's API: pipes; the diameter is their RBS_PIPE_DIAMETER_PARAM.
 namespace Autodesk.Revit.DB.Plumbing
 {
     public partial class Pipe : MEPCurve
@@ -13,11 +13,5 @@ namespace Autodesk.Revit.DB.Plumbing
             pipe.AddParameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, StorageType.Double, 0.1);
             return pipe;
         }
-    }
-
-    public partial class PipeInsulation : InsulationLiningBase
-    {
-        public static PipeInsulation Create(Document document, ElementId pipeOrContentElementId, ElementId pipeInsulationTypeId, double thickness)
-            => Create(document, new PipeInsulation(), BuiltInCategory.OST_PipeInsulations, pipeOrContentElementId, pipeInsulationTypeId, thickness);
     }
 }
