@@ -50,6 +50,8 @@ internal sealed class ContinuousRoutingController
     /// where WPF does not.
     /// </summary>
     private Palette? _palette;
+    /// <summary>The host application the palette's session was started from.</summary>
+    private UIApplication? _app;
     private readonly Dictionary<int, string> _controls = new();
 
     public RouteEventHandler Events { get; } = new();
@@ -83,6 +85,7 @@ internal sealed class ContinuousRoutingController
         var uiDocument = app.ActiveUIDocument;
         Begin(uiDocument.Document, uiDocument.ActiveView.Id, pipe, connector);
         _palette = new Palette();
+        _app = app;
         OpenPalette(app);
         ShowCompass(app);
     }
@@ -161,7 +164,7 @@ internal sealed class ContinuousRoutingController
         if (_palette is null || !document.Equals(_document) || !_controls.TryGetValue(index, out var label)) return;
         if (label == "length")
         {
-            var app = new UIApplication(document.Application);
+            var app = _app!;
             var last = _history[_history.Count - 1];
             if (PickLength(app, last.Before, _frame!.Forward) is { } length)
                 AdjustGenerated(app, last.Request with { Length = length });
@@ -208,6 +211,7 @@ internal sealed class ContinuousRoutingController
         if (_document is not null) Log.Write("3D Route stopped: " + reason);
         if (_palette is not null) ClosePalette();
         _palette = null;
+        _app = null;
         Events.Clear();
         _document = null;
         _viewId = null;

@@ -45,7 +45,7 @@ namespace Autodesk.Revit.Creation
                 new Connector(fitting, 1, ConnectorType.End, () => connector1.Shape, () => Frame(firstEnd, -into, width1)),
                 new Connector(fitting, 2, ConnectorType.End, () => connector2.Shape, () => Frame(secondEnd, outOf, width2))
             };
-            fitting.MEPModel = new MechanicalFitting { ConnectorManager = new ConnectorManager(fitting, ends) };
+            fitting.MEPModel = new MechanicalFitting { ConnectorManager = new ConnectorManager(fitting, ends), PartType = PartType.Elbow };
             var grow = new XYZ(radius, radius, radius);
             var points = new[] { vertex, firstEnd, secondEnd };
             fitting.BoundingBox = new BoundingBoxXYZ

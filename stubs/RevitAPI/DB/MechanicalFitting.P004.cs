@@ -1,8 +1,6 @@
-// Stand-in for the host's API: the kind of part a fitting is.
+// Stand-in for the host's API: the kind of part a fitting is (set when the fitting is made).
 namespace Autodesk.Revit.DB
 {
-    public enum PartType { Undefined, Normal, Elbow, Tee, Cross, Transition, Union, Cap }
-
     public partial class MechanicalFitting
     {
         public PartType PartType { get; internal set; }

@@ -15,29 +15,4 @@ namespace Autodesk.Revit.UI
         public Rectangle GetWindowRectangle() => WindowRectangle;
         public IList<XYZ> GetZoomCorners() => ZoomCorners.ToList();
     }
-
-    public partial class UIDocument
-    {
-        private readonly Dictionary<ElementId, UIView> _uiViews = new Dictionary<ElementId, UIView>();
-
-        /// <summary>The stand-in shows one window: the active view's.</summary>
-        public IList<UIView> GetOpenUIViews()
-        {
-            if (ActiveView is null) return new List<UIView>();
-            if (!_uiViews.TryGetValue(ActiveView.Id, out var uiView)) _uiViews[ActiveView.Id] = uiView = new UIView(ActiveView);
-            return new List<UIView> { uiView };
-        }
-    }
-}
-
-namespace Autodesk.Revit.DB
-{
-    public partial class Rectangle
-    {
-        public Rectangle(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
-        public int Left { get; }
-        public int Top { get; }
-        public int Right { get; }
-        public int Bottom { get; }
-    }
 }

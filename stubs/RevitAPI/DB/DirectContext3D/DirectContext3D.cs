@@ -121,25 +121,3 @@ namespace Autodesk.Revit.DB.DirectContext3D
             => Recorded.Add(new DrawCall(_world, vertexBuffer, indexBuffer, primitiveType, primitiveCount));
     }
 }
-
-namespace Autodesk.Revit.DB
-{
-    public partial class ColorWithTransparency
-    {
-        public ColorWithTransparency(uint red, uint green, uint blue, uint transparency)
-        {
-            Red = red; Green = green; Blue = blue; Transparency = transparency;
-        }
-
-        public uint Red { get; }
-        public uint Green { get; }
-        public uint Blue { get; }
-        public uint Transparency { get; }
-        public uint GetRed() => Red;
-        public uint GetGreen() => Green;
-        public uint GetBlue() => Blue;
-        public uint GetTransparency() => Transparency;
-    }
-
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors }
-}
