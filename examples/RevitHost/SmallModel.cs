@@ -3,7 +3,7 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 
 /// <summary>
-/// The small model a command runs on: a level, an insulated 20 ft pipe with its type and system,
+/// The small model a command runs on: a level, an active view, an insulated 20 ft pipe with its type and system,
 /// a duct crossing it, and a linked model holding a wall that the pipe also crosses.
 /// </summary>
 internal static class SmallModel
@@ -13,6 +13,7 @@ internal static class SmallModel
         var document = new Document("Example");
         var level = Level.Create(document, 0);
         level.Name = "Level 1";
+        document.ActiveView = document.AddElement(new View { Name = "{3D}" });
         var pipeType = document.AddElement(new ElementType { Name = "Standard" });
         var system = document.AddElement(new ElementType { Name = "Domestic Cold Water" });
         var pipe = Pipe.Create(document, system.Id, pipeType.Id, level.Id, new XYZ(0, 0, 10), new XYZ(20, 0, 10));
