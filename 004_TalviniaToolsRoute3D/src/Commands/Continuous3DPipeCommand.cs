@@ -13,7 +13,7 @@ public sealed class Continuous3DPipeCommand : IExternalCommand
     {
         if (!OpenEndPick.Licensed()) return Result.Cancelled;
         var application = commandData.Application;
-        if (OpenEndPick.Pick(application.ActiveUIDocument, ref message) is not { } picked) return Result.Failed;
+        if (OpenEndPick.Pick(application.ActiveUIDocument!, ref message) is not { } picked) return Result.Failed;
         ContinuousRoutingController.Instance.Start(application, picked.Pipe, picked.Connector);
         return Result.Succeeded;
     }

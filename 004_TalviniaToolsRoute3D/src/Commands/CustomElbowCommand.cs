@@ -18,8 +18,8 @@ public sealed class CustomElbowCommand : IExternalCommand
     {
         if (!OpenEndPick.Licensed()) return Result.Cancelled;
         var application = commandData.Application;
-        var document = application.ActiveUIDocument.Document;
-        if (OpenEndPick.Pick(application.ActiveUIDocument, ref message) is not { } picked) return Result.Failed;
+        var document = application.ActiveUIDocument!.Document;
+        if (OpenEndPick.Pick(application.ActiveUIDocument!, ref message) is not { } picked) return Result.Failed;
         using var session = new CustomElbowSession(document, picked.Pipe, picked.Connector);
         return ShowDialog(application, session, LengthDisplay.FromProject(document))
             ? Result.Succeeded : Result.Cancelled;

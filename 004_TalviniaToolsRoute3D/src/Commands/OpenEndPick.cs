@@ -35,8 +35,8 @@ internal static class OpenEndPick
             message = "No pipe was picked.";
             return null;
         }
-        var pipe = (Pipe)uiDocument.Document.GetElement(picked);
-        var connector = ConnectorUtils.FindNearestOpenEndConnector(pipe, picked.GlobalPoint);
+        var pipe = (Pipe)uiDocument.Document.GetElement(picked)!;
+        var connector = ConnectorUtils.FindNearestOpenEndConnector(pipe, picked.GlobalPoint!);
         if (connector is null)
         {
             message = "The picked pipe has no open end.";

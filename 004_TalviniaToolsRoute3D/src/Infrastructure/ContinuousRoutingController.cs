@@ -82,8 +82,8 @@ internal sealed class ContinuousRoutingController
     /// <summary>The 3D Route command's start: the session, then palette, compass and markers.</summary>
     public void Start(UIApplication app, Pipe pipe, Connector connector)
     {
-        var uiDocument = app.ActiveUIDocument;
-        Begin(uiDocument.Document, uiDocument.ActiveView.Id, pipe, connector);
+        var uiDocument = app.ActiveUIDocument!;
+        Begin(uiDocument.Document, uiDocument.ActiveView!.Id, pipe, connector);
         _palette = new Palette();
         _app = app;
         OpenPalette(app);
@@ -101,7 +101,7 @@ internal sealed class ContinuousRoutingController
             var direction = request.Resolve(frame);
             var length = request.PickLength ? PickLength(app, frame, direction) : request.Length;
             // Esc while picking cancels the placement and leaves the model unchanged.
-            if (length is null) return;
+            if (length is null) { Refresh(app); return; }
             request = request with { Length = length.Value };
             using var transaction = Begin("3D Route");
             var sourceCurve = SourceLocation(_history.Count).Curve;
@@ -135,7 +135,7 @@ internal sealed class ContinuousRoutingController
         {
             var direction = changed.Resolve(last.Before);
             using var transaction = Begin("3D Route adjust");
-            var pipe = (Pipe)_document.GetElement(last.PipeId);
+            var pipe = (Pipe)_document.GetElement(last.PipeId)!;
             var elbowId = last.ElbowId;
             if (changed.BendAngle != last.Request.BendAngle || changed.AxialRotation != last.Request.AxialRotation)
             {
@@ -164,9 +164,11 @@ internal sealed class ContinuousRoutingController
         if (_palette is null || !document.Equals(_document) || !_controls.TryGetValue(index, out var label)) return;
         if (label == "length")
         {
+            // Measured from where the last pipe starts (after its elbow), along its run.
             var app = _app!;
             var last = _history[_history.Count - 1];
-            if (PickLength(app, last.Before, _frame!.Forward) is { } length)
+            var start = _frame!.Origin - _frame.Forward.Multiply(Feet(last.Request.Length));
+            if (PickLength(app, last.Before with { Origin = start }, _frame.Forward) is { } length)
                 AdjustGenerated(app, last.Request with { Length = length });
             return;
         }
@@ -245,7 +247,7 @@ internal sealed class ContinuousRoutingController
 
     private Transaction Begin(string name)
     {
-        var transaction = new Transaction(_document, name);
+        var transaction = new Transaction(_document!, name);
         transaction.Start();
         transaction.SetFailureHandlingOptions(transaction.GetFailureHandlingOptions()
             .SetFailuresPreprocessor(new RouteFailures()).SetClearAfterRollback(true));
@@ -260,19 +262,19 @@ internal sealed class ContinuousRoutingController
     private (ElementId? ElbowId, Pipe Pipe) Place(RoutingFrame frame, RouteRequest request, XYZ direction, ElementId sourceId)
     {
         var document = _document!;
-        var source = (Pipe)document.GetElement(sourceId);
+        var source = (Pipe)document.GetElement(sourceId)!;
         var endpoint = ConnectorUtils.FindOpenEndNear(source, frame.Origin, .0001)
             ?? throw new InvalidOperationException("The routed end is no longer open.");
         var systemTypeId = source.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)
             ?.AsElementId() ?? ElementId.InvalidElementId;
         if (systemTypeId.Equals(ElementId.InvalidElementId))
             throw new InvalidOperationException("The routed pipe has no piping system type.");
-        var diameter = source.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble();
+        var diameter = source.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)!.AsDouble();
         var tail = Feet(request.Length) + Math.Max(diameter * 10, Feet(1000));
         var pipe = Pipe.Create(document, systemTypeId, source.GetTypeId(),
-            ConnectorUtils.GetReferenceLevelId(document, source, frame.Origin),
+            ConnectorUtils.GetReferenceLevelId(document, source, frame.Origin)!,
             frame.Origin, frame.Origin + direction.Multiply(tail));
-        var size = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
+        var size = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)!;
         if (Math.Abs(size.AsDouble() - diameter) > 1e-9 && !size.Set(diameter))
             throw new InvalidOperationException("Could not match the routed pipe diameter.");
         document.Regenerate();
@@ -296,7 +298,7 @@ internal sealed class ContinuousRoutingController
     {
         var free = ConnectorUtils.GetOpenEndConnectors(pipe).SingleOrDefault()
             ?? throw new InvalidOperationException("The generated pipe must have one free endpoint.");
-        var location = (LocationCurve)pipe.Location;
+        var location = (LocationCurve)pipe.Location!;
         var curve = location.Curve;
         var runEndIndex = curve.GetEndPoint(0).DistanceTo(free.Origin) <
             curve.GetEndPoint(1).DistanceTo(free.Origin) ? 0 : 1;
@@ -328,7 +330,7 @@ internal sealed class ContinuousRoutingController
         if (_palette is not null) { ShowGuide(app, direction); SetBusy(true); }
         try
         {
-            var point = app.ActiveUIDocument.Selection.PickPoint("Click ahead along the orange guide");
+            var point = app.ActiveUIDocument!.Selection.PickPoint("Click ahead along the orange guide");
             var length = (point - frame.Origin).DotProduct(direction);
             if (length <= _document!.Application.ShortCurveTolerance)
                 throw new InvalidOperationException("Click ahead of the open end, along the guide.");
@@ -398,7 +400,7 @@ internal sealed class ContinuousRoutingController
     private void ShowGuide(UIApplication app, XYZ direction)
     {
         WireCompassServer.Instance.Show(_document!, _viewId!, _frame!, Radius, direction, Radius * 3);
-        app.ActiveUIDocument.RefreshActiveView();
+        app.ActiveUIDocument!.RefreshActiveView();
     }
 
     /// <summary>
@@ -409,7 +411,7 @@ internal sealed class ContinuousRoutingController
     {
         var frame = _frame!;
         WireCompassServer.Instance.Show(_document!, _viewId!, frame, Radius);
-        var manager = TemporaryGraphicsManager.GetTemporaryGraphicsManager(_document);
+        var manager = TemporaryGraphicsManager.GetTemporaryGraphicsManager(_document!);
         foreach (var index in _controls.Keys) manager.RemoveControl(index);
         _controls.Clear();
         var markers = new List<XYZ>();
@@ -423,11 +425,11 @@ internal sealed class ContinuousRoutingController
                 : frame.Origin + (frame.Right.Multiply(Math.Cos(bearing * Math.PI / 180)) +
                     frame.Up.Multiply(Math.Sin(bearing * Math.PI / 180))).Multiply(Radius);
             _controls[manager.AddControl(new InCanvasControlData(RuntimeCompassImageGenerator.CreateMarker(label), position),
-                _viewId)] = label;
+                _viewId!)] = label;
             markers.Add(position);
         }
         UpdateSnapshots(app, frame, markers);
-        app.ActiveUIDocument.RefreshActiveView();
+        app.ActiveUIDocument!.RefreshActiveView();
     }
 
     /// <summary>
@@ -437,7 +439,7 @@ internal sealed class ContinuousRoutingController
     private void UpdateSnapshots(UIApplication app, RoutingFrame frame, List<XYZ> markers)
     {
         if (_palette!.Mouse is not { } mouse) return;
-        var uiView = app.ActiveUIDocument.GetOpenUIViews().FirstOrDefault(v => v.ViewId.Equals(_viewId));
+        var uiView = app.ActiveUIDocument!.GetOpenUIViews().FirstOrDefault(v => v.ViewId.Equals(_viewId));
         if (uiView is null || _document!.GetElement(_viewId) is not View view)
         {
             mouse.Snapshot = null;
