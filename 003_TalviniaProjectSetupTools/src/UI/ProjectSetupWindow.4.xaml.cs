@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Talvinia.ProjectSetupTools.Handlers;
 using Talvinia.ProjectSetupTools.Models;
 
 namespace Talvinia.ProjectSetupTools.UI

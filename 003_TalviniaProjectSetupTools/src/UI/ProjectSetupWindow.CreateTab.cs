@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;
-using Talvinia.ProjectSetupTools.External;
 using Talvinia.ProjectSetupTools.Models;
 using Talvinia.ProjectSetupTools.Services;
 using Talvinia.ProjectSetupTools.UI;

@@ -10,7 +10,7 @@ namespace Talvinia.ProjectSetupTools.Utilities
             return id.Value;
         }
 
-        public static ElementId ToElementId(long id)
+        public static ElementId ToElementId(this long id)
         {
             return new ElementId(id);
         }

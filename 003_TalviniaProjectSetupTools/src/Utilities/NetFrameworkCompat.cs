@@ -1,0 +1,22 @@
+// net48 lacks the types behind C# index and range syntax (text[a..] in ViewGroupNaming).
+namespace System
+{
+    internal readonly struct Index
+    {
+        public Index(int value, bool fromEnd = false) { Value = value; IsFromEnd = fromEnd; }
+        public int Value { get; }
+        public bool IsFromEnd { get; }
+        public int GetOffset(int length) => IsFromEnd ? length - Value : Value;
+        public static implicit operator Index(int value) => new Index(value);
+    }
+
+    internal readonly struct Range
+    {
+        public Range(Index start, Index end) { Start = start; End = end; }
+        public Index Start { get; }
+        public Index End { get; }
+        public static Range StartAt(Index start) => new Range(start, new Index(0, true));
+        public static Range EndAt(Index end) => new Range(new Index(0), end);
+        public static Range All => new Range(new Index(0), new Index(0, true));
+    }
+}
