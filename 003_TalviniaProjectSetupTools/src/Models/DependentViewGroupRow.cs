@@ -6,7 +6,6 @@ using System.Windows.Ink;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Architecture;
 using Talvinia.ProjectSetupTools.Utilities;
 using System.ComponentModel;
 

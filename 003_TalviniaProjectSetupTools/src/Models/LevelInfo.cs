@@ -9,10 +9,10 @@ namespace Talvinia.ProjectSetupTools.Models
     public class LevelInfo : INotifyPropertyChanged
     {
         private long _id;
-        private string _name = "";
+        private string _name;
         private double _elevation;
-        private string _levelCode = "";
-        private string _customName = "";
+        private string _levelCode;
+        private string _customName;
 
         public long Id
         {

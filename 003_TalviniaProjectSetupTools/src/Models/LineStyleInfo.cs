@@ -6,6 +6,6 @@ namespace Talvinia.ProjectSetupTools.Models
     public class LineStyleInfo
     {
         public long GraphicsStyleId { get; set; }
-        public string Name { get; set; } = "";
+        public string Name { get; set; }
     }
 }

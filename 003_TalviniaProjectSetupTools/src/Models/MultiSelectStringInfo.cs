@@ -8,7 +8,7 @@ namespace Talvinia.ProjectSetupTools.Models
     /// </summary>
     public class MultiSelectStringInfo : INotifyPropertyChanged
     {
-        private string _name = "";
+        private string _name;
         private bool _isSelected;
 
         public string Name

@@ -9,11 +9,11 @@ namespace Talvinia.ProjectSetupTools.Models
     public class PhaseInfo : INotifyPropertyChanged
     {
         private long _id;
-        private string _name = "";
-        private string _originalName = "";
-        private string _customName = "";
-        private string _phaseCode = "";
-        private string _phaseFilter = "";
+        private string _name;
+        private string _originalName;
+        private string _customName;
+        private string _phaseCode;
+        private string _phaseFilter;
 
         public long Id
         {

@@ -6,7 +6,7 @@ namespace Talvinia.ProjectSetupTools.Models
     public class PlacedElementInfo
     {
         public long Id { get; set; }
-        public string Name { get; set; } = "";
-        public string Type { get; set; } = "";
+        public string Name { get; set; }
+        public string Type { get; set; }
     }
 }

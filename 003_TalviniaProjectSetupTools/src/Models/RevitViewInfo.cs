@@ -6,8 +6,8 @@ namespace Talvinia.ProjectSetupTools.Models
     public class RevitViewInfo
     {
         public long Id { get; set; }
-        public string Name { get; set; } = "";
-        public string ElementKind { get; set; } = "";
+        public string Name { get; set; }
+        public string ElementKind { get; set; }
 
         /// <summary>
         /// Read from ElementKind, which the window sets to "Detail Group" for group entries.

@@ -9,10 +9,10 @@ namespace Talvinia.ProjectSetupTools.Models
     public class ScopeBoxInfo : INotifyPropertyChanged
     {
         private long _id;
-        private string _name = "";
-        private string _customName = "";
-        private string _scopeBoxCode = "";
-        private string _viewTitle = "";
+        private string _name;
+        private string _customName;
+        private string _scopeBoxCode;
+        private string _viewTitle;
         private int _scale;
 
         public long Id

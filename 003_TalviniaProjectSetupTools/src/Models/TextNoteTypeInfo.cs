@@ -6,7 +6,7 @@ namespace Talvinia.ProjectSetupTools.Models
     public class TextNoteTypeInfo
     {
         public long Id { get; set; }
-        public string Name { get; set; } = "";
-        public string FamilyName { get; set; } = "";
+        public string Name { get; set; }
+        public string FamilyName { get; set; }
     }
 }

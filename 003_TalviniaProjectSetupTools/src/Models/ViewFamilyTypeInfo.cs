@@ -6,7 +6,7 @@ namespace Talvinia.ProjectSetupTools.Models
     public class ViewFamilyTypeInfo
     {
         public long Id { get; set; }
-        public string Name { get; set; } = "";
-        public string ViewFamily { get; set; } = "";
+        public string Name { get; set; }
+        public string ViewFamily { get; set; }
     }
 }

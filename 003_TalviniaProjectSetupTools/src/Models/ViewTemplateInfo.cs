@@ -6,7 +6,7 @@ namespace Talvinia.ProjectSetupTools.Models
     public class ViewTemplateInfo
     {
         public long Id { get; set; }
-        public string Name { get; set; } = "";
-        public string ViewType { get; set; } = "";
+        public string Name { get; set; }
+        public string ViewType { get; set; }
     }
 }

@@ -42,5 +42,9 @@ namespace Autodesk.Revit.DB
         OST_VolumeOfInterest,
         OST_Walls,
         OST_Levels,
+        OST_ProjectInformation,
+        OST_Sheets,
+        OST_Views,
+        OST_TextNotes,
     }
 }

@@ -32,5 +32,6 @@ namespace Autodesk.Revit.DB
         VIEW_PHASE,
         VIEW_PHASE_FILTER,
         VIEW_SCALE,
+        PROJECT_NAME,
     }
 }
