@@ -46,5 +46,6 @@ namespace Autodesk.Revit.DB
         OST_Sheets,
         OST_Views,
         OST_TextNotes,
+        OST_DuctLinings,
     }
 }
