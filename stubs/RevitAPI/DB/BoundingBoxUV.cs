@@ -1,13 +1,6 @@
-// Stand-in for the host's API: 2D points and boxes (sheet coordinates).
+// Stand-in for the host's API: 2D boxes (sheet coordinates).
 namespace Autodesk.Revit.DB
 {
-    public partial class UV
-    {
-        public UV(double u, double v) { U = u; V = v; }
-        public double U { get; }
-        public double V { get; }
-    }
-
     public partial class BoundingBoxUV
     {
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }

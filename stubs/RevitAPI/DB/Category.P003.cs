@@ -23,21 +23,4 @@ namespace Autodesk.Revit.DB
             return sub;
         }
     }
-
-    public partial class CategoryNameMap : IEnumerable<Category>
-    {
-        private readonly Dictionary<string, Category> _items = new Dictionary<string, Category>();
-        public int Size => _items.Count;
-        public bool Contains(string name) => _items.ContainsKey(name);
-        public Category get_Item(string name) => _items[name];
-        public bool Insert(string name, Category category) { _items[name] = category; return true; }
-        public IEnumerator<Category> GetEnumerator() => _items.Values.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class Categories
-    {
-        [System.Runtime.CompilerServices.IndexerName("ItemOf")]
-        public Category this[BuiltInCategory category] => get_Item(category);
-    }
 }

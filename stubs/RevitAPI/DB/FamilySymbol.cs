@@ -15,6 +15,4 @@ namespace Autodesk.Revit.DB
             Journal(() => _isActive = false);
         }
     }
-
-    public partial class AnnotationSymbolType : FamilySymbol { }
 }

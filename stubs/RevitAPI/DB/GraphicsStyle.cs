@@ -1,8 +1,6 @@
 // Stand-in for the host's API: graphics styles of (sub)categories, e.g. line styles.
 namespace Autodesk.Revit.DB
 {
-    public enum GraphicsStyleType { Projection, Cut }
-
     public partial class GraphicsStyle : Element
     {
         public GraphicsStyleType GraphicsStyleType { get; set; }

@@ -1,12 +1,5 @@
-// Stand-in for the host's API: group types and placed groups, phase filters.
+// Stand-in for the host's API: group types.
 namespace Autodesk.Revit.DB
 {
     public partial class GroupType : ElementType { }
-
-    public partial class Group : Element
-    {
-        public GroupType? GroupType => Document?.GetElement(GetTypeId()) as GroupType;
-    }
-
-    public partial class PhaseFilter : Element { }
 }

@@ -3,19 +3,6 @@
 // NorthSouth, Elevation).
 namespace Autodesk.Revit.DB
 {
-    public partial class ProjectPosition
-    {
-        public ProjectPosition(double eastWest, double northSouth, double elevation, double angle)
-        {
-            EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; Angle = angle;
-        }
-
-        public double EastWest { get; set; }
-        public double NorthSouth { get; set; }
-        public double Elevation { get; set; }
-        public double Angle { get; set; }
-    }
-
     public partial class ProjectLocation : Element
     {
         private ProjectPosition _origin = new ProjectPosition(0, 0, 0, 0);

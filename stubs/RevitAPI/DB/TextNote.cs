@@ -1,21 +1,6 @@
 // Stand-in for the host's API: text notes, placed in a view with a text note type.
 namespace Autodesk.Revit.DB
 {
-    public enum HorizontalTextAlignment { Left, Center, Right }
-    public enum VerticalTextAlignment { Top, Middle, Bottom }
-
-    public partial class TextNoteType : ElementType { }
-
-    public partial class TextNoteOptions
-    {
-        public TextNoteOptions() { }
-        public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
-        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
-        public HorizontalTextAlignment HorizontalAlignment { get; set; }
-        public VerticalTextAlignment VerticalAlignment { get; set; }
-        public double Rotation { get; set; }
-    }
-
     public partial class TextNote : Element
     {
         public string Text { get; set; } = "";

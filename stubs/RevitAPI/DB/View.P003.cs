@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
             return copy.Id;
         }
 
-        public ElementId PrimaryViewId { get; private set; } = ElementId.InvalidElementId;
+        private ElementId PrimaryViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId GetPrimaryViewId() => PrimaryViewId;
 
         /// <summary>Stand-in helper: registers a new view with the parameters every view has.</summary>

@@ -1,0 +1,5 @@
+// Stand-in for the host's API: schedules.
+namespace Autodesk.Revit.DB
+{
+    public partial class ViewSchedule : View { }
+}
