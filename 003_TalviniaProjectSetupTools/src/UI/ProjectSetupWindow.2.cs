@@ -59,7 +59,7 @@ namespace Talvinia.ProjectSetupTools.UI
             RebuildFirstTemplateLogicTables();
 
             // This passes false, so existing preview items are refreshed rather than regenerated.
-            RefreshPreviewFromCurrentTreeState(regeneratePreviewItems: false);
+            RefreshPreviewFromCurrentTreeState(switchToPreviewTab: false);
         }
         
         private void LoadTree()
@@ -84,7 +84,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 // to the first matching config row.
                 var categories = ActiveTreeConfig.Rules
                     .Where(r => r.Discipline == discipline)
-                    .Select(r => r.Category)
+                    .Select(r => r.Name)
                     .ToList();
                     
                 foreach (var cat in categories)
@@ -126,7 +126,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 var categoryDisplay = ViewGroupNaming.CategoryName(category);
 
                 var ruleConfig = ActiveTreeConfig.Rules
-                    .FirstOrDefault(r => r.Discipline == discipline && r.Category == category);
+                    .FirstOrDefault(r => r.Discipline == discipline && r.Name == category);
 
                 // Rule type is matched case-insensitively. Any value other than "General Sheet" or
                 // "Per Project", including a missing config row, is treated as a level rule.
@@ -157,24 +157,24 @@ namespace Talvinia.ProjectSetupTools.UI
                     // A category's config row decides which list its rule lives in. A rule with
                     // the same HashValue left in another list is moved here, so the lookup below
                     // finds it and the rule never sits in two lists.
-                    MoveMatchingRule(LevelRules, GeneralRules, r => r.HashValue == dValue);
-                    MoveMatchingRule(ProjectRules, GeneralRules, r => r.HashValue == dValue);
+                    MoveMatchingRule(LevelRules, GeneralRules, r => r.RuleNumber == dValue);
+                    MoveMatchingRule(ProjectRules, GeneralRules, r => r.RuleNumber == dValue);
                 }
                 else if (isProjectRule)
                 {
-                    MoveMatchingRule(LevelRules, ProjectRules, r => r.HashValue == dValue);
-                    MoveMatchingRule(GeneralRules, ProjectRules, r => r.HashValue == dValue);
+                    MoveMatchingRule(LevelRules, ProjectRules, r => r.RuleNumber == dValue);
+                    MoveMatchingRule(GeneralRules, ProjectRules, r => r.RuleNumber == dValue);
                 }
                 else
                 {
-                    MoveMatchingRule(ProjectRules, LevelRules, r => r.HashValue == dValue);
-                    MoveMatchingRule(GeneralRules, LevelRules, r => r.HashValue == dValue);
+                    MoveMatchingRule(ProjectRules, LevelRules, r => r.RuleNumber == dValue);
+                    MoveMatchingRule(GeneralRules, LevelRules, r => r.RuleNumber == dValue);
                 }
 
                 // Rules are matched on HashValue against the config's DValue. Below, a new row
                 // stores DValue in Discipline and HashValue in RuleNumber, so this lookup compares
                 // the rule's HashValue with DValue, not with RuleNumber.
-                var existingRule = activeCollection.FirstOrDefault(r => r.HashValue == dValue);
+                var existingRule = activeCollection.FirstOrDefault(r => r.RuleNumber == dValue);
 
                 if (existingRule != null)
                 {
@@ -308,7 +308,7 @@ namespace Talvinia.ProjectSetupTools.UI
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
             {
                 RebuildFirstTemplateLogicTables();
-                RefreshPreviewFromCurrentTreeState(regeneratePreviewItems: false);
+                RefreshPreviewFromCurrentTreeState(switchToPreviewTab: false);
             }), System.Windows.Threading.DispatcherPriority.Background);
         }
 
@@ -460,6 +460,12 @@ namespace Talvinia.ProjectSetupTools.UI
             if (obj is not PreviewItem item) return false;
             if (!string.IsNullOrWhiteSpace(PreviewGlobalSearchFilter)
                 && !PreviewItemMatchesSearch(item, PreviewGlobalSearchFilter)) return false;
+            if (!MatchesFilter(item.SheetNumber, PreviewSheetNoFilter) || !MatchesFilter(item.SheetName, PreviewSheetNameFilter)
+                || !MatchesFilter(item.ViewName, PreviewViewNameFilter) || !MatchesFilter(item.LevelDisplayName, PreviewLevelFilter)
+                || !MatchesFilter(item.Status, PreviewStatusFilter) || !MatchesFilter(item.TitleBlockDisplayName, PreviewTitleBlockFilter)
+                || !MatchesFilter(item.ScopeBoxDisplayName, PreviewScopeBoxFilter)
+                || !MatchesFilter(string.Join(" ", item.FirstTemplateDisplayName, item.Template2DisplayName, item.Template3DisplayName,
+                    item.SecondTemplateDisplayName, item.FinalTemplateDisplayName), PreviewTemplateFilter)) return false;
             foreach (var rule in PreviewFilteringSettings.FilterRules)
             {
                 if (rule == null || rule.SelectedField == null || string.IsNullOrWhiteSpace(rule.SelectedField.PropertyName)) continue;

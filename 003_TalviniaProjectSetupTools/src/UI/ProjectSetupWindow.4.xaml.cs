@@ -243,7 +243,7 @@ namespace Talvinia.ProjectSetupTools.UI
             
             // The apply is deferred until the combo's own binding has pushed its selection, and it
             // runs after this handler has returned.
-            Dispatcher.BeginInvoke(new Action(() => OnGridComboBoxSelectionChanged(dataGrid, editedItem, header, newValue)));
+            Dispatcher.BeginInvoke(new Action(() => ApplyGridValueToSelectedRows(dataGrid, editedItem, header, newValue, false)));
         }
 
         /// <summary>

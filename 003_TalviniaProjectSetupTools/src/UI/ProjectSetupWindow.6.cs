@@ -12,15 +12,6 @@ namespace Talvinia.ProjectSetupTools.UI
 {
     public partial class ProjectSetupWindow : Window, INotifyPropertyChanged
     {
-        // ─── Global preview search ───
-        public string PreviewGlobalSearchFilter { get; set; }
-
-        // ─── Preview sorting settings ───
-        public PreviewSortingSettings PreviewSortingSettings { get; set; }
-
-        // ─── Preview filtering settings ───
-        public PreviewFilteringSettings PreviewFilteringSettings { get; set; }
-
         private void ApplyFirstTemplateMatrix(List<FirstTemplateMatrixCellProfile> savedCells, IEnumerable<FirstViewTemplateLogicRow> rows)
         {
             if (savedCells == null || rows == null)
@@ -286,6 +277,8 @@ namespace Talvinia.ProjectSetupTools.UI
                          ?? AvailableViewTemplates.FirstOrDefault(x => string.Equals(x.Name, ov.FinalTemplateName, StringComparison.OrdinalIgnoreCase));
                     if (t != null) item.FinalTemplate = t;
                 }
+                if (ov.PlaceView1Id > 0) item.PlaceView1 = FindByIdOrName(AvailablePlaceableElements, ov.PlaceView1Id, ov.PlaceView1Name, x => x.Id, x => x.Name) ?? item.PlaceView1;
+                if (ov.PlaceView2Id > 0) item.PlaceView2 = FindByIdOrName(AvailablePlaceableElements, ov.PlaceView2Id, ov.PlaceView2Name, x => x.Id, x => x.Name) ?? item.PlaceView2;
             }
         }
 

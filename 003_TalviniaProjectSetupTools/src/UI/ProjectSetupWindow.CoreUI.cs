@@ -270,7 +270,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 // The preview is built lazily, the first time its tab is opened while empty.
                 if (tabPreview?.IsSelected == true && !PreviewItems.Any())
                 {
-                    RefreshPreviewFromCurrentTreeState(showWarnings: false);
+                    RefreshPreviewFromCurrentTreeState(switchToPreviewTab: false);
                 }
 
                 if (tabLinkedFileSheet?.IsSelected == true && !AvailableLinkedModels.Any())
@@ -648,7 +648,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 // other rows, but the apply below is still queued.
                 if (dgGeneralRules != null && int.TryParse(tb.Text, out int value))
                 {
-                    ApplyGridValueToSelectedRows(dgGeneralRules, cell, "Multiplier", value, skipMultiplierChildren: false);
+                    ApplyGridValueToSelectedRows(dgGeneralRules, cell, "Multiplier", value, incrementStrings: false);
                 }
 
                 ScheduleGeneralSheetMultiplierApply();

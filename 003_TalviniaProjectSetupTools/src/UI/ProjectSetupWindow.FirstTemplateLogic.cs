@@ -688,7 +688,7 @@ namespace Talvinia.ProjectSetupTools.UI
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 RefreshPreviewFromCurrentTreeState(
-                    enforceFirstTemplateLogic: false);
+                    switchToPreviewTab: false);
             }), DispatcherPriority.Background);
         }
 

@@ -213,8 +213,9 @@ namespace Talvinia.ProjectSetupTools.UI
             // view kind, so a combo bound to FilteredTemplates can still show the current value.
             // Names are compared ignoring case; a name with no match in AvailableViewTemplates
             // adds nothing.
-            void AddIfMissing(string resolvedName)
+            void AddIfMissing(ViewTemplateInfo template)
             {
+                string resolvedName = template?.Name;
                 if (string.IsNullOrWhiteSpace(resolvedName))
                 {
                     return;

@@ -158,7 +158,7 @@ namespace Talvinia.ProjectSetupTools.UI
 
             // The preview is rebuilt from the restored state first, so saved overrides land on the
             // new preview items.
-            RefreshPreviewFromCurrentTreeState(normalizeNumbersOnly: false);
+            RefreshPreviewFromCurrentTreeState(switchToPreviewTab: false);
             if (profile.PreviewOverrides != null && profile.PreviewOverrides.Count > 0)
             {
                 ApplyPreviewOverrides(profile.PreviewOverrides);
