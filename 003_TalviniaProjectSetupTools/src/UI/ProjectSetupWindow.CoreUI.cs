@@ -493,7 +493,7 @@ namespace Talvinia.ProjectSetupTools.UI
         {
             try
             {
-                IList<ElementId> viewportIds = sheet.GetAllViewports();
+                ISet<ElementId> viewportIds = sheet.GetAllViewports();
                 foreach (ElementId viewportId in viewportIds)
                 {
                     Element viewportElement = linkDoc.GetElement(viewportId);

@@ -7,7 +7,8 @@ namespace Autodesk.Revit.DB
     public static partial class UnitFormatUtils
     {
         public static string Format(Units units, ForgeTypeId specTypeId, double value, bool forEditing)
-            => (value * PerFoot(units, specTypeId)).ToString("0.####", CultureInfo.CurrentCulture);
+            => specTypeId.Equals(SpecTypeId.Angle) ? (value * 180 / Math.PI).ToString("0.####", CultureInfo.CurrentCulture) + "°"
+                : (value * PerFoot(units, specTypeId)).ToString("0.####", CultureInfo.CurrentCulture);
 
         public static bool TryParse(Units units, ForgeTypeId specTypeId, string stringToParse, out double value)
         {
