@@ -81,6 +81,11 @@ public class Route3DSessionTests {
         points.Enqueue(new XYZ(13, 0, 0));
         Assert.Throws<InvalidOperationException>(() => controller.Execute(app, Route(RoutingDirection.Up) with { PickLength = true }));
         Assert.Equal(2, Pipes(doc).Length);
+        // Past an elbow the pipe still ends at the picked point.
+        points.Enqueue(new XYZ(14, 0, 2));
+        controller.Execute(app, Route(RoutingDirection.Up) with { PickLength = true });
+        Assert.True(LineOf(Pipes(doc).Last()).GetEndPoint(1).IsAlmostEqualTo(new XYZ(14, 0, 2)));
+        controller.Execute(app, Route(RoutingDirection.Undo));
 
         // Live edits: the length moves the free end; a new bend rebuilds elbow and pipe.
         controller.Execute(app, Route(RoutingDirection.Up, 800));

@@ -106,6 +106,14 @@ internal sealed class ContinuousRoutingController
             using var transaction = Begin("3D Route");
             var sourceCurve = SourceLocation(_history.Count).Curve;
             var (elbowId, pipe) = Place(frame, request, direction, SourceBefore(_history.Count));
+            if (request.PickLength)
+            {
+                // The picked point is reached from where the new pipe starts, past its elbow.
+                var start = ((LocationCurve)pipe.Location!).Curve.GetEndPoint(0);
+                request = request with { Length = request.Length - UnitUtils.ConvertFromInternalUnits(start.DistanceTo(frame.Origin), UnitTypeId.Millimeters) };
+                if (Feet(request.Length) <= _document.Application.ShortCurveTolerance)
+                    throw new InvalidOperationException("Click beyond the elbow, along the guide.");
+            }
             var end = SetLength(pipe, direction, Feet(request.Length));
             if (transaction.Commit() != TransactionStatus.Committed)
                 throw new InvalidOperationException("Revit rejected the route segment.");
