@@ -371,8 +371,7 @@ internal sealed class ContinuousRoutingController
         window.Closed += (_, _) => palette.Window = null;
         palette.Window = window;
         window.Show();
-        palette.Mouse = new CompassMouseInput(app.MainWindowHandle, () => palette.Window?.IsEnabled == true, SelectLine,
-            update => { if (palette.Window is { } open) Events.RequestAdjustment(open.GeneratedSettings(update.LengthMillimeters)); });
+        palette.Mouse = new CompassMouseInput(app.MainWindowHandle, () => palette.Window?.IsEnabled == true, SelectLine, DragEndpoint);
     }
 
     private void UpdatePalette()
@@ -402,6 +401,14 @@ internal sealed class ContinuousRoutingController
             Events.Request(pick.AngleDegrees < 2 ? window.Settings(RoutingDirection.Forward)
                 : window.Settings(RoutingDirection.Custom, pick.BearingDegrees) with { BendAngle = pick.AngleDegrees });
         }
+        catch (InvalidOperationException ex) { window.ShowStatus(ex.Message); }
+    }
+
+    /// <summary>An endpoint drag: the dragged length with the palette's bend and axial values.</summary>
+    private void DragEndpoint(EndpointDragUpdate update)
+    {
+        if (_palette?.Window is not { } window) return;
+        try { Events.RequestAdjustment(window.GeneratedSettings(update.LengthMillimeters)); }
         catch (InvalidOperationException ex) { window.ShowStatus(ex.Message); }
     }
 
