@@ -101,7 +101,7 @@ internal sealed class ContinuousRoutingController
             var direction = request.Resolve(frame);
             var length = request.PickLength ? PickLength(app, frame, direction) : request.Length;
             // Esc while picking cancels the placement and leaves the model unchanged.
-            if (length is null) { Refresh(app); return; }
+            if (length is null) return;
             request = request with { Length = length.Value };
             using var transaction = Begin("3D Route");
             var sourceCurve = SourceLocation(_history.Count).Curve;
@@ -345,7 +345,7 @@ internal sealed class ContinuousRoutingController
             return UnitUtils.ConvertFromInternalUnits(length, UnitTypeId.Millimeters);
         }
         catch (Autodesk.Revit.Exceptions.OperationCanceledException) { return null; }
-        finally { if (_palette is not null) SetBusy(false); }
+        finally { if (_palette is not null) { SetBusy(false); ShowGuide(app, null); } }
     }
 
     /// <summary>The pipe continued by the segment at this history position.</summary>
@@ -412,9 +412,10 @@ internal sealed class ContinuousRoutingController
         catch (InvalidOperationException ex) { window.ShowStatus(ex.Message); }
     }
 
-    private void ShowGuide(UIApplication app, XYZ direction)
+    /// <summary>The compass with the guide along the direction, or without a guide.</summary>
+    private void ShowGuide(UIApplication app, XYZ? direction)
     {
-        WireCompassServer.Instance.Show(_document!, _viewId!, _frame!, Radius, direction, Radius * 3);
+        WireCompassServer.Instance.Show(_document!, _viewId!, _frame!, Radius, direction, direction is null ? 0 : Radius * 3);
         app.ActiveUIDocument!.RefreshActiveView();
     }
 
