@@ -26,13 +26,10 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<int, InCanvasControl> _controls = new Dictionary<int, InCanvasControl>();
         private int _next;
 
-        private TemporaryGraphicsManager(Document document) { Document = document; }
-        public Document Document { get; }
-
         /// <summary>Stand-in helper: the controls shown now, by index.</summary>
         public IReadOnlyDictionary<int, InCanvasControl> Controls => _controls;
 
-        public static TemporaryGraphicsManager GetTemporaryGraphicsManager(Document document) => Managers.GetValue(document, d => new TemporaryGraphicsManager(d));
+        public static TemporaryGraphicsManager GetTemporaryGraphicsManager(Document document) => Managers.GetValue(document, _ => new TemporaryGraphicsManager());
 
         public int AddControl(InCanvasControlData data, ElementId dbViewId)
         {
@@ -40,9 +37,7 @@ namespace Autodesk.Revit.DB
             return _next++;
         }
 
-        public void UpdateControl(int index, InCanvasControlData data) => _controls[index] = new InCanvasControl(data, _controls[index].ViewId);
         public void RemoveControl(int index) => _controls.Remove(index);
-        public void Clear() => _controls.Clear();
     }
 
     public partial class TemporaryGraphicsCommandData

@@ -5,6 +5,5 @@ namespace Autodesk.Revit.DB
     {
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
-        public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
     }
 }

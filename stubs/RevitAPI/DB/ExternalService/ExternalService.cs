@@ -35,8 +35,6 @@ namespace Autodesk.Revit.DB.ExternalService
         protected ExternalService(ExternalServiceId id) { ServiceId = id; }
         public ExternalServiceId ServiceId { get; }
         public bool IsRegisteredServerId(Guid serverId) => _servers.ContainsKey(serverId);
-        public IExternalServer? GetServer(Guid serverId) => _servers.TryGetValue(serverId, out var server) ? server : null;
-        public IList<Guid> GetRegisteredServerIds() => _servers.Keys.ToList();
 
         public void AddServer(IExternalServer server)
         {
