@@ -53,8 +53,7 @@ void RunCommand(string name)
 {
     // A button name is looked up on the ribbon; otherwise the name is a command's class.
     var className = application.Panels.SelectMany(p => p.GetItems()).OfType<PushButton>().FirstOrDefault(b => b.Name == name)?.ClassName ?? name;
-    var type = assemblies.Select(a => a.GetType(className, false)).FirstOrDefault(t => t is not null)
-        ?? assemblies.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.Name == className);
+    var type = assemblies.Select(a => a.GetType(className, false)).FirstOrDefault(t => t is not null);
     if (type is null) { Console.WriteLine($"== No command named {name}"); return; }
 
     var (document, pick) = SmallModel.Build();
