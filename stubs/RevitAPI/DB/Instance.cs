@@ -5,7 +5,6 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Stand-in helper: the instance's placement.</summary>
         public Transform Placement { get; set; } = Transform.Identity;
-        public Transform GetTransform() => Placement;
         public virtual Transform GetTotalTransform() => Placement;
     }
 }
