@@ -15,8 +15,5 @@ namespace System
         public Range(Index start, Index end) { Start = start; End = end; }
         public Index Start { get; }
         public Index End { get; }
-        public static Range StartAt(Index start) => new Range(start, new Index(0, true));
-        public static Range EndAt(Index end) => new Range(new Index(0), end);
-        public static Range All => new Range(new Index(0), new Index(0, true));
     }
 }
