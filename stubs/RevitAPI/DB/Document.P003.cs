@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB
     {
         private ProjectLocation? _activeProjectLocation;
         private BindingMap? _parameterBindings;
-        private readonly Dictionary<ElementTypeGroup, ElementId> _defaultTypes = new Dictionary<ElementTypeGroup, ElementId>();
 
         public ProjectInfo? ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault();
 
@@ -14,8 +13,9 @@ namespace Autodesk.Revit.DB
 
         public BindingMap ParameterBindings => _parameterBindings ??= new BindingMap(this);
 
-        public ElementId GetDefaultElementTypeId(ElementTypeGroup group) => _defaultTypes.TryGetValue(group, out var id) ? id : ElementId.InvalidElementId;
-        public void SetDefaultElementTypeId(ElementTypeGroup group, ElementId typeId) => _defaultTypes[group] = typeId;
+        /// <summary>The default viewport type is the document's first viewport type.</summary>
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
+            => Elements.OfType<ElementType>().FirstOrDefault(t => t.Category?.BuiltInCategory == BuiltInCategory.OST_Viewports)?.Id ?? ElementId.InvalidElementId;
 
         /// <summary>Takes the linked model's shared coordinates: a host point gets the shared position its place in the link has.</summary>
         public void AcquireCoordinates(ElementId linkInstanceId)
