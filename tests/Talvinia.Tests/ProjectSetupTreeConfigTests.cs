@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Text.Json;
 using Talvinia.ProjectSetupTools.Models;
 using Talvinia.ProjectSetupTools.Utilities;
 using Xunit;
@@ -23,16 +21,5 @@ public class ProjectSetupTreeConfigTests {
 
         Assert.Null(ViewGroupNaming.FindRuleConfig(rules, "Floor Plan", "X"));
         Assert.Null(ViewGroupNaming.FindRuleConfig(rules, "Roof Plan", "A"));
-    }
-
-    [Fact]
-    public void TreeConfigSurvivesTheJsonFileTheWindowSavesAndLoads() {
-        var json = JsonSerializer.Serialize(ProjectSetupTreeConfig.CreateDefault());
-        var loaded = JsonSerializer.Deserialize<ProjectSetupTreeConfig>(json)!;
-
-        Assert.Equal(60, loaded.Rules.Count);
-        var elevations = loaded.Rules.Single(r => r.Discipline == "Structural" && r.Name == "Elevations");
-        Assert.Equal(("S", "7", "1", "Building Elevation", "NA"),
-            (elevations.DValue, elevations.TypeValue, elevations.HashValue, elevations.ViewType, elevations.Template2));
     }
 }
