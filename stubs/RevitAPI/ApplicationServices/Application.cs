@@ -4,14 +4,10 @@ namespace Autodesk.Revit.ApplicationServices
     public partial class Application
     {
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName { get; set; } = "Stand-in host 2025";
-        public string Username { get; set; } = Environment.UserName;
-        public string Language => "English_USA";
     }
 
     public partial class ControlledApplication
     {
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName { get; set; } = "Stand-in host 2025";
     }
 }

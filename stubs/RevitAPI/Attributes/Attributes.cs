@@ -2,7 +2,6 @@
 namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode { Manual, ReadOnly }
-    public enum RegenerationOption { Manual }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
@@ -11,10 +10,4 @@ namespace Autodesk.Revit.Attributes
         public TransactionMode Mode { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public class RegenerationAttribute : Attribute
-    {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
-    }
 }

@@ -12,9 +12,5 @@ namespace Autodesk.Revit.DB
         public uint Green { get; }
         public uint Blue { get; }
         public uint Transparency { get; }
-        public uint GetRed() => Red;
-        public uint GetGreen() => Green;
-        public uint GetBlue() => Blue;
-        public uint GetTransparency() => Transparency;
     }
 }

@@ -3,7 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class DetailCurve : CurveElement
     {
-        public Curve GeometryCurve => ((LocationCurve)Location!).Curve;
         public GraphicsStyle? LineStyle { get; set; }
     }
 }

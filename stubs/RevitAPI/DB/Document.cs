@@ -19,11 +19,9 @@ namespace Autodesk.Revit.DB
         }
 
         public string Title { get; set; }
-        public string PathName { get; set; } = "";
         public bool IsFamilyDocument { get; set; }
         public bool IsWorkshared { get; set; }
         public bool IsLinked { get; set; }
-        public bool IsModifiable => _marks.Count > 0;
         public bool IsReadOnly { get; set; }
         public bool IsValidObject { get; private set; } = true;
         public Application Application { get; set; } = new Application();

@@ -3,8 +3,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class DuplicateTypeNamesHandlerArgs
     {
-        internal DuplicateTypeNamesHandlerArgs(ICollection<ElementId> typeIds) { TypeIds = typeIds; }
-        private ICollection<ElementId> TypeIds { get; }
-        public ICollection<ElementId> GetTypeIds() => TypeIds;
     }
 }

@@ -59,7 +59,6 @@ namespace Autodesk.Revit.DB
         public Parameter? get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.GUID == guid);
         public Parameter? get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition || p.Definition.Name == definition.Name);
         public Parameter? LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
-        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
 
         /// <summary>Stand-in helper: gives the element a built-in parameter (id is the enum value).</summary>
         public Parameter AddParameter(BuiltInParameter builtIn, StorageType storageType, object? value, bool readOnly = false)

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
                 .Any(d => d.GetType() == t.GetType() && d.FamilyName == t.FamilyName && d.Name == t.Name)).ToList();
             if (clashing.Count > 0)
             {
-                var action = options?.Handler?.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(clashing.Select(t => t.Id).ToList())) ?? DuplicateTypeAction.Abort;
+                var action = options?.Handler?.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs()) ?? DuplicateTypeAction.Abort;
                 if (action == DuplicateTypeAction.Abort) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Types with these names already exist in the destination.");
             }
             return sources.Where(s => !clashing.Contains(s)).Select(s => s.CopyInto(destinationDocument, transform ?? Transform.Identity).Id).ToList();

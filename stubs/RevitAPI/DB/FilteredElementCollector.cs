@@ -23,19 +23,14 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => Where(e => type.IsInstanceOfType(e));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.Id.Value == (long)category);
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
         public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesElement);
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var set = new HashSet<ElementId>(ids); return Where(e => !set.Contains(e.Id)); }
 
         private FilteredElementCollector Where(Func<Element, bool> condition) { _conditions.Add(condition); return this; }
 
         public IList<Element> ToElements() => this.ToList();
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public Element? FirstElement() => this.FirstOrDefault();
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => this.Count();
 
         public IEnumerator<Element> GetEnumerator() => _document.Elements.Where(e => _conditions.All(c => c(e))).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -54,23 +49,6 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public partial class ElementClassFilter : ElementFilter
-    {
-        private readonly Type _type;
-        private readonly bool _inverted;
-        public ElementClassFilter(Type type, bool inverted = false) { _type = type; _inverted = inverted; }
-        public override bool PassesElement(Element element) => _type.IsInstanceOfType(element) != _inverted;
-    }
-
-    public partial class ElementCategoryFilter : ElementFilter
-    {
-        private readonly ElementId _category;
-        private readonly bool _inverted;
-        public ElementCategoryFilter(BuiltInCategory category, bool inverted = false) : this(new ElementId(category), inverted) { }
-        public ElementCategoryFilter(ElementId categoryId, bool inverted = false) { _category = categoryId; _inverted = inverted; }
-        public override bool PassesElement(Element element) => (element.Category?.Id == _category) != _inverted;
-    }
-
     public partial class ElementMulticategoryFilter : ElementFilter
     {
         private readonly HashSet<long> _categories;
@@ -78,36 +56,6 @@ namespace Autodesk.Revit.DB
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories, bool inverted = false) { _categories = new HashSet<long>(categories.Select(c => (long)c)); _inverted = inverted; }
         public ElementMulticategoryFilter(ICollection<ElementId> categoryIds, bool inverted = false) { _categories = new HashSet<long>(categoryIds.Select(c => c.Value)); _inverted = inverted; }
         public override bool PassesElement(Element element) => (element.Category is { } c && _categories.Contains(c.Id.Value)) != _inverted;
-    }
-
-    public partial class ElementIsElementTypeFilter : ElementFilter
-    {
-        private readonly bool _inverted;
-        public ElementIsElementTypeFilter(bool inverted = false) { _inverted = inverted; }
-        public override bool PassesElement(Element element) => (element is ElementType) != _inverted;
-    }
-
-    public partial class ExclusionFilter : ElementFilter
-    {
-        private readonly HashSet<ElementId> _ids;
-        public ExclusionFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
-        public override bool PassesElement(Element element) => !_ids.Contains(element.Id);
-    }
-
-    public partial class LogicalOrFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) { _filters = new List<ElementFilter> { a, b }; }
-        public LogicalOrFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-        public override bool PassesElement(Element element) => _filters.Any(f => f.PassesElement(element));
-    }
-
-    public partial class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> _filters;
-        public LogicalAndFilter(ElementFilter a, ElementFilter b) { _filters = new List<ElementFilter> { a, b }; }
-        public LogicalAndFilter(IList<ElementFilter> filters) { _filters = filters.ToList(); }
-        public override bool PassesElement(Element element) => _filters.All(f => f.PassesElement(element));
     }
 
     /// <summary>Passes elements whose bounding box meets the outline (touching counts).</summary>

@@ -10,14 +10,12 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class GeometryObject : APIObject
     {
-        public bool IsElementGeometry => true;
     }
 
     public abstract partial class Curve : GeometryObject
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
         public bool IsBound => true;
         /// <summary>Point at a normalized (0..1) or raw parameter along the curve.</summary>
         public abstract XYZ Evaluate(double parameter, bool normalized);
@@ -71,8 +69,6 @@ namespace Autodesk.Revit.DB
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
         public bool Enabled { get; set; } = true;
-        public bool get_MinEnabled(int dimension) => true;
-        public bool get_MaxEnabled(int dimension) => true;
     }
 
     public partial class Outline : APIObject

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
         private double _elevation;
 
         public double Elevation { get => _elevation; set { var old = _elevation; _elevation = value; Journal(() => _elevation = old); } }
-        public double ProjectElevation => Elevation;
 
         public static Level Create(Document document, double elevation)
         {

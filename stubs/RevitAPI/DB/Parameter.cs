@@ -36,7 +36,6 @@ namespace Autodesk.Revit.DB
         public bool IsShared => GUID != Guid.Empty;
         public Guid GUID { get; set; }
         public bool HasValue => _value is not null;
-        public bool UserModifiable => !IsReadOnly;
 
         public double AsDouble() => _value is double d ? d : _value is int i ? i : 0.0;
         public int AsInteger() => _value is int i ? i : 0;

@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; private set; }
         public string GetName() => Name;
-        public void SetName(string name) => Name = name;
         public bool IsValidObject => true;
 
         public TransactionStatus Start()
@@ -50,8 +49,6 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => _options = options;
 
@@ -59,20 +56,6 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) RollBack();
         }
-    }
-
-    public partial class SubTransaction : IDisposable
-    {
-        private readonly Document _document;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-        public SubTransaction(Document document) { _document = document; }
-        public TransactionStatus Start() { _document.BeginJournal(); return _status = TransactionStatus.Started; }
-        public TransactionStatus Commit() { _document.EndJournal(); return _status = TransactionStatus.Committed; }
-        public TransactionStatus RollBack() { _document.RollBackJournal(); return _status = TransactionStatus.RolledBack; }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
     public partial class TransactionGroup : IDisposable
@@ -89,8 +72,6 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Assimilate() => Commit();
         public TransactionStatus RollBack() { _document.RollBackJournal(); return _status = TransactionStatus.RolledBack; }
         public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
@@ -99,8 +80,6 @@ namespace Autodesk.Revit.DB
         internal IFailuresPreprocessor? Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
         public FailureHandlingOptions SetClearAfterRollback(bool value) => this;
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool value) => this;
-        public FailureHandlingOptions SetForcedModalHandling(bool value) => this;
     }
 
     public interface IFailuresPreprocessor
@@ -155,13 +134,9 @@ namespace Autodesk.Revit.DB
             _document = document;
             _messages = messages.Select(m => new FailureMessageAccessor(m)).ToList();
         }
-        public Document GetDocument() => _document;
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.ToList();
         public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => _messages.Where(m => m.Severity == severity).ToList();
         public FailureSeverity GetSeverity() => _messages.Count == 0 ? FailureSeverity.None : _messages.Max(m => m.Severity);
-        public void DeleteWarning(FailureMessageAccessor message) { if (message.Severity == FailureSeverity.Warning) _messages.Remove(message); }
-        public void DeleteAllWarnings() => _messages.RemoveAll(m => m.Severity == FailureSeverity.Warning);
-        public void ResolveFailure(FailureMessageAccessor message) => _messages.Remove(message);
     }
 
     public partial class Document

@@ -82,7 +82,6 @@ namespace Autodesk.Revit.DB
         }
 
         private ElementId PrimaryViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId GetPrimaryViewId() => PrimaryViewId;
 
         /// <summary>Stand-in helper: registers a new view with the parameters every view has.</summary>
         internal static T NewView<T>(Document document, T view, ElementId typeId, ViewType viewType, string name) where T : View

@@ -7,7 +7,6 @@ namespace Autodesk.Revit.DB
         public ElementId SheetId { get; private set; } = ElementId.InvalidElementId;
         public ElementId ViewId { get; private set; } = ElementId.InvalidElementId;
         private XYZ BoxCenter { get; set; } = XYZ.Zero;
-        public XYZ GetBoxCenter() => BoxCenter;
 
         public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
         {

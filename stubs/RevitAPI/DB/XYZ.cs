@@ -26,8 +26,6 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
         public XYZ Normalize() { var l = GetLength(); return l == 0 ? Zero : Divide(l); }
-        public bool IsZeroLength() => GetLength() == 0;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
         public double AngleTo(XYZ o)

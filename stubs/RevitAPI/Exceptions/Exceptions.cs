@@ -29,9 +29,4 @@ namespace Autodesk.Revit.Exceptions
         public OperationCanceledException() : base("The user aborted the pick operation.") { }
         public OperationCanceledException(string message) : base(message) { }
     }
-
-    public class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException(string message) : base(message) { }
-    }
 }

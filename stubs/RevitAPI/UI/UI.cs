@@ -43,8 +43,6 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.UI.Selection.Selection Selection { get; }
         public View? ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
         public void RefreshActiveView() { }
-        public void ShowElements(ICollection<ElementId> ids) { }
-        public void ShowElements(ElementId id) { }
     }
 
     /// <summary>Prints what the host would show in a dialog; the answer is the first button.</summary>
@@ -100,7 +98,6 @@ namespace Autodesk.Revit.UI
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
         public string ToolTip { get; set; } = "";
-        public string LongDescription { get; set; } = "";
         /// <summary>The host takes a WPF image here; the stand-in keeps whatever it is given.</summary>
         public object? Image { get; set; }
         public object? LargeImage { get; set; }
@@ -126,7 +123,6 @@ namespace Autodesk.Revit.UI
         }
 
         public IList<RibbonItem> GetItems() => _items.ToList();
-        public void AddSeparator() { }
     }
 
     public partial class UIControlledApplication

@@ -62,7 +62,6 @@ namespace Autodesk.Revit.DB.ExternalService
     {
         private Guid _active;
         public SingleServerService(ExternalServiceId id) : base(id) { }
-        public Guid GetActiveServerId() => _active;
 
         public void SetActiveServer(Guid serverId)
         {

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.UI.Selection
     public partial class Selection
     {
         private readonly Document _document;
-        private List<ElementId> _selected = new List<ElementId>();
 
         internal Selection(Document document) { _document = document; }
 
@@ -25,8 +24,6 @@ namespace Autodesk.Revit.UI.Selection
         /// <summary>Stand-in helper: the points a person will pick next, in order.</summary>
         public Queue<XYZ> QueuedPoints { get; } = new Queue<XYZ>();
 
-        public ICollection<ElementId> GetElementIds() => _selected.ToList();
-        public void SetElementIds(ICollection<ElementId> ids) => _selected = ids.ToList();
 
         public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, "");
         public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
