@@ -96,6 +96,18 @@ public class Route3DSessionTests {
         Assert.Equal(Math.Sqrt(0.5), bent.Z, 9);
         Assert.Equal(3, Pipes(doc).Length);
         Assert.Equal(1, Fittings(doc));
+        // An axial change alone turns the same elbow and pipe about the incoming axis (X), by the
+        // wrapped delta (90 to 350 is -100°); they stay joined and the frame's right follows the pipe.
+        var (last, elbow, cos80) = (Pipes(doc).Last(), doc.Elements.OfType<FamilyInstance>().Single(), Math.Cos(80 * Math.PI / 180));
+        foreach (var (axial, direction) in new[] { (90.0, new XYZ(1, -1, 0)), (350.0, new XYZ(1, cos80, Math.Sqrt(1 - cos80 * cos80))) }) {
+            Assert.True(controller.AdjustGenerated(app, Route(RoutingDirection.Custom, 300, 45) with { AxialRotation = axial }));
+            Assert.Equal(new[] { last }, Pipes(doc).Skip(2));
+            Assert.Same(elbow, doc.Elements.OfType<FamilyInstance>().Single());
+            Assert.True(LineOf(last).Direction.IsAlmostEqualTo(direction.Normalize()));
+            var joint = elbow.MEPModel!.ConnectorManager!.Lookup(2)!;
+            Assert.True(joint.IsConnectedTo(End(last, 0)) && joint.Origin.IsAlmostEqualTo(End(last, 0).Origin));
+            Assert.True(controller.Frame!.Right.IsAlmostEqualTo(End(last, 1).CoordinateSystem.BasisX));
+        }
         Assert.False(controller.AdjustGenerated(app, Route(RoutingDirection.Custom, 300, 120)));
 
         // Validation drops segments removed outside the session, then ends it when the pipe goes.

@@ -124,8 +124,9 @@ internal sealed class ContinuousRoutingController
     }
 
     /// <summary>
-    /// Live edit of the last generated segment: a new length moves its free end; a new bend or
-    /// axial rotation rebuilds elbow and pipe from the frame the segment started at.
+    /// Live edit of the last generated segment: a new length moves its free end; a new bend
+    /// rebuilds elbow and pipe from the frame the segment started at; a new axial rotation alone
+    /// turns them in place about the incoming axis by the wrapped delta.
     /// </summary>
     public bool AdjustGenerated(UIApplication app, RouteRequest request)
     {
@@ -145,10 +146,17 @@ internal sealed class ContinuousRoutingController
             using var transaction = Begin("3D Route adjust");
             var pipe = (Pipe)_document.GetElement(last.PipeId)!;
             var elbowId = last.ElbowId;
-            if (changed.BendAngle != last.Request.BendAngle || changed.AxialRotation != last.Request.AxialRotation)
+            if (changed.BendAngle != last.Request.BendAngle)
             {
                 Remove(last, _history.Count - 1);
                 (elbowId, pipe) = Place(last.Before, changed, direction, SourceBefore(_history.Count - 1));
+            }
+            else if (changed.AxialRotation != last.Request.AxialRotation)
+            {
+                var axis = Line.CreateBound(last.Before.Origin, last.Before.Origin + last.Before.Forward);
+                var angle = CompassFrameMath.AxialDeltaRadians(last.Request.AxialRotation, changed.AxialRotation);
+                ElementTransformUtils.RotateElement(_document, elbowId!, axis, angle);
+                ElementTransformUtils.RotateElement(_document, pipe.Id, axis, angle);
             }
             var end = SetLength(pipe, direction, Feet(changed.Length));
             if (transaction.Commit() != TransactionStatus.Committed)

@@ -1,6 +1,7 @@
 // Stand-in for the host's creation API: elbows between two MEP curves that meet at a point. The
 // elbow's bend radius is one and a half times the run's size, so it takes R·tan(θ/2) off each
-// curve's end; the curves are trimmed back to the elbow's connectors and connected to them.
+// curve's end; the curves are trimmed back to the elbow's connectors and connected to them. The
+// connectors follow the fitting's placement when it is turned.
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.Creation
@@ -42,8 +43,8 @@ namespace Autodesk.Revit.Creation
             var width2 = connector2.CoordinateSystem.BasisX;
             var ends = new[]
             {
-                new Connector(fitting, 1, ConnectorType.End, () => connector1.Shape, () => Frame(firstEnd, -into, width1)),
-                new Connector(fitting, 2, ConnectorType.End, () => connector2.Shape, () => Frame(secondEnd, outOf, width2))
+                new Connector(fitting, 1, ConnectorType.End, () => connector1.Shape, () => fitting.Placement * Frame(firstEnd, -into, width1)),
+                new Connector(fitting, 2, ConnectorType.End, () => connector2.Shape, () => fitting.Placement * Frame(secondEnd, outOf, width2))
             };
             fitting.MEPModel = new MechanicalFitting { ConnectorManager = new ConnectorManager(fitting, ends), PartType = PartType.Elbow };
             var grow = new XYZ(radius, radius, radius);
