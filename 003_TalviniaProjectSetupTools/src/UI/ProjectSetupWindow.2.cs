@@ -150,31 +150,31 @@ namespace Talvinia.ProjectSetupTools.UI
                     GlobalRules.UseLevelRules = true;
                 }
                 
-                string? dValue = ruleConfig?.DValue;
+                // A rule belongs to this config row when the row is the one its view group and
+                // discipline resolve to. Placeholder rows belong to no config row.
+                bool OwnsRule(ViewSheetRule r) => ruleConfig != null && !IsPlaceholderRow(r)
+                    && ViewGroupNaming.FindRuleConfig(ActiveTreeConfig.Rules, r.ViewGroup, r.Discipline) == ruleConfig;
                 
                 if (isGeneralSheetRule)
                 {
-                    // A category's config row decides which list its rule lives in. A rule with
-                    // the same HashValue left in another list is moved here, so the lookup below
-                    // finds it and the rule never sits in two lists.
-                    MoveMatchingRule(LevelRules, GeneralRules, r => r.RuleNumber == dValue);
-                    MoveMatchingRule(ProjectRules, GeneralRules, r => r.RuleNumber == dValue);
+                    // A category's config row decides which list its rule lives in. A rule of
+                    // this row left in another list is moved here, so the lookup below finds it
+                    // and the rule never sits in two lists.
+                    MoveMatchingRule(LevelRules, GeneralRules, OwnsRule);
+                    MoveMatchingRule(ProjectRules, GeneralRules, OwnsRule);
                 }
                 else if (isProjectRule)
                 {
-                    MoveMatchingRule(LevelRules, ProjectRules, r => r.RuleNumber == dValue);
-                    MoveMatchingRule(GeneralRules, ProjectRules, r => r.RuleNumber == dValue);
+                    MoveMatchingRule(LevelRules, ProjectRules, OwnsRule);
+                    MoveMatchingRule(GeneralRules, ProjectRules, OwnsRule);
                 }
                 else
                 {
-                    MoveMatchingRule(ProjectRules, LevelRules, r => r.RuleNumber == dValue);
-                    MoveMatchingRule(GeneralRules, LevelRules, r => r.RuleNumber == dValue);
+                    MoveMatchingRule(ProjectRules, LevelRules, OwnsRule);
+                    MoveMatchingRule(GeneralRules, LevelRules, OwnsRule);
                 }
 
-                // Rules are matched on HashValue against the config's DValue. Below, a new row
-                // stores DValue in Discipline and HashValue in RuleNumber, so this lookup compares
-                // the rule's HashValue with DValue, not with RuleNumber.
-                var existingRule = activeCollection.FirstOrDefault(r => r.RuleNumber == dValue);
+                var existingRule = activeCollection.FirstOrDefault(OwnsRule);
 
                 if (existingRule != null)
                 {
