@@ -19,6 +19,8 @@ internal static class OpenEndPick
     /// </summary>
     public static bool Licensed() => LicensingManager.IsUsable || Prompt();
 
+    /// <summary>Not inlined, so the licence window's types load only when the gate asks it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static bool Prompt() => LicenseUi.EnsureOrPrompt();
 
     /// <summary>Null when the pick is cancelled or the pipe has no open end (message says which).</summary>

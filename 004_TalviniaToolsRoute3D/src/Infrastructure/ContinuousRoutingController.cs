@@ -368,7 +368,8 @@ internal sealed class ContinuousRoutingController
         ShowCompass(app);
     }
 
-    // Palette, compass and marker calls: each runs only while the palette exists.
+    // Palette, compass and marker calls: each runs only while the palette exists. Those that act
+    // on a canvas click or drag first flush the palette's pending typed values and preview.
 
     private void OpenPalette(UIApplication app)
     {
@@ -396,7 +397,7 @@ internal sealed class ContinuousRoutingController
     private void RequestFromPalette(RoutingDirection direction, double bearing)
     {
         if (_palette!.Window is not { } window) return;
-        try { Events.Request(window.Settings(direction, bearing)); }
+        try { window.FlushAdjustments(); Events.Request(window.Settings(direction, bearing)); }
         catch (InvalidOperationException ex) { window.ShowStatus(ex.Message); }
     }
 
@@ -406,6 +407,7 @@ internal sealed class ContinuousRoutingController
         if (_palette?.Window is not { } window) return;
         try
         {
+            window.FlushAdjustments();
             Events.Request(pick.AngleDegrees < 2 ? window.Settings(RoutingDirection.Forward)
                 : window.Settings(RoutingDirection.Custom, pick.BearingDegrees) with { BendAngle = pick.AngleDegrees });
         }
@@ -416,7 +418,7 @@ internal sealed class ContinuousRoutingController
     private void DragEndpoint(EndpointDragUpdate update)
     {
         if (_palette?.Window is not { } window) return;
-        try { Events.RequestAdjustment(window.GeneratedSettings(update.LengthMillimeters)); }
+        try { window.FlushAdjustments(); Events.RequestAdjustment(window.GeneratedSettings(update.LengthMillimeters)); }
         catch (InvalidOperationException ex) { window.ShowStatus(ex.Message); }
     }
 
