@@ -31,6 +31,7 @@ public class AvoidMepClashRerouteTests {
         var (doc, pipe, before, after) = PipeRun();
         var beam = Box(doc, BuiltInCategory.OST_StructuralFraming, new XYZ(9, -3, -1), new XYZ(11, 3, 1));
         var (type, system, phase) = (pipe.GetTypeId(), pipe.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)!.AsElementId(), pipe.CreatedPhaseId);
+        Assert.Equal(system, MepElementHelper.GetMepElementInfo(pipe)!.SystemTypeId);
 
         Assert.Equal(Result.Succeeded, RunCommand(doc, pipe).Result);
 

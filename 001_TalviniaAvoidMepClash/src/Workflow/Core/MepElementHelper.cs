@@ -42,7 +42,7 @@ namespace Talvinia.AvoidMepClash.Workflow.Core
 
             // Pipes and ducts store the system in different parameters; if neither exists
             // SystemTypeId keeps its default.
-            var systemClassificationParam = element.get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM) ??
+            var systemClassificationParam = element.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM) ??
                                       element.get_Parameter(BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM);
             if (systemClassificationParam != null)
             {
