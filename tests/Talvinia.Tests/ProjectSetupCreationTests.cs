@@ -46,7 +46,7 @@ public class ProjectSetupCreationTests {
     }
 
     private static List<PreviewItem> Preview(ViewSheetRule rule, NumberingRule global, params LevelInfo[] levels) =>
-        new NumberingRuleService().GeneratePreview(new List<ViewSheetRule> { rule }, null, new List<ViewSheetRule>(),
+        new NumberingRuleService().GeneratePreview(new List<ViewSheetRule> { rule }, null, null,
             levels.ToList(), null, null, null, null, null, null, global);
 
     [Fact]
@@ -175,6 +175,15 @@ public class ProjectSetupCreationTests {
         Assert.Equal(sheet.SheetNumber, view.get_Parameter(BuiltInParameter.VIEWER_SHEET_NUMBER)!.AsString());
         Assert.Equal((0, 1), (again.ViewportsPlaced, again.Warnings));
         Assert.Empty(other.GetAllViewports());
+    }
+
+    [Fact]
+    public void GetSchedulesLeavesOutTitleBlockRevisionSchedules() {
+        var doc = new Document();
+        doc.AddElement(new ViewSchedule { Name = "Door Schedule" });
+        doc.AddElement(new ViewSchedule { Name = "Revision Schedule", IsTitleblockRevisionSchedule = true });
+
+        Assert.Equal(new[] { "Door Schedule" }, new ProjectDataService().GetSchedules(doc).Select(s => s.Name));
     }
 
     private static List<string> Notes(Document doc, View view) =>

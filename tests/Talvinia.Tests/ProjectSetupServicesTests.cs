@@ -117,6 +117,8 @@ public class ProjectSetupServicesTests {
         categories.Insert(linked.GetCategory(BuiltInCategory.OST_ProjectInformation));
         linked.ParameterBindings.Insert(client, new InstanceBinding(categories), new ForgeTypeId(""));
         linkInfo.get_Parameter(client.GUID)!.Set("Acme");
+        linked.ParameterBindings.Insert(new InternalDefinition("Zone", BuiltInParameter.INVALID), new InstanceBinding(categories));
+        host.ParameterBindings.Insert(new InternalDefinition("Zone", BuiltInParameter.INVALID), new InstanceBinding(new CategorySet()));
         Add(linked, new ElementType { FamilyName = "Viewport" }, BuiltInCategory.OST_Viewports, "Title w Line");
         var link = Link(host, linked, XYZ.Zero);
 
@@ -124,7 +126,7 @@ public class ProjectSetupServicesTests {
         var info = ProjectStandardsTransferService.TransferProjectInfo(host, link);
         var viewports = ProjectStandardsTransferService.TransferViewportTypes(host, link);
 
-        Assert.Equal((1, true), (parameters.Created, parameters.Success));
+        Assert.Equal((1, 1, true), (parameters.Created, parameters.Updated, parameters.Success));
         Assert.Equal((2, 0), (info.Updated, info.Failed));
         Assert.Equal("Tower A", hostInfo.get_Parameter(BuiltInParameter.PROJECT_NAME)!.AsString());
         Assert.Equal("Acme", hostInfo.get_Parameter(client.GUID)!.AsString());

@@ -171,7 +171,7 @@ namespace Talvinia.ProjectSetupTools.Services
                 hostSurveyPoint.Pinned = false;
                 // Clipped is cleared so the point can be moved on its own. Some states reject the
                 // setter, and that is ignored.
-                try { if (hostSurveyPoint.Clipped) hostSurveyPoint.Clipped = false; } catch (System.InvalidOperationException) { }
+                try { if (hostSurveyPoint.Clipped) hostSurveyPoint.Clipped = false; } catch (Autodesk.Revit.Exceptions.InvalidOperationException) { }
 
                 MoveBasePointToInternal(doc, hostSurveyPoint, link.SpInternal);
                 doc.Regenerate();

@@ -31,11 +31,11 @@ namespace Talvinia.ProjectSetupTools.Services
             {
                 if (item == null) continue;
 
-                // A leftover error status is reset to Ready so errors are worked out again on
-                // every pass, unless it also says "Created". Any other non-empty status is kept,
-                // and AppendStatus will not add the same message twice.
+                // A leftover error, warning or Duplicate status is reset to Ready so they are
+                // worked out again on every pass, unless it also says "Created". Any other
+                // non-empty status is kept, and AppendStatus will not add the same message twice.
                 if (!string.IsNullOrWhiteSpace(item.Status) &&
-                    item.Status.IndexOf("Error", System.StringComparison.OrdinalIgnoreCase) >= 0 &&
+                    (StatusHasErrorOrWarning(item.Status) || item.Status.IndexOf("Duplicate", System.StringComparison.OrdinalIgnoreCase) >= 0) &&
                     item.Status.IndexOf("Created", System.StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     item.Status = "Ready";
@@ -242,9 +242,9 @@ namespace Talvinia.ProjectSetupTools.Services
             // "Warning: No Template" followed by "Warning: No Scope Box" gives "Warning: No
             // Template | Warning: No Scope Box".
             if (string.IsNullOrWhiteSpace(current) || current.Equals("Ready", System.StringComparison.OrdinalIgnoreCase) || current.Equals("Duplicate", System.StringComparison.OrdinalIgnoreCase)) return message;
-            // The match ignores case and also finds the message inside a longer status, so
-            // repeated passes do not stack the same text.
-            if (current.IndexOf(message, System.StringComparison.OrdinalIgnoreCase) >= 0) return current;
+            // The match ignores case and compares whole " | " parts, so repeated passes do not
+            // stack the same text, and a message inside a longer one still counts as new.
+            if (current.Split(new[] { " | " }, System.StringSplitOptions.None).Any(p => p.Equals(message, System.StringComparison.OrdinalIgnoreCase))) return current;
             return current + " | " + message;
         }
     }

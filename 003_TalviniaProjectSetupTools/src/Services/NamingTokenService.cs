@@ -153,7 +153,7 @@ namespace Talvinia.ProjectSetupTools.Services
         {
             if (rule == null) return "";
             
-            string fullDiscipline = rule.Discipline ?? "";
+            string fullDiscipline = (rule.Discipline ?? "").Trim();
 
             // Preferred: tree-provided D mapping when available (no truncation).
             string d;

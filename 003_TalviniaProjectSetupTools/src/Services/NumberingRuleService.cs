@@ -187,7 +187,7 @@ namespace Talvinia.ProjectSetupTools.Services
 
                         // General rules use the general-sheet format, except section or elevation
                         // rules.
-                        bool useGeneralSheetFormat = generalRules.Contains(rule) && !IsSectionOrElevationRule(rule);
+                        bool useGeneralSheetFormat = generalRules?.Contains(rule) == true && !IsSectionOrElevationRule(rule);
 
                         var preview = new PreviewItem
                         {

@@ -359,7 +359,7 @@ namespace Talvinia.ProjectSetupTools.Services
         public List<RevitViewInfo> GetSchedules(Document doc)
         {
             return RevitCollectorUtils.GetElementsOfType<ViewSchedule>(doc)
-                .Where(v => !v.IsTemplate)
+                .Where(v => !v.IsTemplate && !v.IsTitleblockRevisionSchedule)
                 .Select(v => new RevitViewInfo
                 {
                     Id = Compatibility.GetIdValue(v.Id),

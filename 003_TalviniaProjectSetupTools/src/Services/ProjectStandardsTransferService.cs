@@ -122,10 +122,9 @@ namespace Talvinia.ProjectSetupTools.Services
                         if (definition is InternalDefinition)
                         {
                             BindingMap hostBindings = hostDoc.ParameterBindings;
-                            // Contains is tested with the link's definition object, and only then
-                            // is the host definition looked up by name. Both must match before
-                            // anything is rebound.
-                            if (hostBindings.Contains(definition))
+                            // The link's definition object is never one of the host's, so the
+                            // host definition is looked up by name among the host's bindings.
+                            if (!hostBindings.IsEmpty)
                             {
                                 Definition hostDef = null;
                                 DefinitionBindingMapIterator bindingIter = hostBindings.ForwardIterator();
@@ -357,21 +356,17 @@ namespace Talvinia.ProjectSetupTools.Services
                 switch (sourceParam.StorageType)
                 {
                     case StorageType.String:
-                        destParam.Set(sourceParam.AsString());
-                        return true;
+                        return destParam.Set(sourceParam.AsString());
                     case StorageType.Integer:
-                        destParam.Set(sourceParam.AsInteger());
-                        return true;
+                        return destParam.Set(sourceParam.AsInteger());
                     case StorageType.Double:
-                        destParam.Set(sourceParam.AsDouble());
-                        return true;
+                        return destParam.Set(sourceParam.AsDouble());
                     case StorageType.ElementId:
                         // Only invalid placeholders are copied. Avoid remapping linked element IDs into the host model.
                         ElementId eid = sourceParam.AsElementId();
                         if (eid == ElementId.InvalidElementId)
                         {
-                            destParam.Set(eid);
-                            return true;
+                            return destParam.Set(eid);
                         }
                         return false;
                     default:

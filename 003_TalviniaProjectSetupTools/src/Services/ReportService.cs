@@ -46,8 +46,8 @@ namespace Talvinia.ProjectSetupTools.Services
                     report.AppendLine($"- {err}");
                     count++;
                     // The check comes after the append, so up to 16 messages are listed before
-                    // "... and more." For example, with 20 messages, 16 are shown.
-                    if (count > 15) 
+                    // "... and more." when more remain. For example, with 20 messages, 16 are shown.
+                    if (count > 15 && count < result.ErrorMessages.Count)
                     {
                         report.AppendLine("... and more.");
                         break;

@@ -21,7 +21,7 @@ namespace Talvinia.ProjectSetupTools.UI
             // and blank keys are left out of the index entirely.
             var savedByKey = savedCells
                 .Where(x => !string.IsNullOrWhiteSpace(x.Key))
-                .GroupBy(x => x.Key)
+                .GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             foreach (var row in rows)
@@ -151,7 +151,7 @@ namespace Talvinia.ProjectSetupTools.UI
             // one independent-worksheet edit to another worksheet on the same view.
             var savedByKey = overrides
                 .Where(x => !string.IsNullOrWhiteSpace(x.Key))
-                .GroupBy(x => x.Key)
+                .GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             // Shared-key index for overrides whose exact key no longer matches. The first saved
             // override per shared key wins. An empty shared key is never indexed, so keys without

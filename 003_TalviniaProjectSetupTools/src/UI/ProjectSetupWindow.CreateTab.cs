@@ -177,7 +177,7 @@ namespace Talvinia.ProjectSetupTools.UI
             }
 
             // Explicit sheet blockers only block sheet
-            if (hasSheetBlocker && !hasHardViewBlocker)
+            if (hasSheetBlocker && !hasViewBlocker)
             {
                 trySheet = false;
                 return;
@@ -591,10 +591,10 @@ namespace Talvinia.ProjectSetupTools.UI
         {
             if (item == null) return;
 
-            // Order: an explicit TitleBlock object wins, then the rule's title block (only when no
-            // id is set), then a lookup by id. An id that is not in the list leaves the item
-            // unchanged.
-            if (item.TitleBlock != null && item.TitleBlock.Id > 0)
+            // Order: an explicit TitleBlock object wins while it holds the stored id, then the
+            // rule's title block (only when no id is set), then a lookup by id. An id that is not
+            // in the list leaves the item unchanged.
+            if (item.TitleBlock != null && item.TitleBlock.Id > 0 && item.TitleBlock.Id == item.TitleBlockId)
             {
                 item.TitleBlockId = item.TitleBlock.Id;
                 item.TitleBlockName = item.TitleBlock.Name ?? item.TitleBlockName;

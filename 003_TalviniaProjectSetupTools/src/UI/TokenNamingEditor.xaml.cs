@@ -631,6 +631,7 @@ namespace Talvinia.ProjectSetupTools.UI
             if (!rtb.Selection.IsEmpty)
             {
                 ExpandSelectionToFullTokens();
+                GetSelectionTextRange(out int selectionStart, out _);
 
                 _suppressDocEvents = true;
 
@@ -647,8 +648,10 @@ namespace Talvinia.ProjectSetupTools.UI
                 }
 
                 // The document is rebuilt from its serialized text so what remains is again plain
-                // runs and chips; the key is marked handled even when nothing was removed.
+                // runs and chips, and the caret goes back to where the selection began; the key is
+                // marked handled even when nothing was removed.
                 RebuildDocument(SerializeDocument());
+                MoveCaretToTextOffset(selectionStart);
                 return true;
             }
 
@@ -671,6 +674,8 @@ namespace Talvinia.ProjectSetupTools.UI
             if (target == null)
                 return false;
 
+            // Backspace leaves the caret where the chip began; Delete leaves it where it was.
+            int caretOffset = TextPointerToOffset(isBackspace ? target.ElementStart : caret);
             _suppressDocEvents = true;
 
             try
@@ -686,6 +691,7 @@ namespace Talvinia.ProjectSetupTools.UI
             }
 
             RebuildDocument(SerializeDocument());
+            MoveCaretToTextOffset(caretOffset);
             return true;
         }
 
@@ -943,10 +949,11 @@ namespace Talvinia.ProjectSetupTools.UI
                                 string tokenText = GetTokenText(container);
 
                                 // An offset that falls inside a token's text places the caret
-                                // after the chip, because a chip cannot hold a caret inside it.
+                                // after the chip, because a chip cannot hold a caret inside it;
+                                // an offset at the chip's start places it before the chip.
                                 if (offset + tokenText.Length >= targetOffset)
                                 {
-                                    TextPointer pos = container.ElementEnd;
+                                    TextPointer pos = targetOffset <= offset ? container.ElementStart : container.ElementEnd;
                                     rtb.CaretPosition = pos;
                                     rtb.Selection.Select(pos, pos);
                                     return;

@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The same definition object, or a shared definition with the same GUID.</summary>
         public bool Contains(Definition key) => IndexOf(key) >= 0;
 
+        public bool IsEmpty => _items.Count == 0;
+
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId) => Insert(key, item);
 
         public bool Insert(Definition key, Binding item)
