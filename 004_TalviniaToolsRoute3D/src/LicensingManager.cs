@@ -208,7 +208,9 @@ namespace Talvinia.Tools.Route3D
                 var dir = Path.GetDirectoryName(typeof(LicensingManager).Assembly.Location);
                 while (!string.IsNullOrEmpty(dir))
                 {
+                    // A year folder ("2025") or one named with the product and year ("Revit 2025") gives the year.
                     var name = Path.GetFileName(dir);
+                    name = name.Length > 4 ? name.Substring(name.Length - 4) : name;
                     if (name.Length == 4 && int.TryParse(name, out var year) && year >= 2020 && year <= 2030)
                         return name;
                     dir = Path.GetDirectoryName(dir);
