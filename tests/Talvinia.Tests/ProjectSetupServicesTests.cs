@@ -113,6 +113,7 @@ public class ProjectSetupServicesTests {
         var hostInfo = Info(host, "");
         var linkInfo = Info(linked, "Tower A");
         var client = new ExternalDefinition("Client", Guid.NewGuid(), StorageType.String);
+        host.Application.SharedParameterFile = new List<ExternalDefinition> { client };
         var categories = new CategorySet();
         categories.Insert(linked.GetCategory(BuiltInCategory.OST_ProjectInformation));
         linked.ParameterBindings.Insert(client, new InstanceBinding(categories), new ForgeTypeId(""));

@@ -93,9 +93,9 @@ namespace Talvinia.ProjectSetupTools.Services
         }
 
         /// <summary>
-        /// Rebinds project parameters from the link into the host. Shared (external) definitions
-        /// can be inserted or rebound; internal definitions are only rebound when the host already
-        /// has one with the same name.
+        /// Rebinds project parameters from the link into the host. Shared definitions, found by
+        /// GUID in the shared parameter file, can be inserted or rebound; other internal
+        /// definitions are only rebound when the host already has one with the same name.
         /// </summary>
         public static TransferResult TransferProjectParameters(Document hostDoc, RevitLinkInstance sourceLink)
         {
@@ -118,6 +118,11 @@ namespace Talvinia.ProjectSetupTools.Services
                         ElementBinding binding = iter.Current as ElementBinding;
 
                         if (definition == null || binding == null) continue;
+
+                        // The map keys a shared parameter by the link's internal definition; its
+                        // definition in the shared parameter file is what the host can bind.
+                        if (definition is InternalDefinition linkDef && sourceDoc.GetElement(linkDef.Id) is SharedParameterElement shared)
+                            definition = FindSharedDefinition(hostDoc, shared.GuidValue) ?? definition;
 
                         if (definition is InternalDefinition)
                         {
@@ -218,6 +223,16 @@ namespace Talvinia.ProjectSetupTools.Services
                 }
             }
             return result;
+        }
+
+        private static ExternalDefinition FindSharedDefinition(Document doc, System.Guid guid)
+        {
+            DefinitionFile file = doc.Application.OpenSharedParameterFile();
+            if (file == null) return null;
+            foreach (DefinitionGroup group in file.Groups)
+                foreach (Definition def in group.Definitions)
+                    if (def is ExternalDefinition external && external.GUID == guid) return external;
+            return null;
         }
 
         /// <summary>

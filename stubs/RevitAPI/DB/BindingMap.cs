@@ -1,5 +1,7 @@
 // Stand-in for the host's API: project parameter bindings. Binding a definition to categories
 // gives the elements of those categories (instances or types) the parameter, without a value.
+// As in the host, a shared definition is kept under its SharedParameterElement's internal
+// definition, so iterating the map gives internal definitions only.
 namespace Autodesk.Revit.DB
 {
     public partial class BindingMap
@@ -19,6 +21,7 @@ namespace Autodesk.Revit.DB
         public bool Insert(Definition key, Binding item)
         {
             if (Contains(key) || item is not ElementBinding binding) return false;
+            if (key is ExternalDefinition shared) key = SharedParameterElement.For(_document, shared).Definition;
             _items.Add(new KeyValuePair<Definition, Binding>(key, item));
             _document.Record(() => _items.RemoveAt(IndexOf(key)));
             Bind(key, binding);
@@ -42,16 +45,19 @@ namespace Autodesk.Revit.DB
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_items.ToList());
 
         private int IndexOf(Definition key)
-            => _items.FindIndex(kv => ReferenceEquals(kv.Key, key) || (kv.Key is ExternalDefinition a && key is ExternalDefinition b && a.GUID == b.GUID));
+        {
+            if (key is ExternalDefinition shared) key = SharedParameterElement.Find(_document, shared.GUID)?.Definition!;
+            return _items.FindIndex(kv => ReferenceEquals(kv.Key, key));
+        }
 
         private void Bind(Definition key, ElementBinding binding)
         {
-            if (key is not ExternalDefinition shared) return;
+            if (key is not InternalDefinition definition || _document.GetElement(definition.Id) is not SharedParameterElement shared) return;
             foreach (var element in _document.Elements)
             {
                 if (element.Category is not { } category || !binding.Categories.Contains(category)) continue;
-                if ((element is ElementType) != (binding is TypeBinding) || element.get_Parameter(shared.GUID) is not null) continue;
-                element.AddParameter(shared.Name, shared.StorageType, null, shared.GUID);
+                if ((element is ElementType) != (binding is TypeBinding) || element.get_Parameter(shared.GuidValue) is not null) continue;
+                element.AddParameter(shared.Name, shared.StorageType, null, shared.GuidValue);
             }
         }
     }

@@ -11,8 +11,9 @@ namespace Autodesk.Revit.DB
 
     public partial class InternalDefinition : Definition
     {
-        public InternalDefinition(string name, BuiltInParameter builtIn) : base(name) { BuiltInParameter = builtIn; }
+        public InternalDefinition(string name, BuiltInParameter builtIn) : base(name) { BuiltInParameter = builtIn; Id = new ElementId(builtIn); }
         public BuiltInParameter BuiltInParameter { get; }
+        public ElementId Id { get; internal set; }
     }
 
     public partial class Parameter
