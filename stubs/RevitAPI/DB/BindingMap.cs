@@ -46,7 +46,8 @@ namespace Autodesk.Revit.DB
 
         private int IndexOf(Definition key)
         {
-            if (key is ExternalDefinition shared) key = SharedParameterElement.Find(_document, shared.GUID)?.Definition!;
+            // Stored keys are internal definitions only, so a shared definition not yet bound matches none.
+            if (key is ExternalDefinition shared) key = SharedParameterElement.Find(_document, shared.GUID)?.Definition ?? key;
             return _items.FindIndex(kv => ReferenceEquals(kv.Key, key));
         }
 
