@@ -1,5 +1,4 @@
 using System.Linq;
-using Talvinia.AvoidMepClash.Core;
 using System.Collections.Generic;
 
 namespace Talvinia.AvoidMepClash.Core
@@ -68,8 +67,6 @@ namespace Talvinia.AvoidMepClash.Core
             double offsetDistance = request.FixedOffsetDistance ?? System.Math.Max(maxPerpendicular + tolerance, request.MinimumStraightLength * System.Math.Sin(angle));
             if (request.FixedOffsetDistance.HasValue)
             {
-                double fixedOffsetDistance = request.FixedOffsetDistance.Value;
-                offsetDistance = fixedOffsetDistance;
                 if (offsetDistance <= maxPerpendicular) throw new System.InvalidOperationException("The fixed offset is too small to clear the selected obstacles. Increase the offset or choose another direction.");
                 if (offsetDistance / System.Math.Sin(angle) < request.MinimumStraightLength)
                     throw new System.InvalidOperationException("The fixed offset produces a ramp shorter than the minimum straight length. Increase the offset or reduce the minimum straight length.");
