@@ -1,1 +1,0 @@
-namespace Talvinia.AvoidMepClash.UI;
