@@ -320,12 +320,12 @@ public class ClashDetectionEngine
         }
         // Peers are excluded only through end connectors that are actually connected, so a run
         // crossing the source elsewhere still counts as a clash.
-        if (source is MEPCurve source_mep)
+        if (source is MEPCurve sourceCurve)
         {
             // Ignore only the source's own two ends when a peer really joins
             // them. Other connectors still intersect the run and therefore
             // remain ordinary clash targets.
-            foreach (Connector connector in source_mep.ConnectorManager.Connectors
+            foreach (Connector connector in sourceCurve.ConnectorManager.Connectors
                 .Cast<Connector>()
                 .Where(static c => c.ConnectorType == ConnectorType.End))
                 foreach (Connector refConnector in connector.AllRefs.Cast<Connector>())

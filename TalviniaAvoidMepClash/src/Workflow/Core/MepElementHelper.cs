@@ -42,11 +42,11 @@ namespace Talvinia.AvoidMepClash.Workflow.Core
 
             // Pipes and ducts store the system in different parameters; if neither exists
             // SystemTypeId keeps its default.
-            var systemClassificationParam = element.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM) ??
+            var systemTypeParam = element.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM) ??
                                       element.get_Parameter(BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM);
-            if (systemClassificationParam != null)
+            if (systemTypeParam != null)
             {
-                info.SystemTypeId = systemClassificationParam.AsElementId();
+                info.SystemTypeId = systemTypeParam.AsElementId();
             }
 
             if (element is Pipe pipe)
