@@ -42,7 +42,7 @@ internal static class RerouteService
     /// rolled-back attempt. A failed attempt leaves the model unchanged. Returns the new legs and
     /// then the elbows.
     /// </summary>
-    public static IReadOnlyList<ElementId> Reroute(Document doc, ReroutePlan plan, RouteRequest request, ClashDetectionEngine clashes)
+    public static IReadOnlyList<ElementId> Reroute(Document doc, ReroutePlan plan, RouteRequest request, ClashDetectionEngine clashEngine)
     {
         if (!plan.IsValid)
             throw new InvalidOperationException("The reroute plan is incomplete. Select the run and its obstacles again.");
@@ -54,8 +54,8 @@ internal static class RerouteService
             try
             {
                 if (failedMinimum is null)
-                    return Attempt(doc, sourceId, plan, clashes, true);
-                Attempt(doc, sourceId, plan, clashes, false);
+                    return Attempt(doc, sourceId, plan, clashEngine, true);
+                Attempt(doc, sourceId, plan, clashEngine, false);
                 break;
             }
             catch (FittingAllowanceException ex) when (plan.AutomaticMinimumLength && ex.CanGrowAllowance
@@ -70,11 +70,11 @@ internal static class RerouteService
         // tried allowance does not work.
         var compact = FittingAllowancePolicy.FindCompactAllowance(failedMinimum.Value, plan.MinimumStraightLengthInternal, tolerance, minimum =>
         {
-            try { Replan(plan, request, minimum); Attempt(doc, sourceId, plan, clashes, false); return true; }
+            try { Replan(plan, request, minimum); Attempt(doc, sourceId, plan, clashEngine, false); return true; }
             catch (Exception ex) when (!RevitFailurePolicy.MustStopSession(ex)) { return false; }
         });
         Replan(plan, request, compact);
-        return Attempt(doc, sourceId, plan, clashes, true);
+        return Attempt(doc, sourceId, plan, clashEngine, true);
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ internal static class RerouteService
     }
 
     /// <summary>One reroute in its own transaction group, kept only when commit is true.</summary>
-    static IReadOnlyList<ElementId> Attempt(Document doc, ElementId sourceId, ReroutePlan plan, ClashDetectionEngine clashes, bool commit)
+    static IReadOnlyList<ElementId> Attempt(Document doc, ElementId sourceId, ReroutePlan plan, ClashDetectionEngine clashEngine, bool commit)
     {
         using var group = new TransactionGroup(doc, "Avoid MEP Clash");
         group.Start();
@@ -110,7 +110,7 @@ internal static class RerouteService
         var points = plan.SafePlan.Points.Select(ObstacleGeometry.ToXyz).ToList();
         var startPeers = PhysicalPeers(NearestEnd(source, points[0])).Select(ConnectorKey.From).ToList();
         var endPeers = PhysicalPeers(NearestEnd(source, points[5])).Select(ConnectorKey.From).ToList();
-        var existing = clashes.GetExistingClashKeys(source);
+        var existing = clashEngine.GetExistingClashKeys(source);
         var context = SourceElementContext.Capture(source);
         var layers = plan.PreserveInsulationLining ? CaptureLayers(doc, source) : [];
         var insulation = layers.Where(l => !l.IsLining).Select(l => l.Thickness).DefaultIfEmpty(0).Max();
@@ -162,7 +162,7 @@ internal static class RerouteService
         VerifyClearance(state.routeElements, plan.Obstacles, plan.ClearanceInternal, insulation, state.fittingRadius);
         // The source goes before the route is checked, so its own solid is no obstacle.
         doc.Delete(sourceId);
-        if (clashes.FindRouteClash(state.routeElements, [.. startPeers.Select(p => p.Owner)],
+        if (clashEngine.FindRouteClash(state.routeElements, [.. startPeers.Select(p => p.Owner)],
                 [.. endPeers.Select(p => p.Owner)], existing) is { } clash)
             throw new RouteCollisionException(clash);
         if (transaction.Commit() != TransactionStatus.Committed)
@@ -232,14 +232,14 @@ internal static class RerouteService
 
     // Rotate the curve about its own axis so that the connector's width
     // direction matches the old width carried through the heading change.
-    static void AlignCrossSection(Document doc, MEPCurve curve, XYZ a, XYZ b,
+    static void AlignCrossSection(Document doc, MEPCurve curve, XYZ start, XYZ end,
         XYZ oldDirection, XYZ oldWidth)
     {
-        var connector = NearestEnd(curve, a);
+        var connector = NearestEnd(curve, start);
         // Families without modelled cross-section connectors have no profile
         // to preserve; endpoint connections are validated separately.
         if (connector.Shape == ConnectorProfileType.Invalid) return;
-        var exit = (b - a).Normalize();
+        var exit = (end - start).Normalize();
         var rotation = oldDirection.CrossProduct(exit);
         // Clamped because rounding can push the dot product of unit vectors past ±1, where
         // Math.Acos returns NaN.
@@ -264,7 +264,7 @@ internal static class RerouteService
         // Below 1e-8 radians the section already matches, and rotating would only add noise.
         if (Math.Abs(delta) <= 1e-8) return;
         ElementTransformUtils.RotateElement(doc, curve.Id,
-            Line.CreateUnbound(a, exit), delta);
+            Line.CreateUnbound(start, exit), delta);
         // Regenerate so connector coordinate systems and locations reflect the rotation before
         // anything reads them.
         doc.Regenerate();
