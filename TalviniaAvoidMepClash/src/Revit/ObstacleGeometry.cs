@@ -254,7 +254,7 @@ public static class ObstacleGeometry
 
 internal static class ProjectLengthUnits
 {
-    public static Talvinia.AvoidMepClash.Workflow.Models.LengthDisplay For(Document document)
+    public static LengthDisplay For(Document document)
     {
         // The label and the formatter/parser all read the same Units object, so displayed and
         // typed lengths use the project's format; parse failures yield null.

@@ -107,8 +107,8 @@ public class ClashDetectionEngine
     public IReadOnlySet<(long Primary, long? Secondary)> GetExistingClashKeys(Element source) =>
         FindClashes(source, MepElementHelper.GetTargetCategories())
             .Select(static clash => clash.IsLinked
-                ? (clash.LinkInstanceId!.Value, (long?)clash.ClashingElementId!.Value)
-                : (clash.ClashingElementId!.Value, (long?)null))
+                ? (clash.LinkInstanceId!.Value, (long?)clash.ClashingElementId.Value)
+                : (clash.ClashingElementId.Value, (long?)null))
             .ToHashSet();
 
     public string FindRouteClash(
@@ -328,7 +328,7 @@ public class ClashDetectionEngine
             foreach (Connector connector in sourceCurve.ConnectorManager.Connectors
                 .Cast<Connector>()
                 .Where(static c => c.ConnectorType == ConnectorType.End))
-                foreach (Connector refConnector in connector.AllRefs.Cast<Connector>())
+                foreach (Connector refConnector in connector.AllRefs)
                     if (refConnector.ConnectorType != ConnectorType.Reference &&
                         refConnector.Owner.Id != source.Id && connector.IsConnectedTo(refConnector))
                         excluded.Add(refConnector.Owner.Id);
