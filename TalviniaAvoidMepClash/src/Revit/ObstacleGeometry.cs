@@ -34,9 +34,9 @@ public static class ObstacleGeometry
             // inside the link identifies one element.
             if (reference.LinkedElementId == ElementId.InvalidElementId)
                 throw new InvalidOperationException("Select a face or edge of an element inside the link, rather than the whole linked model.");
-            var source = link.GetLinkDocument()
+            var linkDoc = link.GetLinkDocument()
                 ?? throw new InvalidOperationException("The selected linked model is unloaded or unavailable. Load the link and select an element again.");
-            var element = source.GetElement(reference.LinkedElementId)
+            var element = linkDoc.GetElement(reference.LinkedElementId)
                 ?? throw new InvalidOperationException("The selected element is unavailable in the linked model. Select it again.");
             if (element is RevitLinkInstance)
                 throw new InvalidOperationException("Select an individual obstacle in a directly linked model. Nested link instances are not supported.");

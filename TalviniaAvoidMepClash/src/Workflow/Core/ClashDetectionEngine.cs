@@ -36,8 +36,8 @@ public class ClashDetectionEngine
         if (!mainElement.Document.Equals(_doc))
             throw new InvalidOperationException("Select a source run in the current host model.");
 
-        var source = SolidIntersectionHelper.GetPhysicalSolids(mainElement);
-        if (source.Count == 0)
+        var sourceSolids = SolidIntersectionHelper.GetPhysicalSolids(mainElement);
+        if (sourceSolids.Count == 0)
             throw new InvalidOperationException(
                 "The selected run has no usable solid geometry. Select a physical, non-placeholder MEP run.");
 
@@ -48,7 +48,7 @@ public class ClashDetectionEngine
         {
             // The bounding-box filter only narrows candidates; a clash is reported only when an
             // actual solid intersection exists.
-            using var sourceBounds = SolidIntersectionHelper.GetOutline(source);
+            using var sourceBounds = SolidIntersectionHelper.GetOutline(sourceSolids);
             var hostCandidates = new FilteredElementCollector(_doc)
                 .WhereElementIsNotElementType()
                 .WherePasses(new BoundingBoxIntersectsFilter(sourceBounds))
@@ -57,7 +57,7 @@ public class ClashDetectionEngine
                 hostCandidates, targetCategoryIds, GetHostExclusions(mainElement)))
             {
                 // A candidate whose box overlaps but whose solids do not meet is skipped.
-                if (FindIntersectionPoint(source, candidate, null) is not { } point) continue;
+                if (FindIntersectionPoint(sourceSolids, candidate, null) is not { } point) continue;
                 clashes.Add(new ClashResult
                 {
                     MainElementId = mainElement.Id,
@@ -75,13 +75,13 @@ public class ClashDetectionEngine
             foreach (RevitLinkInstance linkInstance in LinkedModelHelper.GetLinkInstances(_doc))
             {
                 var linkedElements = LinkedModelHelper.GetElementsInLink(
-                    linkInstance, source, searchCategories);
+                    linkInstance, sourceSolids, searchCategories);
                 // Linked geometry is in link coordinates and must be moved into host space before
                 // it is intersected with the source solids.
                 Transform toHost = linkInstance.GetTotalTransform();
                 foreach (var candidate in PhysicalCandidates(linkedElements, targetCategoryIds))
                 {
-                    if (FindIntersectionPoint(source, candidate, toHost) is not { } point) continue;
+                    if (FindIntersectionPoint(sourceSolids, candidate, toHost) is not { } point) continue;
                     clashes.Add(new ClashResult
                     {
                         MainElementId = mainElement.Id,
