@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Talvinia.ProjectSetupTools.Models;
 using Talvinia.ProjectSetupTools.Utilities;
-using ModelViewInfo = Talvinia.ProjectSetupTools.Models.RevitViewInfo;
 
 namespace Talvinia.ProjectSetupTools.UI
 {
@@ -18,7 +17,7 @@ namespace Talvinia.ProjectSetupTools.UI
             NormalizeLegacyViewGroups();
             ResolveRuleScopeBoxes();
 
-            var levelRules = LevelAvailableLevels.Where(l => l.IsSelected).Select(l => l.Info).ToList();
+            var levelRulesLevels = LevelAvailableLevels.Where(l => l.IsSelected).Select(l => l.Info).ToList();
             var levelPhases = LevelAvailablePhases.Where(p => p.IsSelected).Select(p => p.Info).ToList();
             var projectLevels = GetEffectiveProjectLevels();
             var projectPhases = GetEffectiveProjectPhases();
@@ -60,7 +59,7 @@ namespace Talvinia.ProjectSetupTools.UI
             _numberingService.SetTreeDValues(BuildTreeDValues());
             var previewItems = _numberingService.GeneratePreview(
                 selectedLevelRules, selectedProjectRules, selectedGeneralRules,
-                levelRules, levelPhases, levelScopes,
+                levelRulesLevels, levelPhases, levelScopes,
                 projectLevels, projectPhases, projectScopes,
                 generalPhases, GlobalRules);
 
@@ -73,13 +72,12 @@ namespace Talvinia.ProjectSetupTools.UI
 
                 item.TemplateViewKind = ViewTemplateKind.Resolve(item);
 
-                // In a non-metric project a scale equal to MaxGeneralSheetMultiplier is kept only
-                // if CommonScales lists it; otherwise it falls back to 96. EnsureListedScale then
-                // runs for every item, so the scale list always contains whatever scale the item
-                // ends up with.
-                if (!IsMetricProject() && item.ViewScale == MaxGeneralSheetMultiplier)
+                // In a non-metric project a scale of 100 is kept only if CommonScales lists it;
+                // otherwise it falls back to 96. EnsureListedScale then runs for every item, so
+                // the scale list always contains whatever scale the item ends up with.
+                if (!IsMetricProject() && item.ViewScale == 100)
                 {
-                    bool supported = CommonScales.Any(s => s != null && s.Value == MaxGeneralSheetMultiplier);
+                    bool supported = CommonScales.Any(s => s != null && s.Value == 100);
                     if (!supported)
                     {
                         item.ViewScale = 96;
@@ -402,7 +400,7 @@ namespace Talvinia.ProjectSetupTools.UI
             }
         }
 
-        private MultiSelectViewInfo CreateMultiSelectViewInfo(ViewSheetRule rule, ModelViewInfo info, string kind)
+        private MultiSelectViewInfo CreateMultiSelectViewInfo(ViewSheetRule rule, RevitViewInfo info, string kind)
         {
             var viewInfo = new MultiSelectViewInfo(info);
 

@@ -34,9 +34,9 @@ namespace Talvinia.ProjectSetupTools.UI
             string discNorm = NormalizeDisciplineCode(discipline);
             long phaseId = item.PhaseId;
 
-            var sPhase = LevelAvailablePhases.FirstOrDefault(p => p.Info != null && p.Info.Id == phaseId)?.Info 
+            var itemPhase = LevelAvailablePhases.FirstOrDefault(p => p.Info != null && p.Info.Id == phaseId)?.Info 
                          ?? ProjectAvailablePhases.FirstOrDefault(p => p.Info != null && p.Info.Id == phaseId)?.Info;
-            if (sPhase != null && IsDemoPhase(sPhase))
+            if (itemPhase != null && IsDemoPhase(itemPhase))
             {
                 // Every demolition phase collapses to the shared -200 key, which cells flagged
                 // IsDemoPhase also use, so any demo cell matches any demo item regardless of its
@@ -81,14 +81,14 @@ namespace Talvinia.ProjectSetupTools.UI
         private void ApplyGlobalTitleBlockLogic(List<PreviewItem> items)
         {
             if (!IsGlobalTitleBlockApplyEnabled || items == null) return;
-            var sel = GlobalTitleBlock;
-            if (sel == null || sel.Id <= 0) return;
+            var titleBlock = GlobalTitleBlock;
+            if (titleBlock == null || titleBlock.Id <= 0) return;
 
             foreach (var item in items)
             {
                 if (item == null) continue;
-                item.TitleBlock = sel;
-                item.TitleBlockName = sel.Name;
+                item.TitleBlock = titleBlock;
+                item.TitleBlockName = titleBlock.Name;
                 item.Status = RemoveStatusMessage(item.Status, "Error: Missing Title Block");
                 item.Status = RemoveStatusMessage(item.Status, "Missing Title Block");
             }
@@ -105,7 +105,7 @@ namespace Talvinia.ProjectSetupTools.UI
             var parts = current.Split(new[] { '|' }, StringSplitOptions.None)
                 .Select(p => p.Trim())
                 .Where(p => !p.Equals(message, StringComparison.OrdinalIgnoreCase))
-                .Where(p => !p.ToLower().Contains("{{".ToLower()))
+                .Where(p => !p.Contains("{{"))
                 .Where(p => !string.IsNullOrWhiteSpace(p))
                 .ToList();
             // Status is a " | "-joined list of messages. Once every segment is removed the status
@@ -121,12 +121,12 @@ namespace Talvinia.ProjectSetupTools.UI
                 string s = item.Status ?? "";
                 bool hasError = s.IndexOf("Error", StringComparison.OrdinalIgnoreCase) >= 0;
                 bool hasWarning = s.IndexOf("Warning", StringComparison.OrdinalIgnoreCase) >= 0;
-                bool needsAction = s.IndexOf("Created", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool wasCreated = s.IndexOf("Created", StringComparison.OrdinalIgnoreCase) >= 0;
 
                 // Any status with no Duplicate prefix, Error, Warning or "Created" text is reset
                 // to "Ready", which drops informational messages.
                 if (!s.StartsWith("Duplicate", StringComparison.OrdinalIgnoreCase) &&
-                    !hasError && !hasWarning && !needsAction)
+                    !hasError && !hasWarning && !wasCreated)
                 {
                     item.Status = "Ready";
                 }
@@ -237,8 +237,8 @@ namespace Talvinia.ProjectSetupTools.UI
                         item.ScopeBoxMode = isReal ? sb.Name : "Independent View";
                         item.ScopeBoxName = isReal ? sb.Name : "Independent View";
                         // Scale is filled only when unset: the scope box scale wins, otherwise
-                        // MaxGeneralSheetMultiplier.
-                        if (item.ViewScale <= 0) item.ViewScale = sb.Scale > 0 ? sb.Scale : MaxGeneralSheetMultiplier;
+                        // 100.
+                        if (item.ViewScale <= 0) item.ViewScale = sb.Scale > 0 ? sb.Scale : 100;
                         if (string.IsNullOrWhiteSpace(item.ViewTitleName)) item.ViewTitleName = sb.ViewTitle ?? "";
                     }
                 }
@@ -362,7 +362,7 @@ namespace Talvinia.ProjectSetupTools.UI
 
         private void DgPreview_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
         {
-            if (e.EditAction == System.Windows.Controls.DataGridEditAction.Commit && (e.Row as System.Windows.Controls.DataGridRow)?.Item is PreviewItem item && !_isApplyingPreviewMultiEdit)
+            if (e.EditAction == System.Windows.Controls.DataGridEditAction.Commit && e.Row?.Item is PreviewItem item && !_isApplyingPreviewMultiEdit)
             {
                 string header = e.Column?.Header?.ToString();
                 object value = null;
