@@ -43,7 +43,7 @@ namespace Talvinia.ProjectSetupTools.UI
             // already used in this run.
             var sessionNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var sessionSheetNumbers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var rulePrimarySheetIdByRule = new Dictionary<string, ElementId>(StringComparer.OrdinalIgnoreCase);
+            var primarySheetIdBySheetNumber = new Dictionary<string, ElementId>(StringComparer.OrdinalIgnoreCase);
 
             string transactionName = (doViews && doSheets) ? "Talvinia: Batch Create Views/Sheets"
                 : (doViews ? "Talvinia: Batch Create Views Only" : "Talvinia: Batch Create Sheets Only");
@@ -151,13 +151,13 @@ namespace Talvinia.ProjectSetupTools.UI
                         continue;
                     }
 
-                    var pnStr = item.SheetNumber?.Trim() ?? "";
+                    var sheetNumber = item.SheetNumber?.Trim() ?? "";
                     // Every row that shares a sheet number gets the same name, so the sheet it is
                     // placed on is not renamed by whichever row comes later.
-                    if (primaryNameBySheetNumber.TryGetValue(pnStr, out var primaryNm) &&
-                        !string.IsNullOrWhiteSpace(primaryNm))
+                    if (primaryNameBySheetNumber.TryGetValue(sheetNumber, out var primaryName) &&
+                        !string.IsNullOrWhiteSpace(primaryName))
                     {
-                        item.SheetName = primaryNm;
+                        item.SheetName = primaryName;
                     }
 
                     View createdView = null;
@@ -188,7 +188,7 @@ namespace Talvinia.ProjectSetupTools.UI
                                         sessionNames, depKey);
                                     if (parentView != null)
                                     {
-                                        summary!.ParentViewsCreated++;
+                                        summary.ParentViewsCreated++;
                                         summary.ViewsCreated++;
                                         sessionNames.Add(parentView.Name);
                                         anyWrite = true;
@@ -203,7 +203,7 @@ namespace Talvinia.ProjectSetupTools.UI
                                         _doc, item, parentId, sessionNames);
                                     if (createdView != null)
                                     {
-                                        summary!.DependentViewsCreated++;
+                                        summary.DependentViewsCreated++;
                                         sessionNames.Add(createdView.Name);
                                         anyWrite = true;
                                         createdViaDependentLayer = true;
@@ -227,14 +227,13 @@ namespace Talvinia.ProjectSetupTools.UI
 
                         if (sheetWork && item.Rule != null && item.Rule.CreateSheet)
                         {
-                            ElementId r;
-                            // rulePrimarySheetIdByRule is keyed by the trimmed sheet number. A
+                            ElementId primarySheetId;
+                            // primarySheetIdBySheetNumber is keyed by the trimmed sheet number. A
                             // later row with the same number places onto the sheet an earlier row
                             // already created instead of creating a second one.
-                            if (!string.IsNullOrEmpty(pnStr) && rulePrimarySheetIdByRule.TryGetValue(pnStr, out r))
+                            if (!string.IsNullOrEmpty(sheetNumber) && primarySheetIdBySheetNumber.TryGetValue(sheetNumber, out primarySheetId))
                             {
-                                var c = _doc.GetElement(r);
-                                createdSheet = c as ViewSheet;
+                                createdSheet = _doc.GetElement(primarySheetId) as ViewSheet;
                             }
 
                             // A cached sheet that was deleted, for example by an earlier row's
@@ -276,8 +275,8 @@ namespace Talvinia.ProjectSetupTools.UI
                             {
                                 var pr = placementService.PlaceViewOnSheet(
                                     _doc, null, createdSheet, item, _uidoc);
-                                RegisterCreatedSheet(rulePrimarySheetIdByRule, sessionSheetNumbers, summary,
-                                    pnStr, createdSheet);
+                                RegisterCreatedSheet(primarySheetIdBySheetNumber, sessionSheetNumbers, summary,
+                                    sheetNumber, createdSheet);
                                 if (pr.PendingDetailGroups != null && pr.PendingDetailGroups.Count > 0)
                                     pendingDetailGroups.AddRange(pr.PendingDetailGroups);
                                 summary.ViewsPlaced += pr.ViewportsPlaced;
@@ -303,7 +302,6 @@ namespace Talvinia.ProjectSetupTools.UI
                             {
                                 var pr = placementService.PlaceViewOnSheet(
                                     _doc, createdView, createdSheet, item, _uidoc);
-                                int ph = pr.ViewportsPlaced, pHh = pr.SchedulesPlaced;
                                 // The view is counted here because the continue below skips the
                                 // general counting block further down.
                                 if (createdView != null && createdView.IsValidObject)
@@ -313,12 +311,12 @@ namespace Talvinia.ProjectSetupTools.UI
                                         summary.IndependentViewsCreated++;
                                     sessionNames.Add(createdView.Name);
                                 }
-                                RegisterCreatedSheet(rulePrimarySheetIdByRule, sessionSheetNumbers, summary,
-                                    pnStr, createdSheet);
+                                RegisterCreatedSheet(primarySheetIdBySheetNumber, sessionSheetNumbers, summary,
+                                    sheetNumber, createdSheet);
                                 if (pr.PendingDetailGroups != null && pr.PendingDetailGroups.Count > 0)
                                     pendingDetailGroups.AddRange(pr.PendingDetailGroups);
-                                summary.ViewsPlaced += ph;
-                                summary.SchedulesPlaced += pHh;
+                                summary.ViewsPlaced += pr.ViewportsPlaced;
+                                summary.SchedulesPlaced += pr.SchedulesPlaced;
                                 summary.Warnings += pr.Warnings;
                                 summary.Errors += pr.Errors;
                                 SetCreatedStatus(item, pr.Warnings, pr.Errors);
@@ -343,8 +341,8 @@ namespace Talvinia.ProjectSetupTools.UI
 
                         if (hasSheetRow)
                         {
-                            RegisterCreatedSheet(rulePrimarySheetIdByRule, sessionSheetNumbers, summary,
-                                pnStr, createdSheet);
+                            RegisterCreatedSheet(primarySheetIdBySheetNumber, sessionSheetNumbers, summary,
+                                sheetNumber, createdSheet);
                             anyWrite = true;
                         }
 
@@ -649,31 +647,31 @@ namespace Talvinia.ProjectSetupTools.UI
                 return;
 
             // Row the clicked checkbox belongs to
-            var changedRowSet           = cb.DataContext;
+            var clickedRow              = cb.DataContext;
             _checkboxApplySnapshot.TryGetValue(grid, out var snapshot);
             _checkboxApplySnapshot.Remove(grid);
 
             var liveSelected = GetGridSelectedItems(grid);
 
             // A multi-row snapshot containing the clicked row takes precedence over the live selection
-            bool applyToSnapshotRows = snapshot != null && snapshot.Count > 1 && snapshot.Contains(changedRowSet);
-            bool applyToLiveRows     = !applyToSnapshotRows && liveSelected.Count > 1 && liveSelected.Contains(changedRowSet);
+            bool applyToSnapshotRows = snapshot != null && snapshot.Count > 1 && snapshot.Contains(clickedRow);
+            bool applyToLiveRows     = !applyToSnapshotRows && liveSelected.Count > 1 && liveSelected.Contains(clickedRow);
 
             if (!(applyToSnapshotRows || applyToLiveRows))
             {
                 // A single-row toggle makes that row the only selected row, unless it already is.
-                if (!(liveSelected.Count == 1 && liveSelected.Contains(changedRowSet)))
+                if (!(liveSelected.Count == 1 && liveSelected.Contains(clickedRow)))
                 {
                     grid.SelectedItems.Clear();
-                    grid.SelectedItems.Add(changedRowSet);
-                    grid.CurrentItem         = changedRowSet;
+                    grid.SelectedItems.Add(clickedRow);
+                    grid.CurrentItem         = clickedRow;
                 }
                 return;
             }
 
             // The snapshot wins only when the live selection no longer holds a multi-row set
             // containing the clicked row. Otherwise the live selection is used.
-            _checkboxRangeOverride = applyToSnapshotRows && (!(liveSelected.Count > 1 && liveSelected.Contains(changedRowSet)))
+            _checkboxRangeOverride = applyToSnapshotRows && (!(liveSelected.Count > 1 && liveSelected.Contains(clickedRow)))
                 ? snapshot
                 : liveSelected;
 
@@ -682,14 +680,14 @@ namespace Talvinia.ProjectSetupTools.UI
             if (string.IsNullOrWhiteSpace(columnHeader))
             {
                 // Fall back to the row type when no cell header is available.
-                if (changedRowSet is ViewSheetRule) columnHeader = "Use";
-                else if (changedRowSet is SelectableLevel || changedRowSet is SelectablePhase || changedRowSet is SelectableScopeBox) columnHeader = "Sel";
+                if (clickedRow is ViewSheetRule) columnHeader = "Use";
+                else if (clickedRow is SelectableLevel || clickedRow is SelectablePhase || clickedRow is SelectableScopeBox) columnHeader = "Sel";
                 else columnHeader = null;
             }
 
             try
             {
-                ApplyGridValueToSelectedRows(grid, changedRowSet, columnHeader, cb.IsChecked ?? false, false);
+                ApplyGridValueToSelectedRows(grid, clickedRow, columnHeader, cb.IsChecked ?? false, false);
             }
             finally
             {

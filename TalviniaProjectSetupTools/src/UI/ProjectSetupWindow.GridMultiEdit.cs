@@ -34,9 +34,9 @@ namespace Talvinia.ProjectSetupTools.UI
                 {
                     // With fewer clipboard lines than selected rows, the extra rows get the first
                     // line; extra lines are dropped.
-                    string val = i < lines.Length ? lines[i] : lines[0];
+                    string line = i < lines.Length ? lines[i] : lines[0];
                     string? header = dg.CurrentColumn?.Header?.ToString();
-                    ApplyValueToItem(selectedItems[i], header, val);
+                    ApplyValueToItem(selectedItems[i], header, line);
                 }
                 dg.Items.Refresh();
             }
@@ -60,7 +60,7 @@ namespace Talvinia.ProjectSetupTools.UI
             var seen = new HashSet<object>();
             if (grid == null) return selectedItems;
 
-            foreach (var item in (IEnumerable)grid.SelectedItems)
+            foreach (var item in grid.SelectedItems)
             {
                 if (item == null) continue;
                 if (!seen.Add(item)) continue;
@@ -171,22 +171,22 @@ namespace Talvinia.ProjectSetupTools.UI
             // string columns are fanned out from elsewhere.
             if (e.EditingElement is TextBox) return; // Let TextChanged handle immediate feedback for strings
             string? header = e.Column?.Header?.ToString();
-            object? val = null;
-            if (e.EditingElement is TextBox tb) val = tb.Text;
-            else if (e.EditingElement is CheckBox cb) val = cb.IsChecked;
-            else if (e.EditingElement is ComboBox cmbT) val = cmbT.SelectedItem ?? cmbT.SelectedValue;
+            object? value = null;
+            if (e.EditingElement is TextBox tb) value = tb.Text;
+            else if (e.EditingElement is CheckBox cb) value = cb.IsChecked;
+            else if (e.EditingElement is ComboBox cmbT) value = cmbT.SelectedItem ?? cmbT.SelectedValue;
             else if (e.EditingElement is FrameworkElement root)
             {
                 var cmb = FindVisualChild<ComboBox>(root);
-                if (cmb != null) val = cmb.SelectedItem ?? cmb.SelectedValue;
+                if (cmb != null) value = cmb.SelectedItem ?? cmb.SelectedValue;
             }
             // Checkbox columns "Sel" and "Use" may pass null, which ApplyValueToItem reads as
             // false; any other column with no value is left alone.
-            if (val == null && header != "Sel" && header != "Use")
+            if (value == null && header != "Sel" && header != "Use")
             {
-                if (e.EditingElement is TextBox tbox) val = tbox.Text ?? ""; else return;
+                if (e.EditingElement is TextBox tbox) value = tbox.Text ?? ""; else return;
             }
-            ApplyGridValueToSelectedRows(grid, item, header, val, ShouldIncrementMultiEditHeader(header));
+            ApplyGridValueToSelectedRows(grid, item, header, value, ShouldIncrementMultiEditHeader(header));
         }
         
         private string TryIncrementString(string input, int offset)
@@ -336,12 +336,12 @@ namespace Talvinia.ProjectSetupTools.UI
                         case "2nd Template":
                         case "View Template 4": 
                             if (isGen) break; // Silent skip
-                            if (value is ViewTemplateInfo vt2) pi.SecondTemplate = vt2;
+                            if (value is ViewTemplateInfo secondTemplate) pi.SecondTemplate = secondTemplate;
                             else if (value is long sid) pi.SecondTemplateId = sid;
                             break;
                         case "Final Template": 
                             if (isGen) break; // Silent skip
-                            if (value is ViewTemplateInfo vt3) pi.FinalTemplate = vt3;
+                            if (value is ViewTemplateInfo finalTemplate) pi.FinalTemplate = finalTemplate;
                             else if (value is long tid) pi.FinalTemplateId = tid;
                             break;
                         case "Title Block":

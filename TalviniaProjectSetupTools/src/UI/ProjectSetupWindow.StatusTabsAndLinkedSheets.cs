@@ -634,7 +634,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 return;
             }
 
-            if (sender is System.Windows.Controls.TextBox tb && tb.DataContext is ViewSheetRule cell && !cell.IsMultiplierChild)
+            if (sender is System.Windows.Controls.TextBox tb && tb.DataContext is ViewSheetRule rule && !rule.IsMultiplierChild)
             {
                 try
                 {
@@ -648,7 +648,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 // other rows, but the apply below is still queued.
                 if (dgGeneralRules != null && int.TryParse(tb.Text, out int value))
                 {
-                    ApplyGridValueToSelectedRows(dgGeneralRules, cell, "Multiplier", value, incrementStrings: false);
+                    ApplyGridValueToSelectedRows(dgGeneralRules, rule, "Multiplier", value, incrementStrings: false);
                 }
 
                 ScheduleGeneralSheetMultiplierApply();
