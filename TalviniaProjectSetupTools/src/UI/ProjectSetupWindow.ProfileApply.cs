@@ -178,7 +178,7 @@ namespace Talvinia.ProjectSetupTools.UI
             // Backward/compatible loading:
             // Rules/Preview are scope-specific, but Phase rows share Phase No / Custom Name / Filter so
             // the same phase renames identically across Per Level, Per Project, General, Rules and Preview.
-            List<SelectablePhaseProfile> sharedProfiles = profile.LevelPhases != null && profile.LevelPhases.Count > 0
+            List<SelectablePhaseProfile> levelProfiles = profile.LevelPhases != null && profile.LevelPhases.Count > 0
                 ? profile.LevelPhases
                 : profile.Phases;
 
@@ -225,7 +225,7 @@ namespace Talvinia.ProjectSetupTools.UI
             // Selection pass per tab. An empty LevelPhases or ProjectPhases falls back to the
             // legacy Phases list. General has no such fallback, so an old profile leaves General
             // selection unchanged.
-            ApplyPhaseProfiles(sharedProfiles, LevelAvailablePhases, applySharedFields: false, applySelection: true);
+            ApplyPhaseProfiles(levelProfiles, LevelAvailablePhases, applySharedFields: false, applySelection: true);
             ApplyPhaseProfiles(projectProfiles, ProjectAvailablePhases, applySharedFields: false, applySelection: true);
 
             if (generalProfiles != null)

@@ -303,14 +303,14 @@ namespace Talvinia.ProjectSetupTools.UI
 				// non-blank sheet number or view name also counts, so most generated items are
 				// saved even without user edits.
 				bool changed =
-					(item.FirstTemplateId ) > 0 ||
-					(item.Template2Id ) > 0 ||
-					(item.Template3Id ) > 0 ||
-					(item.SecondTemplateId ) > 0 ||
-					(item.FinalTemplateId ) > 0 ||
-					(item.TitleBlockId ) > 0 ||
-					(item.ScopeBoxId) != 0 ||
-					(item.ViewScale) > 0 ||
+					item.FirstTemplateId > 0 ||
+					item.Template2Id > 0 ||
+					item.Template3Id > 0 ||
+					item.SecondTemplateId > 0 ||
+					item.FinalTemplateId > 0 ||
+					item.TitleBlockId > 0 ||
+					item.ScopeBoxId != 0 ||
+					item.ViewScale > 0 ||
 					!string.IsNullOrWhiteSpace(item.SheetNumber) ||
 					!string.IsNullOrWhiteSpace(item.ViewName);
 
@@ -424,20 +424,20 @@ namespace Talvinia.ProjectSetupTools.UI
 
 		private static SelectablePhaseProfile ToPhaseProfile(SelectablePhase p)
 		{
-			PhaseInfo i = p.Info;
+			PhaseInfo info = p.Info;
 
 			return new SelectablePhaseProfile
 			{
-				Id = i?.Id ?? 0,
-				RevitName = i?.Name ?? "",
-				OriginalName = string.IsNullOrWhiteSpace(i?.OriginalName)
-					? i?.Name ?? ""
-					: i.OriginalName,
+				Id = info?.Id ?? 0,
+				RevitName = info?.Name ?? "",
+				OriginalName = string.IsNullOrWhiteSpace(info?.OriginalName)
+					? info?.Name ?? ""
+					: info.OriginalName,
 
 				IsSelected = p.IsSelected,
-				PhaseCode = i?.PhaseCode ?? "",
-				CustomName = ResolvePhaseCustomNameForSave(i),
-				PhaseFilter = i?.PhaseFilter ?? ""
+				PhaseCode = info?.PhaseCode ?? "",
+				CustomName = ResolvePhaseCustomNameForSave(info),
+				PhaseFilter = info?.PhaseFilter ?? ""
 			};
 		}
 	}
