@@ -595,14 +595,10 @@ namespace Talvinia.ProjectSetupTools.UI
 
             for (int i = 0; i < columns.Count; i++)
             {
-                // The index is copied into a local so each column binds to its own cell; the
-                // binding path is fixed here as Cells[n].
-                int colIndex = i;
-
-                var template =
+                var column =
                     new DataGridTemplateColumn
                     {
-                        Header = columns[colIndex].Header,
+                        Header = columns[i].Header,
                         Width = new DataGridLength(160),
                         MinWidth = 140
                     };
@@ -614,7 +610,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 factory.SetBinding(
                     ItemsControl.ItemsSourceProperty,
                     new Binding(
-                        "Cells[" + colIndex + "].AvailableTemplates"));
+                        "Cells[" + i + "].AvailableTemplates"));
 
                 factory.SetValue(
                     ItemsControl.DisplayMemberPathProperty,
@@ -629,7 +625,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 factory.SetBinding(
                     Selector.SelectedValueProperty,
                     new Binding(
-                        "Cells[" + colIndex + "].SelectedTemplateId")
+                        "Cells[" + i + "].SelectedTemplateId")
                     {
                         Mode = BindingMode.TwoWay,
                         UpdateSourceTrigger =
@@ -649,13 +645,13 @@ namespace Talvinia.ProjectSetupTools.UI
                     new SelectionChangedEventHandler(
                         FirstTemplateLogicCombo_SelectionChanged));
 
-                template.CellTemplate =
+                column.CellTemplate =
                     new DataTemplate
                     {
                         VisualTree = factory
                     };
 
-                grid.Columns.Add(template);
+                grid.Columns.Add(column);
             }
 
             grid.ItemsSource = rows;

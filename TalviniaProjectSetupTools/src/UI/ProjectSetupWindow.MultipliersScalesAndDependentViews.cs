@@ -653,12 +653,9 @@ namespace Talvinia.ProjectSetupTools.UI
             // Add SYMBOL columns (dynamic)
             for (int col = 1; col <= columnCount; col++)
             {
-                // Copied so that each column binds to its own cell index instead of the final loop
-                // value.
-                int colIdx = col; // capture for lambda
                 var dataGridCol = new DataGridTemplateColumn
                 {
-                    Header = $"S{colIdx}",
+                    Header = $"S{col}",
                     Width = new DataGridLength(130, DataGridLengthUnitType.Pixel)
                 };
 
@@ -666,11 +663,11 @@ namespace Talvinia.ProjectSetupTools.UI
                 // Cells are 0-based in the list, while ColumnIndex and the header are 1-based.
                 // Column S3 binds to Cells[2].
                 comboFactory.SetBinding(ComboBox.ItemsSourceProperty,
-                    new Binding($"Cells[{colIdx - 1}].AvailableScopeBoxes"));
+                    new Binding($"Cells[{col - 1}].AvailableScopeBoxes"));
                 comboFactory.SetValue(ComboBox.DisplayMemberPathProperty, "Name");
                 comboFactory.SetValue(ComboBox.SelectedValuePathProperty, "Id");
                 comboFactory.SetBinding(ComboBox.SelectedValueProperty,
-                    new Binding($"Cells[{colIdx - 1}].SelectedScopeBoxId") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+                    new Binding($"Cells[{col - 1}].SelectedScopeBoxId") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
                 comboFactory.SetValue(ComboBox.BorderThicknessProperty, new Thickness(0));
                 comboFactory.SetValue(ComboBox.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
                 dataGridCol.CellTemplate = new DataTemplate { VisualTree = comboFactory };

@@ -90,13 +90,13 @@ namespace Talvinia.ProjectSetupTools.UI
             }
 
             // === Build regular tree ===
-            var groupedByLastString = items
+            var groupedBySheetNumber = items
                 .Where(i => i != null)
                 .GroupBy(i => (i.SheetNumber ?? "").Trim(), StringComparer.OrdinalIgnoreCase)
                 .OrderBy(g => g.Key)
                 .ToList();
 
-            foreach (var parent in groupedByLastString)
+            foreach (var parent in groupedBySheetNumber)
             {
                 var first = parent.First();
                 var sheetNumberDisplay = string.IsNullOrWhiteSpace(parent.Key) ? "No Sheet No." : parent.Key;

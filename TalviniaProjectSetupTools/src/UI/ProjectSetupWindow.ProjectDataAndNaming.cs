@@ -156,7 +156,7 @@ namespace Talvinia.ProjectSetupTools.UI
                 phase.Info.PropertyChanged += (s, e) => SchedulePreviewRefresh();
             }
 
-            var vtNames = new List<string>();
+            var viewportTypeNames = new List<string>();
             try
             {
                 // Each element type is read in its own try so that one failing type does not drop
@@ -171,17 +171,17 @@ namespace Talvinia.ProjectSetupTools.UI
                         {
                             var n = et.Name;
                             if (!string.IsNullOrWhiteSpace(n))
-                                vtNames.Add(n);
+                                viewportTypeNames.Add(n);
                         }
                     }
                     catch { }
                 }
-                vtNames.Sort();
+                viewportTypeNames.Sort();
             }
             catch { }
 
             AvailableViewTitles.Clear();
-            foreach (var n in vtNames)
+            foreach (var n in viewportTypeNames)
             {
                 AvailableViewTitles.Add(n);
             }
@@ -233,15 +233,15 @@ namespace Talvinia.ProjectSetupTools.UI
             ThreeDTemplates.Clear();
             // One template can land in more than one list. The floor plan test also accepts any
             // view type containing both Floor and Plan.
-            foreach (var kv in AvailableViewTemplates)
+            foreach (var template in AvailableViewTemplates)
             {
-                var vt = kv.ViewType ?? "";
-                if (ViewTemplateKind.Matches(kv, "FloorPlan") || vt == "FloorPlan" || (vt.Contains("Floor") && vt.Contains("Plan")))
-                    FloorPlanTemplates.Add(kv);
-                if (vt.Contains("Ceiling"))
-                    CeilingPlanTemplates.Add(kv);
-                if (vt.Contains("Three") || vt == "ThreeD")
-                    ThreeDTemplates.Add(kv);
+                var viewType = template.ViewType ?? "";
+                if (ViewTemplateKind.Matches(template, "FloorPlan") || viewType == "FloorPlan" || (viewType.Contains("Floor") && viewType.Contains("Plan")))
+                    FloorPlanTemplates.Add(template);
+                if (viewType.Contains("Ceiling"))
+                    CeilingPlanTemplates.Add(template);
+                if (viewType.Contains("Three") || viewType == "ThreeD")
+                    ThreeDTemplates.Add(template);
             }
 
             AvailableTitleBlocks.Clear();
@@ -367,33 +367,33 @@ namespace Talvinia.ProjectSetupTools.UI
         /// </summary>
         private void LoadDefaultRules()
         {
-            var defVR = string.Empty;
+            var defaultViewRule = string.Empty;
             // Sheet number pattern, for example D=A, #=1 and LEVELCODE=02 would give A-102.
-            var defSNuR = "{D}-{#}{LEVELCODE}";
-            var defSNaR = "{NAME}";
+            var defaultSheetNumberRule = "{D}-{#}{LEVELCODE}";
+            var defaultSheetNameRule = "{NAME}";
 
-            AddLevelRule("A", "1", "1", "FLOOR PLAN", "FloorPlan", defVR, defSNuR, defSNaR);
-            AddLevelRule("A", "2", "1", "CEILING PLAN", "ReflectedCeilingPlan", defVR, defSNuR, defSNaR);
-            AddGeneralRule("A", "SECTION", "Section", defVR, defSNuR, defSNaR);
-            AddLevelRule("A", "1", "2", "ENLARGED PLAN", "FloorPlan", defVR, defSNuR, defSNaR);
-            AddProjectRule("A", "3D VIEW", "ThreeD", defVR, defSNuR, defSNaR);
-            AddGeneralRule("A", "ELEVATION", "Elevation", defVR, defSNuR, defSNaR);
+            AddLevelRule("A", "1", "1", "FLOOR PLAN", "FloorPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddLevelRule("A", "2", "1", "CEILING PLAN", "ReflectedCeilingPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddGeneralRule("A", "SECTION", "Section", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddLevelRule("A", "1", "2", "ENLARGED PLAN", "FloorPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddProjectRule("A", "3D VIEW", "ThreeD", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddGeneralRule("A", "ELEVATION", "Elevation", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
 
-            AddLevelRule("S", "1", "1", "STRUCTURAL PLAN", "FloorPlan", defVR, defSNuR, defSNaR);
-            AddGeneralRule("S", "SECTION", "Section", defVR, defSNuR, defSNaR);
+            AddLevelRule("S", "1", "1", "STRUCTURAL PLAN", "FloorPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddGeneralRule("S", "SECTION", "Section", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
 
-            AddLevelRule("M", "1", "1", "MECHANICAL DUCTWORK", "FloorPlan", defVR, defSNuR, defSNaR);
-            AddGeneralRule("M", "SECTION", "Section", defVR, defSNuR, defSNaR);
+            AddLevelRule("M", "1", "1", "MECHANICAL DUCTWORK", "FloorPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddGeneralRule("M", "SECTION", "Section", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
 
-            AddLevelRule("E", "1", "1", "ELECTRICAL POWER", "FloorPlan", defVR, defSNuR, defSNaR);
-            AddLevelRule("E", "2", "1", "ELECTRICAL LIGHTING", "FloorPlan", defVR, defSNuR, defSNaR);
-            AddLevelRule("E", "2", "2", "ELECTRICAL LIGHTING CEILING", "ReflectedCeilingPlan", defVR, defSNuR, defSNaR);
+            AddLevelRule("E", "1", "1", "ELECTRICAL POWER", "FloorPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddLevelRule("E", "2", "1", "ELECTRICAL LIGHTING", "FloorPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
+            AddLevelRule("E", "2", "2", "ELECTRICAL LIGHTING CEILING", "ReflectedCeilingPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
 
-            AddLevelRule("P", "1", "1", "PLUMBING OVERALL", "FloorPlan", defVR, defSNuR, defSNaR);
+            AddLevelRule("P", "1", "1", "PLUMBING OVERALL", "FloorPlan", defaultViewRule, defaultSheetNumberRule, defaultSheetNameRule);
 
             // The electrical 3D rule is added directly. Its view type is found by the exact name
             // 3D view and stays null when no such type exists.
-            var eTDefault = new ViewSheetRule
+            var electrical3DRule = new ViewSheetRule
             {
                 Discipline = "E",
                 SubDiscipline = "3D",
@@ -401,23 +401,23 @@ namespace Talvinia.ProjectSetupTools.UI
                 Use = true,
                 RevitViewType = AvailableViewTypes.FirstOrDefault(v => v.Name == "3D view")
             };
-            ProjectRules.Add(eTDefault);
+            ProjectRules.Add(electrical3DRule);
 
             // The cover sheet rule sets CreateView to false, so it plans a sheet with no view.
-            var gdCover = new ViewSheetRule
+            var coverSheetRule = new ViewSheetRule
             {
                 Discipline = "G",
                 ViewGroup = "COVER SHEET",
                 CreateView = false
             };
-            GeneralRules.Add(gdCover);
+            GeneralRules.Add(coverSheetRule);
         }
 
         /// <summary>
         /// Maps the Revit view family to a suggested type name. Structural discipline floor plans
         /// ask for Structural Plan, and all other floor plans ask for Floor Plan.
         /// </summary>
-        private void AddLevelRule(string disc, string type, string num, string name, string viewFamilySearch, string vR, string sNuR, string sNaR)
+        private void AddLevelRule(string disc, string type, string num, string name, string viewFamilySearch, string viewRule, string sheetNumberRule, string sheetNameRule)
         {
             var suggestedType = viewFamilySearch == "FloorPlan" ? (disc == "S" ? "Structural Plan" : "Floor Plan") :
                                 (viewFamilySearch == "ReflectedCeilingPlan" ? "Ceiling Plan" :
@@ -439,7 +439,7 @@ namespace Talvinia.ProjectSetupTools.UI
             });
         }
 
-        private void AddProjectRule(string disc, string name, string viewFamilySearch, string vR, string sNuR, string sNaR)
+        private void AddProjectRule(string disc, string name, string viewFamilySearch, string viewRule, string sheetNumberRule, string sheetNameRule)
         {
             var suggestedType = viewFamilySearch == "ThreeD" ? "3D view" : (viewFamilySearch == "Section" ? "Building Section" : viewFamilySearch);
             var defaultVft = FindViewFamilyType(suggestedType, name, disc);
@@ -455,7 +455,7 @@ namespace Talvinia.ProjectSetupTools.UI
             });
         }
 
-        private void AddGeneralRule(string disc, string name, string viewFamilySearch, string vR, string sNuR, string sNaR)
+        private void AddGeneralRule(string disc, string name, string viewFamilySearch, string viewRule, string sheetNumberRule, string sheetNameRule)
         {
             // Elevations share the Building Section suggestion with sections.
             var suggestedType = viewFamilySearch == "Section" ? "Building Section" : (viewFamilySearch == "Elevation" ? "Building Section" : viewFamilySearch);

@@ -13,11 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DescriptionChangeResult = (bool DescriptionChanged, string OldDescription);
-using ExcelColor = System.Drawing.Color;
-using ExcelColorPx = System.Drawing.Color;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
 
 namespace Talvinia.ProjectSetupTools.UI
 {

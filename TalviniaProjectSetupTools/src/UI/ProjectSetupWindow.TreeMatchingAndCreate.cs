@@ -38,7 +38,7 @@ namespace Talvinia.ProjectSetupTools.UI
 
             // The previous flag value is restored rather than cleared, so a call made while
             // suppression is already on leaves it on afterwards.
-            bool old = _suppressTreeCheckSideEffects;
+            bool wasSuppressed = _suppressTreeCheckSideEffects;
             _suppressTreeCheckSideEffects = true;
             try
             {
@@ -48,7 +48,7 @@ namespace Talvinia.ProjectSetupTools.UI
             }
             finally
             {
-                _suppressTreeCheckSideEffects = old;
+                _suppressTreeCheckSideEffects = wasSuppressed;
             }
         }
 
@@ -147,8 +147,8 @@ private void EnsureListedScale(int scale)
             var treeD = GetTreeConfigDValue(node.Name);
             if (!string.IsNullOrWhiteSpace(treeD) && treeD.Equals(discipline, StringComparison.OrdinalIgnoreCase)) return true;
             if (GlobalRules?.DisciplineCodes != null &&
-                GlobalRules.DisciplineCodes.TryGetValue(node.Name, out var excelCode) &&
-                excelCode.Equals(discipline, StringComparison.OrdinalIgnoreCase)) return true;
+                GlobalRules.DisciplineCodes.TryGetValue(node.Name, out var code) &&
+                code.Equals(discipline, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
         /// <summary>
@@ -346,17 +346,17 @@ private void BtnCreate_Click(object sender, RoutedEventArgs e)
                 return;
             // An empty group key falls back to the sheet number. An already registered key leaves
             // the count and the maps unchanged, so each group is counted once.
-            string gk = (groupKey ?? "").Trim();
-            if (string.IsNullOrEmpty(gk))
-                gk = (sheet.SheetNumber ?? "").Trim();
-            if (string.IsNullOrEmpty(gk) || sheetsByGroup.ContainsKey(gk))
+            string key = (groupKey ?? "").Trim();
+            if (string.IsNullOrEmpty(key))
+                key = (sheet.SheetNumber ?? "").Trim();
+            if (string.IsNullOrEmpty(key) || sheetsByGroup.ContainsKey(key))
                 return;
 
             result.SheetsCreated++;
-            string num = sheet.SheetNumber ?? gk;
-            if (!string.IsNullOrEmpty(num))
-                createdNumbers?.Add(num);
-            sheetsByGroup[gk] = sheet.Id;
+            string sheetNumber = sheet.SheetNumber ?? key;
+            if (!string.IsNullOrEmpty(sheetNumber))
+                createdNumbers?.Add(sheetNumber);
+            sheetsByGroup[key] = sheet.Id;
         }
 
         /// <summary>Reuses a started transaction, otherwise disposes it and starts a new one.</summary>
