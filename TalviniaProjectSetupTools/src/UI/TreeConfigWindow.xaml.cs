@@ -355,7 +355,7 @@ namespace Talvinia.ProjectSetupTools.UI
                     ApplyValueToRule(targetRows[i], columnHeader, appliedValue);
                 }
 
-                try { ((ICollectionView)dgTreeConfig.Items).Refresh(); } catch { }
+                try { dgTreeConfig.Items.Refresh(); } catch { }
             }
             catch
             {
@@ -409,20 +409,20 @@ namespace Talvinia.ProjectSetupTools.UI
                     if (row == source)
                         continue;
 
-                    object principalValue = value;
+                    object rowValue = value;
                     // Only rows below the source, in visual order, are incremented, by their
                     // distance from it. Rows above the source receive the value as is, so a fill
                     // started mid-selection does not count backwards.
                     if (incrementStrings && value is string s && i > sourceIndex)
                     {
-                        principalValue = TryIncrementString(s, i - sourceIndex);
+                        rowValue = TryIncrementString(s, i - sourceIndex);
                     }
 
-                    ApplyValueToRule(row, header, principalValue);
+                    ApplyValueToRule(row, header, rowValue);
                 }
 
                 // Refresh so the grid repaints the other rows with their new values.
-                try { ((ICollectionView)dgTreeConfig.Items).Refresh(); } catch { }
+                try { dgTreeConfig.Items.Refresh(); } catch { }
             }
             finally
             {
@@ -435,22 +435,22 @@ namespace Talvinia.ProjectSetupTools.UI
             if (rule == null || string.IsNullOrWhiteSpace(header))
                 return;
 
-            string v = value?.ToString() ?? "";
+            string text = value?.ToString() ?? "";
             switch (header)
             {
-                case "Discipline": rule.Discipline = v; break;
-                case "Name": rule.Name = v; break;
+                case "Discipline": rule.Discipline = text; break;
+                case "Name": rule.Name = text; break;
                 case "Rule Type":
-                    if (!string.IsNullOrWhiteSpace(v)) rule.RuleType = v;
+                    if (!string.IsNullOrWhiteSpace(text)) rule.RuleType = text;
                     break;
-                case "D": rule.DValue = v; break;
-                case "Type": rule.TypeValue = v; break;
+                case "D": rule.DValue = text; break;
+                case "Type": rule.TypeValue = text; break;
                 // A blank "#" becomes "1" and blank templates or views become "NA", matching the
                 // defaults used when cloning. A blank Rule Type leaves the existing value as it
                 // is.
-                case "#": rule.HashValue = string.IsNullOrWhiteSpace(v) ? "1" : v; break;
+                case "#": rule.HashValue = string.IsNullOrWhiteSpace(text) ? "1" : text; break;
                 case "View Type":
-                    rule.ViewType = string.IsNullOrWhiteSpace(v) ? "NA" : v;
+                    rule.ViewType = string.IsNullOrWhiteSpace(text) ? "NA" : text;
                     // ViewType is assigned just above. If that raises PropertyChanged, this is a
                     // second rebuild of the list, which is harmless because the rebuild is
                     // idempotent.
@@ -459,28 +459,28 @@ namespace Talvinia.ProjectSetupTools.UI
                 case "View Template 2":
                     // The template name is added to the filtered list before it is assigned, so
                     // the ComboBox's SelectedItem can find it.
-                    EnsureTemplateInList(rule, v);
-                    rule.Template2 = string.IsNullOrWhiteSpace(v) ? "NA" : v;
+                    EnsureTemplateInList(rule, text);
+                    rule.Template2 = string.IsNullOrWhiteSpace(text) ? "NA" : text;
                     break;
                 case "View Template 3":
-                    EnsureTemplateInList(rule, v);
-                    rule.Template3 = string.IsNullOrWhiteSpace(v) ? "NA" : v;
+                    EnsureTemplateInList(rule, text);
+                    rule.Template3 = string.IsNullOrWhiteSpace(text) ? "NA" : text;
                     break;
                 case "Final Template":
-                    EnsureTemplateInList(rule, v);
-                    rule.FinalTemplate = string.IsNullOrWhiteSpace(v) ? "NA" : v;
+                    EnsureTemplateInList(rule, text);
+                    rule.FinalTemplate = string.IsNullOrWhiteSpace(text) ? "NA" : text;
                     break;
                 case "Drafting View":
-                    rule.DraftingView = string.IsNullOrWhiteSpace(v) ? "NA" : v;
+                    rule.DraftingView = string.IsNullOrWhiteSpace(text) ? "NA" : text;
                     // Only the DraftingView, Schedule and Legend strings are set here; the
                     // IsSelected flags in the per-rule DraftingViews, Schedules and Legends lists
                     // are not touched, so the checkboxes in other rows keep their own state.
                     break;
                 case "Schedule":
-                    rule.Schedule = string.IsNullOrWhiteSpace(v) ? "NA" : v;
+                    rule.Schedule = string.IsNullOrWhiteSpace(text) ? "NA" : text;
                     break;
                 case "Legend":
-                    rule.Legend = string.IsNullOrWhiteSpace(v) ? "NA" : v;
+                    rule.Legend = string.IsNullOrWhiteSpace(text) ? "NA" : text;
                     break;
             }
         }
@@ -579,8 +579,8 @@ namespace Talvinia.ProjectSetupTools.UI
                     ViewType = string.IsNullOrWhiteSpace(rule.ViewType) ? "NA" : rule.ViewType
                 };
 
-                foreach (var vt in _availableDraftingViews)
-                    clonedRule.DraftingViews.Add(new MultiSelectStringInfo { Name = vt });
+                foreach (var dv in _availableDraftingViews)
+                    clonedRule.DraftingViews.Add(new MultiSelectStringInfo { Name = dv });
                 foreach (var s in _availableSchedules)
                     clonedRule.Schedules.Add(new MultiSelectStringInfo { Name = s });
                 foreach (var l in _availableLegends)
@@ -769,7 +769,7 @@ namespace Talvinia.ProjectSetupTools.UI
                     // A header that names Template2 marks the 13-column layout. Otherwise, and
                     // with fewer than 13 columns, column 7 is taken as FinalTemplate, the layout
                     // without the Template2 and Template3 columns.
-                    bool refreshed = lines[0].IndexOf("Template2", StringComparison.OrdinalIgnoreCase) >= 0 || lines[0].IndexOf("View Template 2", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool hasTemplateColumns = lines[0].IndexOf("Template2", StringComparison.OrdinalIgnoreCase) >= 0 || lines[0].IndexOf("View Template 2", StringComparison.OrdinalIgnoreCase) >= 0;
 
                     // Existing rules are cleared before parsing, so a failure partway through
                     // leaves only the rows read so far. Rows with fewer than 7 fields are skipped.
@@ -790,7 +790,7 @@ namespace Talvinia.ProjectSetupTools.UI
                             string schedule = "NA";
                             string legend = "NA";
 
-                            if (refreshed || cols.Count >= 13)
+                            if (hasTemplateColumns || cols.Count >= 13)
                             {
                                 t2 = cols.Count >= 8 ? cols[7] : "NA";
                                 t3 = cols.Count >= 9 ? cols[8] : "NA";
