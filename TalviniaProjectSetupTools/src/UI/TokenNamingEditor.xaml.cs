@@ -75,15 +75,15 @@ namespace Talvinia.ProjectSetupTools.UI
 
         private static void OnTextPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if (d is not TokenNamingEditor ed)
+            if (d is not TokenNamingEditor editor)
                 return;
 
             // Ignores the change that PushTextFromDocument makes itself; rebuilding here would
             // replace the document under the caret during typing.
-            if (ed._suppressDocEvents)
+            if (editor._suppressDocEvents)
                 return;
 
-            ed.RebuildDocument(e.NewValue as string ?? "");
+            editor.RebuildDocument(e.NewValue as string ?? "");
         }
 
         public void InsertToken(string token)
@@ -979,11 +979,11 @@ namespace Talvinia.ProjectSetupTools.UI
             if (container.Tag is string tagStr && !string.IsNullOrEmpty(tagStr))
                 return tagStr;
 
-            if (container.Child is Border b2 && b2.Tag is string tt)
-                return tt;
+            if (container.Child is Border taggedBorder && taggedBorder.Tag is string borderTag)
+                return borderTag;
 
-            if (container.Child is Border b && b.Child is TextBlock tb)
-                return tb.Text ?? "";
+            if (container.Child is Border border && border.Child is TextBlock textBlock)
+                return textBlock.Text ?? "";
 
             return "";
         }
