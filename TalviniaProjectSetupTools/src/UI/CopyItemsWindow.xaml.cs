@@ -216,30 +216,30 @@ namespace Talvinia.ProjectSetupTools.UI
             return projText + "\n\n" + survText;
         }
 
-        private string FormatLength(Document doc, double val)
+        private string FormatLength(Document doc, double length)
         {
             try
             {
                 // Values are in internal units. If formatting fails, the raw number is printed
                 // with three decimals and no unit.
-                return UnitFormatUtils.Format(doc.GetUnits(), SpecTypeId.Length, val, false);
+                return UnitFormatUtils.Format(doc.GetUnits(), SpecTypeId.Length, length, false);
             }
             catch
             {
-                return val.ToString("F3");
+                return length.ToString("F3");
             }
         }
 
-        private string FormatAngle(Document doc, double val)
+        private string FormatAngle(Document doc, double angle)
         {
             try
             {
-                return UnitFormatUtils.Format(doc.GetUnits(), SpecTypeId.Angle, val, false);
+                return UnitFormatUtils.Format(doc.GetUnits(), SpecTypeId.Angle, angle, false);
             }
             catch
             {
                 // Fallback converts radians to degrees, e.g. 0.5236 rad -> 30.000°.
-                return (val * 180.0 / Math.PI).ToString("F3") + "°";
+                return (angle * 180.0 / Math.PI).ToString("F3") + "°";
             }
         }
 
