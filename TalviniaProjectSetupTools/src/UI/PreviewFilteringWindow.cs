@@ -48,18 +48,18 @@ namespace Talvinia.ProjectSetupTools.UI
         /// </summary>
         private PreviewFilteringSettings CloneSettings(PreviewFilteringSettings source)
         {
-            var c = new PreviewFilteringSettings();
+            var clone = new PreviewFilteringSettings();
             if (source?.FilterRules == null)
             {
-                while (c.FilterRules.Count < 6)
-                    c.FilterRules.Add(new PreviewFilterRule());
-                return c;
+                while (clone.FilterRules.Count < 6)
+                    clone.FilterRules.Add(new PreviewFilterRule());
+                return clone;
             }
             foreach (var r in source.FilterRules)
-                c.FilterRules.Add(new PreviewFilterRule { SelectedField = r.SelectedField, SelectedOperator = r.SelectedOperator, Value = r.Value });
-            while (c.FilterRules.Count < 6)
-                c.FilterRules.Add(new PreviewFilterRule());
-            return c;
+                clone.FilterRules.Add(new PreviewFilterRule { SelectedField = r.SelectedField, SelectedOperator = r.SelectedOperator, Value = r.Value });
+            while (clone.FilterRules.Count < 6)
+                clone.FilterRules.Add(new PreviewFilterRule());
+            return clone;
         }
 
         private void BtnClear_Click(object sender, RoutedEventArgs e)
