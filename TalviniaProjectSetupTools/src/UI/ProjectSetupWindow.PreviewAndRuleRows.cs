@@ -8,7 +8,7 @@ using Talvinia.ProjectSetupTools.Utilities;
 
 namespace Talvinia.ProjectSetupTools.UI
 {
-    public partial class ProjectSetupWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class ProjectSetupWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged
     {
         #region Preview refresh pipeline
 

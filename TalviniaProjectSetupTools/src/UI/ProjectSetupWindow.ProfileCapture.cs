@@ -13,11 +13,10 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WinRes = System.Windows.Resources;
 
 namespace Talvinia.ProjectSetupTools.UI
 {
-	public partial class ProjectSetupWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+	public partial class ProjectSetupWindow : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged
 	{
 		private static string GetDefaultPhaseCustomName(PhaseInfo info)
 		{
