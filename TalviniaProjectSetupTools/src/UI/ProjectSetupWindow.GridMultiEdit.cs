@@ -281,13 +281,13 @@ namespace Talvinia.ProjectSetupTools.UI
                             if (value is LevelInfo linfo) rule.TargetLevel = linfo;
                             break;
                         case "View Template 2":
-                            if (value is ViewTemplateInfo tv2) rule.Template2 = tv2;
+                            if (value is ViewTemplateInfo template2) rule.Template2 = template2;
                             break;
                         case "View Template 3":
-                            if (value is ViewTemplateInfo tv3) rule.Template3 = tv3;
+                            if (value is ViewTemplateInfo template3) rule.Template3 = template3;
                             break;
                         case "Final Template":
-                            if (value is ViewTemplateInfo tvf) rule.ViewTemplate = tvf;
+                            if (value is ViewTemplateInfo finalTemplate) rule.ViewTemplate = finalTemplate;
                             break;
                         case "Title Block":
                             if (value is TitleBlockInfo tb) rule.TitleBlock = tb;
@@ -320,29 +320,29 @@ namespace Talvinia.ProjectSetupTools.UI
                             break;
                         case "1st Template": 
                             if (isGen) break; // Silent skip
-                            if (value is ViewTemplateInfo tvp) pi.FirstTemplate = tvp;
-                            else if (value is long fid) pi.FirstTemplateId = fid;
+                            if (value is ViewTemplateInfo firstTemplate) pi.FirstTemplate = firstTemplate;
+                            else if (value is long firstTemplateId) pi.FirstTemplateId = firstTemplateId;
                             break;
                         case "View Template 2": 
                             if (isGen) break; // Silent skip
-                            if (value is ViewTemplateInfo tv2) pi.Template2 = tv2;
-                            else if (value is long vid) pi.Template2Id = vid;
+                            if (value is ViewTemplateInfo template2) pi.Template2 = template2;
+                            else if (value is long template2Id) pi.Template2Id = template2Id;
                             break;
                         case "View Template 3": 
                             if (isGen) break; // Silent skip
-                            if (value is ViewTemplateInfo tv3) pi.Template3 = tv3;
-                            else if (value is long vid3) pi.Template3Id = vid3;
+                            if (value is ViewTemplateInfo template3) pi.Template3 = template3;
+                            else if (value is long template3Id) pi.Template3Id = template3Id;
                             break;
                         case "2nd Template":
                         case "View Template 4": 
                             if (isGen) break; // Silent skip
                             if (value is ViewTemplateInfo secondTemplate) pi.SecondTemplate = secondTemplate;
-                            else if (value is long sid) pi.SecondTemplateId = sid;
+                            else if (value is long secondTemplateId) pi.SecondTemplateId = secondTemplateId;
                             break;
                         case "Final Template": 
                             if (isGen) break; // Silent skip
                             if (value is ViewTemplateInfo finalTemplate) pi.FinalTemplate = finalTemplate;
-                            else if (value is long tid) pi.FinalTemplateId = tid;
+                            else if (value is long finalTemplateId) pi.FinalTemplateId = finalTemplateId;
                             break;
                         case "Title Block":
                             if (value is TitleBlockInfo tb)

@@ -258,10 +258,10 @@ namespace Talvinia.ProjectSetupTools.UI
                                 // Unlike ApplyMultiSelectFromConfig, this matching is
                                 // case-sensitive and only adds selections. Items already selected
                                 // on a reused placeholder stay selected.
-                                var targetDV = ruleConfig.DraftingView.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
+                                var draftingViewNames = ruleConfig.DraftingView.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
                                 foreach (var dv in placeholder.DraftingViews)
                                 {
-                                    if (targetDV.Contains(dv.Info.Name))
+                                    if (draftingViewNames.Contains(dv.Info.Name))
                                     {
                                         dv.IsSelected = true;
                                     }
@@ -271,10 +271,10 @@ namespace Talvinia.ProjectSetupTools.UI
                             // Schedule
                             if (ruleConfig.Schedule != "NA" && !string.IsNullOrWhiteSpace(ruleConfig.Schedule))
                             {
-                                var targetSched = ruleConfig.Schedule.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
+                                var scheduleNames = ruleConfig.Schedule.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
                                 foreach (var s in placeholder.Schedules)
                                 {
-                                    if (targetSched.Contains(s.Info.Name))
+                                    if (scheduleNames.Contains(s.Info.Name))
                                     {
                                         s.IsSelected = true;
                                     }
@@ -284,10 +284,10 @@ namespace Talvinia.ProjectSetupTools.UI
                             // Legend
                             if (ruleConfig.Legend != "NA" && !string.IsNullOrWhiteSpace(ruleConfig.Legend))
                             {
-                                var targetLeg = ruleConfig.Legend.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
+                                var legendNames = ruleConfig.Legend.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
                                 foreach (var l in placeholder.Legends)
                                 {
-                                    if (targetLeg.Contains(l.Info.Name))
+                                    if (legendNames.Contains(l.Info.Name))
                                     {
                                         l.IsSelected = true;
                                     }
