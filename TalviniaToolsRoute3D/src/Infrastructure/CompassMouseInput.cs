@@ -148,7 +148,7 @@ internal sealed class CompassMouseInput : IDisposable
             }
             // A pick only fires if the release is within 4 pixels of the press (squared distance
             // 16); e.g. a 3,3 offset gives 18 and is ignored.
-            if (kind == 514 && _pressed is { } start)
+            if (kind == WmLeftUp && _pressed is { } start)
             {
                 CompassLinePick? selected = _selection; _pressed = null; _selection = null;
                 if (_canSelect() && GetAncestor(info.Window, 2) == _root && selected is not null &&
