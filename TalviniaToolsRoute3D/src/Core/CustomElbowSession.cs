@@ -149,9 +149,9 @@ namespace Talvinia.Tools.Route3D.Core
             var oldCurve = ((LocationCurve)source.Location).Curve;
             // Decides which end of the source is the picked one; the other end must stay fixed,
             // and that is checked after the fitting is placed.
-            var wasA = oldCurve.GetEndPoint(0).DistanceTo(_frame.Origin) <=
+            var startIsPicked = oldCurve.GetEndPoint(0).DistanceTo(_frame.Origin) <=
                 oldCurve.GetEndPoint(1).DistanceTo(_frame.Origin);
-            var preservedEnd = wasA ? oldCurve.GetEndPoint(1) : oldCurve.GetEndPoint(0);
+            var preservedEnd = startIsPicked ? oldCurve.GetEndPoint(1) : oldCurve.GetEndPoint(0);
             var systemTypeId = source.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM)
                 ?.AsElementId() ?? ElementId.InvalidElementId;
             if (systemTypeId.Equals(ElementId.InvalidElementId))
@@ -186,8 +186,8 @@ namespace Talvinia.Tools.Route3D.Core
                     ex);
             }
             _document.Regenerate();
-            var fitPiece = fitting.MEPModel as MechanicalFitting;
-            if (fitPiece == null || fitPiece.PartType != PartType.Elbow)
+            var mechanicalFitting = fitting.MEPModel as MechanicalFitting;
+            if (mechanicalFitting == null || mechanicalFitting.PartType != PartType.Elbow)
                 throw new InvalidOperationException("Revit did not create an elbow fitting.");
             // Measure the movable downstream end after Revit snaps it to the fitting.
             var free = ConnectorUtils.GetOpenEndConnectors(outgoing).SingleOrDefault()
@@ -208,7 +208,7 @@ namespace Talvinia.Tools.Route3D.Core
             ((LocationCurve)outgoing.Location).Curve = runEndIndex == 0
                 ? Line.CreateBound(final, outgoingStart) : Line.CreateBound(outgoingStart, final);
             _document.Regenerate();
-            var ends = fitPiece.ConnectorManager.Connectors.Cast<Connector>()
+            var ends = mechanicalFitting.ConnectorManager.Connectors.Cast<Connector>()
                 .Where(c => c.ConnectorType == ConnectorType.End).ToArray();
             if (!ConnectsTo(source.Id) ||
                 !ConnectsTo(outgoing.Id))
