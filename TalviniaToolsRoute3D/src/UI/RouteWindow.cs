@@ -372,9 +372,9 @@ internal sealed class RouteWindow : Window
         // degrees.
         undo.Click += (_, _) => Run(() => new RouteRequest(RoutingDirection.Undo, 1000, 90, 0, true, System.Math.Round(_rotation.Value)));
         toolPanel.Children.Add(undo);
-        var cancel = new Button { Content = "Finish", Margin = new Thickness(4) };
-        cancel.Click += (_, _) => Run(() => new RouteRequest(RoutingDirection.Stop, 1000, 90, 0, true, 0));
-        toolPanel.Children.Add(cancel);
+        var finish = new Button { Content = "Finish", Margin = new Thickness(4) };
+        finish.Click += (_, _) => Run(() => new RouteRequest(RoutingDirection.Stop, 1000, 90, 0, true, 0));
+        toolPanel.Children.Add(finish);
         var licenseStatus = new TextBlock
         {
             Text = LicensingManager.GetStatusText(),
