@@ -7,13 +7,8 @@ using Talvinia.Tools.Route3D.Core;
 using WpfButton = System.Windows.Controls.Button;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfImageSource = System.Windows.Media.ImageSource;
-using WpfRgbColor = System.Windows.Media.Color;
-using WpfSystemFonts = System.Windows.SystemFonts;
 using WpfThickness = System.Windows.Thickness;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfGrid = System.Windows.Controls.Grid;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
 
@@ -31,7 +26,7 @@ internal sealed record LengthDisplay(string Label, Func<double, string> Format, 
         v => v.ToString("0.########", CultureInfo.CurrentCulture),
         s => double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out var d) && NetMath.IsFinite(d)
             ? d
-            : (double?)null);
+            : null);
 
     /// <summary>
     /// Derive the display unit from the host document's length format options.
