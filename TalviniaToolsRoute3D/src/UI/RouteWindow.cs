@@ -112,7 +112,7 @@ internal sealed class RouteWindow : Window
     /// and its tick sends one preview. A burst of changes within 70 ms therefore yields a single
     /// update.
     /// </summary>
-    private readonly System.Windows.Threading.DispatcherTimer _rotationTimer = new()
+    private readonly System.Windows.Threading.DispatcherTimer _adjustmentTimer = new()
     {
         Interval = TimeSpan.FromMilliseconds(70)
     };
@@ -290,7 +290,7 @@ internal sealed class RouteWindow : Window
         axialScale.Children.Add(new TextBlock { Text = "0°", FontSize = 10 });
         axialScale.Children.Add(new TextBlock { Text = "360°", FontSize = 10, HorizontalAlignment = System.Windows.HorizontalAlignment.Right });
         toolPanel.Children.Add(axialScale);
-        _rotationTimer.Tick += (_, _) => SyncLastRouteLength();
+        _adjustmentTimer.Tick += (_, _) => SyncLastRouteLength();
         _rotation.ValueChanged += (_, _) =>
         {
             // The label always updates. The entry box is skipped while ApplyAxialAngle is writing
@@ -412,7 +412,7 @@ internal sealed class RouteWindow : Window
                 }
                 else
                 {
-                    _rotationTimer.Stop();
+                    _adjustmentTimer.Stop();
                 }
                 return;
             }
@@ -463,7 +463,7 @@ internal sealed class RouteWindow : Window
     {
         // The timer is stopped so no preview fires while the controller is placing.
         if (value)
-            _rotationTimer.Stop();
+            _adjustmentTimer.Stop();
         IsEnabled = !value;
         _status.Text = value
             ? message ?? "Click ahead along the orange guide. Esc cancels placement."
@@ -489,7 +489,7 @@ internal sealed class RouteWindow : Window
     public void SetGeneratedTarget(double length, double axial, double bend, bool hasPipe, bool hasElbow)
     {
         // Any pending preview is dropped, because it was built from state this call replaces.
-        _rotationTimer.Stop();
+        _adjustmentTimer.Stop();
         _syncingGenerated = true;
         try
         {
@@ -603,15 +603,15 @@ internal sealed class RouteWindow : Window
         // Previews are scheduled only for an existing generated pipe, while idle, and not during
         // model sync. A running timer is not restarted, so the first change in a burst sets the 70
         // ms deadline.
-        if (_syncingGenerated || !_hasGenerated || !IsEnabled || _rotationTimer.IsEnabled)
+        if (_syncingGenerated || !_hasGenerated || !IsEnabled || _adjustmentTimer.IsEnabled)
             return;
-        _rotationTimer.Start();
+        _adjustmentTimer.Start();
     }
 
     private void SyncLastRouteLength()
     {
         // Stopped first so a tick cannot repeat this call.
-        _rotationTimer.Stop();
+        _adjustmentTimer.Stop();
         if (!IsEnabled || !_hasGenerated || _syncingGenerated)
             return;
         try
