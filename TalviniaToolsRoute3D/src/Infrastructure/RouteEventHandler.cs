@@ -80,7 +80,7 @@ internal sealed class RouteEventHandler : IExternalEventHandler
         catch (Exception error)
         { Log.Write(error.ToString()); TaskDialog.Show("Talvinia Tools - 3D Route",
             "Routing failed: " + error.Message + "\n\nDetails: " +
-            Infrastructure.Log.FilePath); }
+            Log.FilePath); }
         finally { _executing = false; }
     }
 
