@@ -1,12 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Plumbing;
-using Talvinia.ProjectSetupTools.Utilities;
 using System.ComponentModel;
 
 namespace Talvinia.ProjectSetupTools.Models

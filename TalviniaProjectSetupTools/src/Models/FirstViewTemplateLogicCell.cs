@@ -1,14 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Input;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Plumbing;
-using Talvinia.ProjectSetupTools.Utilities;
 using System.ComponentModel;
 
 namespace Talvinia.ProjectSetupTools.Models
