@@ -40,7 +40,7 @@ public class CopyItemsCommand : IExternalCommand
             // Copy Items only runs the trial clock. It does not call EnsureLicense, unlike the
             // views-and-sheets command.
             LicensingManager.EnsureTrialClock();
-            var window = new Talvinia.ProjectSetupTools.UI.CopyItemsWindow(uiDoc);
+            var window = new CopyItemsWindow(uiDoc);
             // Ties the dialog to the Revit main window so it stays on top and is modal to Revit.
             WpfDialogUtils.AttachToRevit(window, uiApp.MainWindowHandle);
             window.ShowDialog();

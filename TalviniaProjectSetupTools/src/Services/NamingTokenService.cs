@@ -17,7 +17,7 @@ namespace Talvinia.ProjectSetupTools.Services
         /// Keys match case-insensitively and both sides are trimmed. Entries with a blank key or
         /// value are dropped. Null or empty input clears the mapping.
         /// </summary>
-        public void SetTreeDValues(System.Collections.Generic.IDictionary<string, string> values)
+        public void SetTreeDValues(IDictionary<string, string> values)
         {
             if (values == null || values.Count == 0)
             {
@@ -58,9 +58,9 @@ namespace Talvinia.ProjectSetupTools.Services
             string sequenceNum = rule?.RuleNumber ?? sequence.ToString();
 
             // {NAME} — ViewGroup without redundant Discipline prefix
-            System.Collections.Generic.IEnumerable<string> knownDisciplines = null;
+            IEnumerable<string> knownDisciplines = null;
             try { knownDisciplines = globalRules?.DisciplineCodes?.Keys; } catch { knownDisciplines = null; }
-            string viewGroupClean = Talvinia.ProjectSetupTools.Utilities.ViewGroupNaming.StripRedundantDisciplinePrefix(
+            string viewGroupClean = ViewGroupNaming.StripRedundantDisciplinePrefix(
                 rule?.ViewGroup,
                 rule?.Discipline,
                 knownDisciplines);

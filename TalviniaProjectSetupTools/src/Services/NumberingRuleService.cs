@@ -14,7 +14,7 @@ namespace Talvinia.ProjectSetupTools.Services
     {
         private readonly NamingTokenService _tokenService = new NamingTokenService();
 
-        public void SetTreeDValues(System.Collections.Generic.IDictionary<string, string> values)
+        public void SetTreeDValues(IDictionary<string, string> values)
         {
             _tokenService.SetTreeDValues(values);
         }
@@ -202,7 +202,7 @@ namespace Talvinia.ProjectSetupTools.Services
                             PhaseId = phase.Id,
                             PhaseName = phase.CustomName ?? phase.Name ?? phase.OriginalName,
                             DisciplineCode = rule.Discipline,
-                            TemplateViewKind = Utilities.ViewTemplateKind.Resolve(rule),
+                            TemplateViewKind = ViewTemplateKind.Resolve(rule),
                             ScopeBox = scopeBox,
                             ScopeBoxMode = scopeMode,
                             ScopeBoxName = resolvedScopeName,

@@ -169,7 +169,7 @@ namespace Talvinia.ProjectSetupTools.Services
                 // The sanitized name is checked again for uniqueness because sanitizing can turn a
                 // name that was unique into one that collides.
                 newView.Name = GetUniqueViewName(doc,
-                    Utilities.RevitNameUtils.SanitizeName(item.ViewName), createdInRun);
+                    RevitNameUtils.SanitizeName(item.ViewName), createdInRun);
                 item.ViewName = newView.Name;
                 // Both sets are updated so that later rows in this run, and GetUniqueViewName, see
                 // the name as taken.
@@ -847,7 +847,7 @@ namespace Talvinia.ProjectSetupTools.Services
             try
             {
                 string name = GetUniqueViewName(doc,
-                    Utilities.RevitNameUtils.SanitizeName(childItem.ViewName), createdInRun);
+                    RevitNameUtils.SanitizeName(childItem.ViewName), createdInRun);
                 createdView.Name = name;
                 childItem.ViewName = name;
                 createdInRun.Add(name);
