@@ -193,15 +193,15 @@ namespace Talvinia.ProjectSetupTools.Services
             intersection = null;
             if (view1 == null || view2 == null) return false;
 
-            ElementId guidId1 = view1.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)?.AsElementId();
-            ElementId guidId2 = view2.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)?.AsElementId();
+            ElementId scopeBoxId1 = view1.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)?.AsElementId();
+            ElementId scopeBoxId2 = view2.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP)?.AsElementId();
 
-            if (guidId1 == null || guidId1 == ElementId.InvalidElementId ||
-                guidId2 == null || guidId2 == ElementId.InvalidElementId)
+            if (scopeBoxId1 == null || scopeBoxId1 == ElementId.InvalidElementId ||
+                scopeBoxId2 == null || scopeBoxId2 == ElementId.InvalidElementId)
                 return false;
 
-            Element element1 = doc.GetElement(guidId1);
-            Element element2 = doc.GetElement(guidId2);
+            Element element1 = doc.GetElement(scopeBoxId1);
+            Element element2 = doc.GetElement(scopeBoxId2);
 
             if (element1 == null || element2 == null) return false;
 
@@ -302,8 +302,8 @@ namespace Talvinia.ProjectSetupTools.Services
             {
                 // Any failure while reading the scope box, such as a missing parameter, is
                 // swallowed and leaves bb1 null.
-                ElementId guidId1 = view1.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP).AsElementId();
-                Element element1 = doc.GetElement(guidId1);
+                ElementId scopeBoxId1 = view1.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP).AsElementId();
+                Element element1 = doc.GetElement(scopeBoxId1);
                 bb1 = element1?.get_BoundingBox(null);
             }
             catch { }
@@ -348,8 +348,8 @@ namespace Talvinia.ProjectSetupTools.Services
             XYZ targetCenter = null;
             try
             {
-                ElementId targetGuidId = targetView.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP).AsElementId();
-                Element targetElem = doc.GetElement(targetGuidId);
+                ElementId targetScopeBoxId = targetView.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP).AsElementId();
+                Element targetElem = doc.GetElement(targetScopeBoxId);
                 BoundingBoxXYZ targetBb = targetElem?.get_BoundingBox(null);
                 if (targetBb != null)
                 {

@@ -183,7 +183,7 @@ namespace Talvinia.ProjectSetupTools.Services
 
                         // Sequence is 1-based per rule: if rows for this rule already exist, e.g.
                         // two, this row gets 3.
-                        var sheetNumber = previewItems.Count(i => i.Rule == rule) + 1;
+                        var sequence = previewItems.Count(i => i.Rule == rule) + 1;
 
                         // General rules use the general-sheet format, except section or elevation
                         // rules.
@@ -283,7 +283,7 @@ namespace Talvinia.ProjectSetupTools.Services
                             phase,
                             rowRule.ScopeBox,
                             globalRules,
-                            sheetNumber);
+                            sequence);
 
                         preview.SheetName = _tokenService.ResolveTokens(
                             effectiveSheetNameRule,
@@ -292,7 +292,7 @@ namespace Talvinia.ProjectSetupTools.Services
                             phase,
                             rowRule.ScopeBox,
                             globalRules,
-                            sheetNumber);
+                            sequence);
 
                         // if auto-generated general sheet, enforce same view name as sheet name
                         if (useGeneralSheetFormat)
@@ -308,7 +308,7 @@ namespace Talvinia.ProjectSetupTools.Services
                                     phase,
                                     rowRule.ScopeBox,
                                     globalRules,
-                                    sheetNumber);
+                                    sequence);
                         }
                         else
                         {
@@ -322,7 +322,7 @@ namespace Talvinia.ProjectSetupTools.Services
                                     phase,
                                     rowRule.ScopeBox,
                                     globalRules,
-                                    sheetNumber)
+                                    sequence)
                                 : preview.SheetName;
                         }
 
@@ -340,7 +340,7 @@ namespace Talvinia.ProjectSetupTools.Services
                                 phase,
                                 rowRule.ScopeBox,
                                 globalRules,
-                                sheetNumber)
+                                sequence)
                             : preview.ViewName;
 
                         // A leftover "{{" after resolution is reported as an unresolved phase
