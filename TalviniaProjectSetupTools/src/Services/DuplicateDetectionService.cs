@@ -66,8 +66,8 @@ namespace Talvinia.ProjectSetupTools.Services
                         long typeId = item.Rule.RevitViewType.Id;
                         if (!viewTypeCache.TryGetValue(typeId, out ViewFamily? viewFamily))
                         {
-                            Element? svt = doc.GetElement(Compatibility.ToElementId(typeId));
-                            viewFamily = (svt as ViewFamilyType)?.ViewFamily;
+                            Element? viewTypeElement = doc.GetElement(Compatibility.ToElementId(typeId));
+                            viewFamily = (viewTypeElement as ViewFamilyType)?.ViewFamily;
                             viewTypeCache[typeId] = viewFamily;
                         }
 

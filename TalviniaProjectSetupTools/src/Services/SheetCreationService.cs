@@ -115,14 +115,14 @@ namespace Talvinia.ProjectSetupTools.Services
                 }
             }
 
-            FamilySymbol ts = doc.GetElement(titleBlockId) as FamilySymbol;
-            if (ts != null && !ts.IsActive)
+            FamilySymbol titleBlockSymbol = doc.GetElement(titleBlockId) as FamilySymbol;
+            if (titleBlockSymbol != null && !titleBlockSymbol.IsActive)
             {
                 try
                 {
-                    ts.Activate();
-                    long tsIdValue = Compatibility.GetIdValue(ts.Id);
-                    if (_activatedTitleBlockIds.Add(tsIdValue))
+                    titleBlockSymbol.Activate();
+                    long titleBlockIdValue = Compatibility.GetIdValue(titleBlockSymbol.Id);
+                    if (_activatedTitleBlockIds.Add(titleBlockIdValue))
                     {
                         // Regenerate is called after the first activation so the symbol can be
                         // used by ViewSheet.Create in the same transaction.

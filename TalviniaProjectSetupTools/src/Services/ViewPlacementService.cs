@@ -338,10 +338,10 @@ namespace Talvinia.ProjectSetupTools.Services
             try
             {
                 ElementId eid = Compatibility.ToElementId(element.Id);
-                string nm = element.Name ?? "";
+                string name = element.Name ?? "";
                 // Groups are hosted ON the sheet (Group OwnerViewId == sheet) — Viewport.Create fails on them.
                 if (string.Equals(element.Type, "Detail Group", StringComparison.OrdinalIgnoreCase) ||
-                    nm.StartsWith("[Group]", StringComparison.OrdinalIgnoreCase))
+                    name.StartsWith("[Group]", StringComparison.OrdinalIgnoreCase))
                 {
                     QueueDetailGroup(sheet, element.Id, element.Name, x, y, result, label);
                 }
