@@ -107,9 +107,8 @@ namespace Talvinia.ProjectSetupTools.Services
         {
             if (_existingViewNamesCache == null)
                 _existingViewNamesCache = new ProjectDataService().GetExistingViewNames(doc);
-            var existingNames = _existingViewNamesCache;
 
-            if (!string.IsNullOrEmpty(item.ViewName) && (existingNames.Contains(item.ViewName) || createdInRun.Contains(item.ViewName)))
+            if (!string.IsNullOrEmpty(item.ViewName) && (_existingViewNamesCache.Contains(item.ViewName) || createdInRun.Contains(item.ViewName)))
             {
                 // With any mode other than Skip or CreateWithSuffix, the duplicate name passes
                 // through here. GetUniqueViewName below still adds a suffix when the view is
@@ -561,12 +560,11 @@ namespace Talvinia.ProjectSetupTools.Services
         {
             if (_existingViewNamesCache == null)
                 _existingViewNamesCache = new ProjectDataService().GetExistingViewNames(doc);
-            var existingNames = _existingViewNamesCache;
             string nameBase = string.IsNullOrWhiteSpace(baseName) ? "Talvinia Tools View" : baseName;
             string name = nameBase; int count = 1;
             // Suffixes count up from _1. Example: if "A" and "A_1" exist, the result is "A_2". A
             // blank base name falls back to "Talvinia Tools View".
-            while (createdInRun.Contains(name) || existingNames.Contains(name))
+            while (createdInRun.Contains(name) || _existingViewNamesCache.Contains(name))
                 name = $"{nameBase}_{count++}";
             return name;
         }
