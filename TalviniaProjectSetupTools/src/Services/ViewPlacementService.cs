@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Talvinia.ProjectSetupTools.Models;
 using Talvinia.ProjectSetupTools.Utilities;
