@@ -60,7 +60,7 @@ namespace Talvinia.ProjectSetupTools
                 panel = application.CreateRibbonPanel(tabName, panelName);
             }
 
-            var assemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            var assemblyPath = Assembly.GetExecutingAssembly().Location;
 
             AddRibbonButton(
                 panel,

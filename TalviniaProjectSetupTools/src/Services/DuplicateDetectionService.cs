@@ -24,8 +24,8 @@ namespace Talvinia.ProjectSetupTools.Services
             // A cache entry is stored even when the type resolves to null, so each type id is
             // looked up in the document only once per call.
             var viewTypeCache = new Dictionary<long, ViewFamily?>();
-            var seenViewNames = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-            var seenSheetNumbers = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var seenViewNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenSheetNumbers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (PreviewItem item in items)
             {
@@ -35,8 +35,8 @@ namespace Talvinia.ProjectSetupTools.Services
                 // worked out again on every pass, unless it also says "Created". Any other
                 // non-empty status is kept, and AppendStatus will not add the same message twice.
                 if (!string.IsNullOrWhiteSpace(item.Status) &&
-                    (StatusHasErrorOrWarning(item.Status) || item.Status.IndexOf("Duplicate", System.StringComparison.OrdinalIgnoreCase) >= 0) &&
-                    item.Status.IndexOf("Created", System.StringComparison.OrdinalIgnoreCase) < 0)
+                    (StatusHasErrorOrWarning(item.Status) || item.Status.IndexOf("Duplicate", StringComparison.OrdinalIgnoreCase) >= 0) &&
+                    item.Status.IndexOf("Created", StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     item.Status = "Ready";
                 }
@@ -177,7 +177,7 @@ namespace Talvinia.ProjectSetupTools.Services
             // the same group.
             var groups = items
                 .Where(i => i != null && !string.IsNullOrWhiteSpace(i.SheetNumber))
-                .GroupBy(i => i.SheetNumber.Trim(), System.StringComparer.OrdinalIgnoreCase);
+                .GroupBy(i => i.SheetNumber.Trim(), StringComparer.OrdinalIgnoreCase);
 
             foreach (var group in groups)
             {
@@ -196,7 +196,7 @@ namespace Talvinia.ProjectSetupTools.Services
                 // and "plans" do not count as a mismatch.
                 bool hasSheetNameMismatch = list.Select(i => (i.SheetName ?? "").Trim())
                     .Where(n => !string.IsNullOrWhiteSpace(n))
-                    .Distinct(System.StringComparer.OrdinalIgnoreCase)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
                     .Count() > 1;
 
                 foreach (var itemToMark in list)
@@ -226,14 +226,14 @@ namespace Talvinia.ProjectSetupTools.Services
         private bool StatusHasError(string? status)
         {
             if (string.IsNullOrWhiteSpace(status)) return false;
-            return status.IndexOf("Error", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            return status.IndexOf("Error", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private bool StatusHasErrorOrWarning(string? status)
         {
             if (string.IsNullOrWhiteSpace(status)) return false;
-            return status.IndexOf("Error", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                   status.IndexOf("Warning", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            return status.IndexOf("Error", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                   status.IndexOf("Warning", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private string AppendStatus(string current, string message)
@@ -241,10 +241,10 @@ namespace Talvinia.ProjectSetupTools.Services
             // Ready, Duplicate or a blank status is replaced rather than joined. For example,
             // "Warning: No Template" followed by "Warning: No Scope Box" gives "Warning: No
             // Template | Warning: No Scope Box".
-            if (string.IsNullOrWhiteSpace(current) || current.Equals("Ready", System.StringComparison.OrdinalIgnoreCase) || current.Equals("Duplicate", System.StringComparison.OrdinalIgnoreCase)) return message;
+            if (string.IsNullOrWhiteSpace(current) || current.Equals("Ready", StringComparison.OrdinalIgnoreCase) || current.Equals("Duplicate", StringComparison.OrdinalIgnoreCase)) return message;
             // The match ignores case and compares whole " | " parts, so repeated passes do not
             // stack the same text, and a message inside a longer one still counts as new.
-            if (current.Split(new[] { " | " }, System.StringSplitOptions.None).Any(p => p.Equals(message, System.StringComparison.OrdinalIgnoreCase))) return current;
+            if (current.Split(new[] { " | " }, StringSplitOptions.None).Any(p => p.Equals(message, StringComparison.OrdinalIgnoreCase))) return current;
             return current + " | " + message;
         }
     }

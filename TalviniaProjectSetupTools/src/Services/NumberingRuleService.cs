@@ -116,7 +116,7 @@ namespace Talvinia.ProjectSetupTools.Services
                     // box, so it is skipped.
                     var isNone =
                         scopeBox.Id == -101 ||
-                        string.Equals(scopeBox.Name, "Dependent View", System.StringComparison.OrdinalIgnoreCase);
+                        string.Equals(scopeBox.Name, "Dependent View", StringComparison.OrdinalIgnoreCase);
 
                     if (isNone)
                         continue;

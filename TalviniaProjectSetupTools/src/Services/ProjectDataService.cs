@@ -373,7 +373,7 @@ namespace Talvinia.ProjectSetupTools.Services
         public List<RevitViewInfo> GetLegends(Document doc)
         {
             return RevitCollectorUtils.GetElementsOfType<View>(doc)
-                .Where(v => v.ViewType == Autodesk.Revit.DB.ViewType.Legend && !v.IsTemplate)
+                .Where(v => v.ViewType == ViewType.Legend && !v.IsTemplate)
                 .Select(v => new RevitViewInfo
                 {
                     Id = Compatibility.GetIdValue(v.Id),
@@ -388,7 +388,7 @@ namespace Talvinia.ProjectSetupTools.Services
         {
             // Only group types whose category id equals the detail group built-in category are
             // kept; types with no category are excluded before the id is read.
-            return RevitCollectorUtils.GetElementsOfType<Autodesk.Revit.DB.GroupType>(doc)
+            return RevitCollectorUtils.GetElementsOfType<GroupType>(doc)
                 .Where(g => g.Category != null && g.Category.Id != null && Compatibility.GetIdValue(g.Category.Id) == (long)BuiltInCategory.OST_IOSDetailGroups)
                 .Select(g => new PlacedElementInfo
                 {
