@@ -13,8 +13,8 @@ namespace Talvinia.ProjectSetupTools.Services
         {
             StringBuilder report = new StringBuilder();
             
-            report.AppendLine($"Talvinia Tools Project Setup - Process Summary:");
-            report.AppendLine($"---------------------------------------");
+            report.AppendLine("Talvinia Tools Project Setup - Process Summary:");
+            report.AppendLine("---------------------------------------");
             report.AppendLine($"• Sheets Created: {result.SheetsCreated}");
             report.AppendLine($"• Views Created: {result.ViewsCreated} (Ind: {result.IndependentViewsCreated}, Dep: {result.DependentViewsCreated}, Parent: {result.ParentViewsCreated})");
             report.AppendLine($"• Views Placed: {result.ViewsPlaced}");
@@ -22,7 +22,7 @@ namespace Talvinia.ProjectSetupTools.Services
             {
                 report.AppendLine($"• Schedules / Legends / Drafting / Detail Groups Placed: {result.SchedulesPlaced}");
             }
-            report.AppendLine($"---------------------------------------");
+            report.AppendLine("---------------------------------------");
             report.AppendLine($"• Errors Encountered: {result.Errors}");
             if (result.Warnings > 0)
             {
