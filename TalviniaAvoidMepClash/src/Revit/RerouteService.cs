@@ -376,7 +376,6 @@ internal static class RerouteService
         }
     }
 
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
     struct RerouteState
     {
         public double fittingRadius;
